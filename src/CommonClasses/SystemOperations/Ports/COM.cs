@@ -1,0 +1,38 @@
+using System;
+using System.Collections.Generic;
+using System.IO.Ports;
+
+namespace CommonClasses.SystemOperations.Ports
+{
+    public class COM
+    {
+        /// <summary>
+        /// Получения COM - портов установленных на машине
+        /// </summary>
+        /// <returns></returns>
+        public static Dictionary<string, string> GetPorts()
+        {
+            // Keys and values are both the port name, for example "COM3" to "COM3".
+            Dictionary<string, string> comDevList = new Dictionary<string, string>();
+            // Any enumeration error yields an empty dictionary rather than an exception.
+            try
+            {
+                string[] strComPorts = SerialPort.GetPortNames();
+                if (strComPorts.Length != 0)
+                {
+
+                    foreach (string port in strComPorts)
+                    {
+                        // Add throws on a duplicate port name; the catch then returns only the
+                        // ports added so far.
+                        comDevList.Add(port, port);
+                    }
+                }
+            }
+            catch (Exception )
+            { }
+            return comDevList;
+        }
+
+    }
+}

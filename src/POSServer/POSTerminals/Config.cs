@@ -1,0 +1,45 @@
+using Newtonsoft.Json;
+using System;
+
+namespace POSServer.POSTerminals
+{
+    class Config
+    {
+        private bool isPortStringValue = false;
+
+        public object serialPort {
+            get
+            {
+                // The flag follows the last value set, so the getter returns a uint or a string.
+                if (isPortStringValue)
+                {
+                    return strSerialPort;
+                }
+
+                return uintSerialPort;
+            }
+            set
+            {
+                // Only a boxed uint counts as a number; an int, long or Json-parsed integer falls
+                // through to the string cast and throws InvalidCastException. A null value is
+                // stored as a null string.
+                if (value is uint)
+                {
+                    uint valUInt = (uint)value;
+                    isPortStringValue = false;
+                    uintSerialPort = valUInt;
+                    return;
+                }
+
+                isPortStringValue = true;
+                strSerialPort = (string)value;
+            }
+        }
+        public string mode = "commopenauto";
+        public uint portIP = 3000;
+        private uint uintSerialPort = 1;
+        private string strSerialPort = String.Empty;
+        public string ip = "127.0.0.1";
+        public uint baudrate = 115200;
+    }
+}

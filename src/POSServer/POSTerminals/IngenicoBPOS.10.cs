@@ -1,0 +1,6 @@
+namespace POSServer.POSTerminals
+{
+    partial class IngenicoBPOS : POSInterfaceBase
+    {
+    }
+}
