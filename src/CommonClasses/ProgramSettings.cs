@@ -4,7 +4,6 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using CommonClasses.ClassesExtension;
 using CommonClasses.Consts;
-using ControlStartUp;
 
 namespace CommonClasses
 {

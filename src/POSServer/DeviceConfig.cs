@@ -65,7 +65,7 @@ namespace POSServer
                                 {
                                     dtoDevice.model = DeviceModel.Ingenico_All;
                                 }
-                                if (dtoDevice.protocol == POSProtocol.unknown)
+                                if (dtoDevice.protocol == ProtocolType.none)
                                 {
                                     dtoDevice.protocol = CommonClasses.Terminals.GetProtocolType(dtoDevice.model);
                                 }
@@ -189,13 +189,13 @@ namespace POSServer
             return ret;
         }
         /// <summary>
-        /// Unlike GetDevice, an unknown id throws DeviceIdNotFound here instead of returning null.
+        /// An unknown id returns null.
         /// </summary>
         public DeviceDTO GetDeviceConfig(string device_id)
         {
-            DeviceDTO config;
-            if (!POSTerminals.TryGetValue(device_id, out config))
-                throw POSServer.Interface.TerminalStatuses.DeviceIdNotFound.GetServiceCommandException(device_id);
+            DeviceDTO config = null;
+            if (device_id != null)
+                POSTerminals.TryGetValue(device_id, out config);
             return config;
         }
         /// <summary>

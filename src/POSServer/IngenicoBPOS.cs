@@ -62,7 +62,7 @@ namespace POSServer
                         // A failure part way through the copy reports failure, but fields already
                         // copied stay in the DTO and are still returned.
                         isSuccess = false;
-                        Logger.Console.Log($"{ex.Message}\n{ex.StackTrace}", LogType.Fatal);
+                        CommonClasses.Logger.Console.Log($"{ex.Message}\n{ex.StackTrace}", LogType.Fatal);
                         Log.Information($"{ex.Message}\n{ex.StackTrace}");
                     }
                 }
@@ -114,7 +114,7 @@ namespace POSServer
                     catch (Exception ex)
                     {
                         isSuccess = false;
-                        Logger.Console.Log($"{ex.Message}\n{ex.StackTrace}", LogType.Fatal);
+                        CommonClasses.Logger.Console.Log($"{ex.Message}\n{ex.StackTrace}", LogType.Fatal);
                         Log.Information($"{ex.Message}\n{ex.StackTrace}");
                     }
                 }

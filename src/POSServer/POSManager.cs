@@ -149,10 +149,10 @@ namespace POSServer
             }
 
             // The unknown-protocol check comes before the null check, so an unsupported protocol
-            // reports UnknownProtocol and not a generic initialisation error.
+            // reports ProtocolIsNotSupported and not a generic initialisation error.
             if (!isInitialize)
             {
-                throw ExceptionExtension.GetServiceCommandException(TerminalStatuses.UnknownProtocol, $"'{deviceConfig.protocol}'");
+                throw ExceptionExtension.GetServiceCommandException(TerminalStatuses.ProtocolIsNotSupported, $"'{deviceConfig.protocol}'");
             }
 
             if (POSInterface == null)

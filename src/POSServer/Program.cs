@@ -139,8 +139,8 @@ namespace POSServer
             var listInfo = new List<POSProtocolSchema>();
             foreach (ProtocolType p_type in Enum.GetValues(typeof(ProtocolType)))
             {
-                // ProtocolType.None has no protocol information and is skipped.
-                if (p_type != ProtocolType.None)
+                // ProtocolType.none has no protocol information and is skipped.
+                if (p_type != ProtocolType.none)
                 {
                     listInfo.Add(Terminals.GetProtocolInformation(p_type, DeviceType.none));
                 }
@@ -163,7 +163,7 @@ namespace POSServer
             var listInfo = new List<POSProtocolSchema>();
             foreach (ProtocolType p_type in Enum.GetValues(typeof(ProtocolType)))
             {
-                if (p_type != ProtocolType.None)
+                if (p_type != ProtocolType.none)
                 {
                     listInfo.Add(Terminals.GetProtocolInformation(p_type, DeviceType.none));
                 }

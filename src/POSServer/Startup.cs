@@ -72,7 +72,7 @@ namespace POSServer
                                 options.Filters.Add<ValidationFilterAttribute>(int.MinValue);
                             })
                     .SetCompatibilityVersion(Microsoft.AspNetCore.Mvc.CompatibilityVersion.Version_2_2)
-                    .AddJsonOptions(options => {
+                    .AddNewtonsoftJson(options => {
 
                         // Enums go over the wire as camel-case strings instead of numbers; clients
                         // and Swagger examples depend on this.
@@ -128,7 +128,7 @@ namespace POSServer
             // responses all carry CORS headers.
             app.UseCors();
             app.UseStaticFiles();
-            app.UseEndpointRouting();
+            app.UseRouting();
             // Placed after routing so the logging middleware sees requests once they have been
             // routed.
             app.UseMiddleware<ControllerLogMiddleware>();
@@ -141,7 +141,7 @@ namespace POSServer
                 app.UseExceptionHandler("/Error");
             }
 
-            // Must be added before UseMvc, or upgrade requests reach MVC before WebSockets can
+            // Must be added before the endpoints, or upgrade requests reach MVC before WebSockets can
             // accept them.
             app.UseWebSockets(new WebSocketOptions
             {
@@ -157,7 +157,7 @@ namespace POSServer
             {
                 c.SwaggerEndpoint($"/swagger/{_version}/swagger.json", $"{_title} ({_version})");
             });
-            app.UseMvc();
+            app.UseEndpoints(e => e.MapControllers());
         }
     }
 }

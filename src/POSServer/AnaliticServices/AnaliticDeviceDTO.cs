@@ -1,6 +1,5 @@
 using CommonClasses;
 using CommonClasses.Devices.Transport.ConnectProperties.POS;
-using POSServer.Models.Devices.POS;
 
 namespace POSServer.AnaliticServices
 {

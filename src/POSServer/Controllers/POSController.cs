@@ -125,7 +125,7 @@ namespace POSServer.Controllers
         }
 
         [HttpGet]
-        [Route("/api/test")]
+        [Route("/api/test", Order = 1)]
         [ApiExplorerSettings(IgnoreApi = true)]
         public async Task TestWebSocket() // GET /api/test used for WebSockets
         {
@@ -500,8 +500,8 @@ namespace POSServer.Controllers
 
         [HttpPost("/api/[controller]/devices/{bank}/{protocol}/merchants")]
         [HttpPost("/api/devices/{bank}/{protocol}/merchants")] // HOTFIX
-        [Produces(typeof(ConnectProperties))]
-        [SwaggerRequestExample(typeof(ConnectProperties), typeof(ExampleConnectProperties))]
+        [Produces(typeof(CommonClasses.Devices.Transport.ConnectProperties.POS.POSConnectPropertiesBase))]
+        [SwaggerRequestExample(typeof(CommonClasses.Devices.Transport.ConnectProperties.POS.POSConnectPropertiesBase), typeof(ExampleConnectProperties))]
         [ProducesResponseType(typeof(Merchants), 200)]
         [ProducesResponseType(typeof(ErrorResponse), 400)]
         [SwaggerOperation(

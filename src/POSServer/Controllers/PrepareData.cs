@@ -2,12 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 
-using POSServer.Models;
 using Microsoft.AspNetCore.Http;
 using CommonClasses;
-using POSServer.DataService;
-using static CommonClasses.Member;
-using POSServer.Models.Devices.POS;
 using Serilog;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
@@ -17,7 +13,6 @@ using POSServer.DataStorage;
 using CommonClasses.SwaggerSchemas.Devices.Scales;
 using CommonClasses.SwaggerSchemas.MappingDeviceInfoCreate;
 using CommonClasses.SwaggerSchemas.Drivers.Protocol;
-using CommonClasses.Exceptions;
 
 namespace POSServer.Controllers
 {
@@ -61,13 +56,13 @@ namespace POSServer.Controllers
                         }
                     // An HTTPValidationError maps to 400 and a ValidationError to 422; swapping
                     // the two cases would change the codes clients see.
-                    case Result<Response.HTTPValidationError> result:
+                    case Result<CommonClasses.Response.HTTPValidationError> result:
                         {
                             context.Response.StatusCode = 400;
                             jsonResult = JsonConvert.SerializeObject(result.GetData());
                             break;
                         }
-                    case Result<Response.ValidationError> result:
+                    case Result<CommonClasses.Response.ValidationError> result:
                         {
                             context.Response.StatusCode = 422;
                             jsonResult = JsonConvert.SerializeObject(result.GetData());

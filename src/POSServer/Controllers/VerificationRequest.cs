@@ -4,15 +4,12 @@ using System.IO;
 using CommonClasses;
 using CommonClasses.ClassesExtension;
 using CommonClasses.Devices.Transport.ConnectProperties.POS;
-using CommonClasses.Exceptions;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Controllers;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.AspNetCore.Routing;
 using Newtonsoft.Json;
-using POSServer.Models;
-using POSServer.Models.Devices.POS;
 using Serilog;
 
 namespace POSServer.Controllers

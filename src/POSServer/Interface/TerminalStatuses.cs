@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using POSServer.Enum;
 
 
 namespace POSServer.Interface
@@ -19,6 +18,26 @@ namespace POSServer.Interface
                  "[ua]=Відсутній код виконання операції. Зверніться в службу підтримки Tillora.",
             })]
         None = 0,
+
+        /// <summary>
+        /// Відсутній код виконання операції (жоден статус не розпізнано).
+        /// </summary>
+        [Description("None")]
+        [DescriptionAdditional(
+            new []{
+                 "[ua]=Відсутній код виконання операції. Зверніться в службу підтримки Tillora.",
+            })]
+        OK = None,
+
+        /// <summary>
+        /// Відсутній код виконання операції (жоден статус не розпізнано).
+        /// </summary>
+        [Description("None")]
+        [DescriptionAdditional(
+            new []{
+                 "[ua]=Відсутній код виконання операції. Зверніться в службу підтримки Tillora.",
+            })]
+        Unknown = None,
                      
         /// <summary>
         /// Операція виконана успішно.
@@ -590,6 +609,36 @@ namespace POSServer.Interface
             "або будь-якої іншої команди.",
         })]
         WaitingNextStep = 9048,
+
+        /// <summary>
+        /// З'єднання з терміналом через Ethernet встановлено.
+        /// </summary>
+        [Description("Ethernet connection is established")]
+        [DescriptionAdditional(new[]
+        {
+            "[ua]=З'єднання з терміналом через Ethernet встановлено.",
+        })]
+        EthConnectionOK = 9049,
+
+        /// <summary>
+        /// COM-порт зайнятий іншою програмою.
+        /// </summary>
+        [Description("COM port is busy")]
+        [DescriptionAdditional(new[]
+        {
+            "[ua]=COM-порт зайнятий іншою програмою. Закрийте програму, що використовує порт, та повторіть операцію.",
+        })]
+        PortIsBusy = 9050,
+
+        /// <summary>
+        /// COM-порт не знайдено.
+        /// </summary>
+        [Description("COM port was not found")]
+        [DescriptionAdditional(new[]
+        {
+            "[ua]=COM-порт не знайдено. Перевірте підключення термінала та номер порту в налаштуваннях.",
+        })]
+        PortWasNotFound = 9051,
         
         /// <summary>
         /// Код відповіді. Операція була перервана користувачем.

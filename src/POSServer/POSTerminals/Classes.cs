@@ -1,7 +1,7 @@
 using System;
 using System.Globalization;
 using Newtonsoft.Json;
-using POSServer.CommonClasses;
+using CommonClasses;
 using POSServer.Interface;
 using Serilog;
 using CardPay;

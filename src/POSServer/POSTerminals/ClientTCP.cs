@@ -1,7 +1,7 @@
 using CommonClasses;
 using CommonClasses.Devices.Transport.ConnectProperties.POS;
 using Newtonsoft.Json;
-using POSServer.POSTerminals.Extensions;
+using POSServer.Interface;
 using Serilog;
 using System;
 using System.Net.Sockets;

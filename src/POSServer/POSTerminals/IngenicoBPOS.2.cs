@@ -1,12 +1,8 @@
 using System;
 using POSServer.Controllers;
 using POSServer.Interface;
-using POSServer.Helpers;
-using POSServer.Models;
 using System.Timers;
 using Swashbuckle.AspNetCore.Annotations;
-using POSServer.Logging;
-using POSServer.Print;
 using Microsoft.CSharp.RuntimeBinder;
 using System.Security.Permissions;
 using Serilog;

@@ -1,17 +1,10 @@
 using System;
 using System.Linq;
 using System.Timers;
-using System.Windows.Forms;
 using CommonClasses;
 using Serilog;
 using POSServer.Interface;
-using POSServer.Interface.Enums;
-using POSServer.Service.POSTerminals.General;
-using static POSServer.Service.NDC.enums;
-using static POSServer.Service.POSTerminals.General.enums;
-using POSServer.Core;
 using POSServer.POSTerminals;
-using static CommonClasses.General.REStrings;
 using Microsoft.CSharp.RuntimeBinder;
 using CommonClasses.SwaggerSchemas.Drivers.Protocol;
 

@@ -1,9 +1,6 @@
 using System;
 using CommonClasses;
-using CommonClasses.SystemOperations.Interface;
 using CommonClasses.SystemOperations.Process;
-using CommonClasses.SystemOperations.Process.Interface;
-using POSServer.ClassesForTerminal;
 using POSServer.Interface;
 using Serilog;
 

@@ -1,6 +1,5 @@
 using CommonClasses;
 using POSServer.Interface;
-using POSServer.Helpers;
 using System;
 using System.Security.Cryptography;
 

@@ -4,9 +4,7 @@ using Newtonsoft.Json;
 using JsonSerializer = Newtonsoft.Json.JsonSerializer;
 using Serilog;
 using POSServer.Interface;
-using POSServer.Extension;
 using System.ComponentModel.DataAnnotations;
-using static POSServer.NonFiscalPrint;
 
 namespace POSServer.POSTerminals
 {

@@ -2,8 +2,6 @@ using System;
 using System.IO;
 using Serilog;
 using CommonClasses;
-using CommonClasses.DataModel;
-using CommonClasses.DataModel.Response;
 using CommonClasses.Response;
 using System.Threading;
 using CommonClasses.Devices.Transport.ConnectProperties.POS;

@@ -1,7 +1,6 @@
 using CommonClasses;
 using Newtonsoft.Json;
 using POSServer.Interface;
-using POSServer.POSTerminals.Extensions;
 using Serilog;
 using System;
 using System.Collections.Generic;
@@ -13,7 +12,7 @@ namespace POSServer.POSTerminals
     /// Base for terminal drivers: every command throws MethodIsNotSupported unless a subclass
     /// overrides it, so callers get a status instead of a missing member.
     /// </summary>
-    abstract class POSInterfaceBase : Logger.LoggerContext, IPOSInterface
+    abstract class POSInterfaceBase : CommonClasses.Logger.LoggerContext, IPOSInterface
     {
         public override string LogFileName
         {

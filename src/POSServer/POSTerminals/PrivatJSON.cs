@@ -1,9 +1,5 @@
 using CommonClasses;
 using CommonClasses.Devices.Transport.ConnectProperties.POS;
-using DevicesHardware.Verifone;
-using DevicesHardware.Verifone.POS;
-using EntityDAO.Schemas.cashes;
-using eTransport.POS;
 using POSServer.Interface;
 using Newtonsoft.Json;
 using RestSharp;
@@ -25,7 +21,6 @@ using System.Text;
 using System.Threading;
 using WebSocketSharp;
 using WebSocketSharp.Server;
-using static CommonClasses.Signer;
 using ErrorEventArgs = WebSocketSharp.ErrorEventArgs;
 
 namespace POSServer.POSTerminals

@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using CommonClasses;
-using CommonClasses.Exceptions;
 using Serilog;
 
 namespace POSServer.ScalesServer

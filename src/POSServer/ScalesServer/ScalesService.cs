@@ -8,7 +8,6 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using POSServer.ScalesServer.Exceptions;
 using POSServer.ScalesServer.Interfaces;
-using POSServer.ScalesServer.Protocols.District;
 using POSServer.ScalesServer.Protocols.Vagar;
 using Serilog;
 using System;

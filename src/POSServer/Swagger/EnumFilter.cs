@@ -22,7 +22,7 @@ namespace POSServer.Swagger
                 // the documented enum.
                 model.Enum = GetProtocolTypeList();
             }
-            else if (type == typeof(ConnectProperties))
+            else if (type == typeof(POSConnectPropertiesBase))
             {
             }
             else if (type == typeof(TCPConnectPropertiesPOS))

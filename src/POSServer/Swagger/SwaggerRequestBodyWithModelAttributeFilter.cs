@@ -8,7 +8,7 @@ namespace POSServer.Swagger
 {
     /// <summary>
     /// Replaces each request body schema with the model named by
-    /// SwaggerRequestBodyWithModelAttribute, looked up on the parameter's container type.
+    /// SwaggerRequestBodyWithModelAttribute, looked up on the parameter.
     /// </summary>
     public class SwaggerRequestBodyWithModelAttributeFilter : IOperationFilter
     {
@@ -16,7 +16,7 @@ namespace POSServer.Swagger
         {
             foreach (var p in context.ApiDescription.ParameterDescriptions.Where(p => p.Source == BindingSource.Body))
             {
-                var attr = (SwaggerRequestBodyWithModelAttribute)p.ModelMetadata.ContainerType.GetCustomAttributes(typeof(SwaggerRequestBodyWithModelAttribute), true).FirstOrDefault();
+                var attr = (SwaggerRequestBodyWithModelAttribute)(p.ParameterDescriptor as Microsoft.AspNetCore.Mvc.Controllers.ControllerParameterDescriptor)?.ParameterInfo.GetCustomAttributes(typeof(SwaggerRequestBodyWithModelAttribute), true).FirstOrDefault();
 
                 if (attr == null)
                     continue;

@@ -15,6 +15,7 @@ namespace POSServer.WebSocketService
         public Action<WebSocket> OnClose { set; get; } = webSocket => { };
         public Action<WebSocket, string> OnMessage { set; get; } = (webSocket, message) => { };
         public Action<WebSocket, byte[]> OnBinary { set; get; } = (webSocket, bytes) => { };
+        public Action<WebSocket, Exception> OnError { set; get; } = (webSocket, exception) => { };
 
         public void Start(Action<WebSocketConnection> connection)
         {

@@ -16,7 +16,6 @@ using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json;
 using POSServer.Controllers;
 using POSServer.Interface;
-using POSServer.Models;
 using Serilog;
 
 namespace POSServer.WebSocketService

@@ -1,6 +1,7 @@
 using System;
 using System.Net.Sockets;
 using CommonClasses;
+using CommonClasses.Devices.Transport;
 using CommonClasses.Devices.Transport.ConnectProperties;
 using CommonClasses.Devices.Transport.ConnectProperties.POS;
 using CommonClasses.Logger;

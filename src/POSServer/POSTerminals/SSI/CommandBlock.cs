@@ -1,5 +1,4 @@
 using CommonClasses;
-using CommonClasses.Devices.POS.SSI;
 using CommonClasses.Devices.Transport;
 using CommonClasses.Devices.Transport.ConnectProperties.POS;
 using Newtonsoft.Json;

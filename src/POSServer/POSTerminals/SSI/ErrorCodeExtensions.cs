@@ -8,7 +8,7 @@ namespace POSServer.POSTerminals.SSI
     /// </summary>
     internal static class ErrorCodeExtensions
     {
-        public static TerminalStatuses GetErrorData(string ErrorCode)
+        public static TerminalStatuses GetErrorData(this string ErrorCode)
         {
             TerminalStatuses status = TerminalStatuses.None;
 

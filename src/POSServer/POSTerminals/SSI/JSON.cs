@@ -1,5 +1,4 @@
 using CommonClasses;
-using POSServer.Domain;
 using POSServer.Interface;
 using POSServer.POSTerminals.SSI.ECR;
 using RestSharp;

@@ -1,5 +1,3 @@
-using POSServer.ScalesServer.Dictionaries;
-using POSServer.ScalesServer.Utility;
 using Serilog;
 using System;
 using System.Net.Sockets;

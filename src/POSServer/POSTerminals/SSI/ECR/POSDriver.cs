@@ -2,6 +2,7 @@ using AXECR98Lib;
 using CommonClasses;
 using CommonClasses.Devices.Transport.ConnectProperties.POS;
 using Newtonsoft.Json;
+using POSServer.Interface;
 using Serilog;
 using System;
 
@@ -45,7 +46,7 @@ namespace POSServer.POSTerminals.SSI.ECR
                 Log.Error(ex.Message);
                 // The message tells the operator to register the DLL with regsvr32 from the app
                 // folder, run as administrator.
-                throw ex.GetServiceCommandException(TerminalStatuses.DriverNotRegistered, $"Виконайте реєстрацію бібліотеки AxECR98.dll в системі.{Environment.NewLine}Запустіть консоль з правами адміністратора та перейдіть в теку {Program.settings.Consts[Consts.TypeConst.pathApp].ToString()} та виконайте команду{Environment.NewLine}regsvr32 AxECR98.dll");
+                throw ex.GetServiceCommandException(TerminalStatuses.DriverNotRegistered, $"Виконайте реєстрацію бібліотеки AxECR98.dll в системі.{Environment.NewLine}Запустіть консоль з правами адміністратора та перейдіть в теку {Program.settings.Consts[CommonClasses.Consts.TypeConst.pathApp].ToString()} та виконайте команду{Environment.NewLine}regsvr32 AxECR98.dll");
             }
             return true;
         }

@@ -1,0 +1,127 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+
+namespace POSServer.Tests
+{
+    /// <summary>
+    /// The built server started as a user starts it: in its own folder with config/server.json on
+    /// free ports and --config/--logs switches; stopped (killed) on Dispose.
+    /// </summary>
+    public class ServerProcess : IDisposable
+    {
+        private Process process;
+        private readonly StringBuilder output = new StringBuilder();
+
+        public string Folder { get; }
+        public string ConfigFolder => Path.Combine(Folder, "config");
+        public int Port { get; } = FreePort();
+        public int TcpPort { get; } = FreePort();
+        public HttpClient Http { get; }
+        public string Output { get { lock (output) return output.ToString(); } }
+
+        public ServerProcess(string folder = null)
+        {
+            Folder = folder ?? Directory.CreateTempSubdirectory("posserver").FullName;
+            Directory.CreateDirectory(ConfigFolder);
+            File.WriteAllText(Path.Combine(ConfigFolder, "server.json"),
+                $"{{\"port\": {Port}, \"TcpSocketPort\": {TcpPort}, \"limitDaysLogs\": 7, \"client\": \"tests\"}}");
+            Http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{Port}"), Timeout = TimeSpan.FromSeconds(200) };
+        }
+
+        public static string ServerDll
+        {
+            get
+            {
+                var dir = new DirectoryInfo(AppContext.BaseDirectory);
+                var configuration = dir.Parent?.Name ?? "Debug";
+                while (dir != null && !Directory.Exists(Path.Combine(dir.FullName, "src", "POSServer")))
+                    dir = dir.Parent;
+                return Path.Combine(dir.FullName, "src", "POSServer", "bin", configuration, "net10.0", "POSServer.dll");
+            }
+        }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        private ProcessStartInfo StartInfo(string[] args)
+        {
+            var info = new ProcessStartInfo("dotnet") { WorkingDirectory = Folder, RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (var arg in new[] { ServerDll, "--config", ConfigFolder, "--logs", Path.Combine(Folder, "logs") })
+                info.ArgumentList.Add(arg);
+            foreach (var arg in args)
+                info.ArgumentList.Add(arg);
+            return info;
+        }
+
+        /// <summary>
+        /// Starts the server and waits until it answers.
+        /// </summary>
+        public ServerProcess Start(params string[] args)
+        {
+            process = Process.Start(StartInfo(args));
+            process.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+            process.ErrorDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            var deadline = DateTime.UtcNow.AddSeconds(60);
+            while (DateTime.UtcNow < deadline && !process.HasExited)
+            {
+                try
+                {
+                    if (Http.GetAsync("/api/test").Result.StatusCode == HttpStatusCode.OK)
+                        return this;
+                }
+                catch (AggregateException)
+                {
+                }
+                Thread.Sleep(250);
+            }
+            throw new InvalidOperationException("Server did not start:\n" + Output);
+        }
+
+        /// <summary>
+        /// Runs the server to its end and returns its exit code; the output is in Output.
+        /// </summary>
+        public int Run(params string[] args)
+        {
+            using (var run = Process.Start(StartInfo(args)))
+            {
+                var text = run.StandardOutput.ReadToEndAsync();
+                var error = run.StandardError.ReadToEndAsync();
+                if (!run.WaitForExit(120000))
+                    run.Kill(true);
+                lock (output)
+                    output.Append(text.Result).Append(error.Result);
+                return run.ExitCode;
+            }
+        }
+
+        public void Stop()
+        {
+            if (process != null && !process.HasExited)
+            {
+                process.Kill(true);
+                process.WaitForExit();
+            }
+        }
+
+        public void Dispose()
+        {
+            Stop();
+            Http.Dispose();
+        }
+    }
+}
