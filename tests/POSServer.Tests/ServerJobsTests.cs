@@ -25,20 +25,9 @@ namespace POSServer.Tests
             this.server = server;
         }
 
-        private static StringContent Json(string json) => new StringContent(json, Encoding.UTF8, "application/json");
+        private (HttpStatusCode status, JToken body) Get(string url) => server.Get(url);
 
-        private (HttpStatusCode status, JToken body) Get(string url)
-        {
-            var response = server.Http.GetAsync(url).Result;
-            return (response.StatusCode, JToken.Parse(response.Content.ReadAsStringAsync().Result));
-        }
-
-        private (HttpStatusCode status, JToken body) Send(HttpMethod method, string url, string json = null)
-        {
-            var response = server.Http.SendAsync(new HttpRequestMessage(method, url) { Content = json == null ? null : Json(json) }).Result;
-            var text = response.Content.ReadAsStringAsync().Result;
-            return (response.StatusCode, JToken.Parse(text.StartsWith("\"{") ? JToken.Parse(text).ToString() : text));
-        }
+        private (HttpStatusCode status, JToken body) Send(HttpMethod method, string url, string json = null) => server.Request(method, url, json);
 
         [Fact]
         public void SwaggerDocumentAndUiAnswer()
@@ -148,15 +137,14 @@ namespace POSServer.Tests
             string id;
             using (var first = new ServerProcess().Start())
             {
-                var register = first.Http.PostAsync("/api/devices/register", new StringContent(
-                    "{\"name\":\"Till 2\",\"protocol\":\"PrivatJSON\",\"properties\":{\"mode\":\"tcp\",\"Host\":\"127.0.0.1\",\"Port\":2000}}", Encoding.UTF8, "application/json")).Result;
-                id = (string)JObject.Parse(JToken.Parse(register.Content.ReadAsStringAsync().Result).ToString())["id"];
-                Assert.Equal(HttpStatusCode.OK, first.Http.PostAsync("/api/pos/saveconfig", null).Result.StatusCode);
+                id = (string)first.Post("/api/devices/register",
+                    "{\"name\":\"Till 2\",\"protocol\":\"PrivatJSON\",\"properties\":{\"mode\":\"tcp\",\"Host\":\"127.0.0.1\",\"Port\":2000}}").body["id"];
+                Assert.Equal(HttpStatusCode.OK, first.Post("/api/pos/saveconfig").status);
                 first.Stop();
 
                 using (var second = new ServerProcess(first.Folder).Start())
                 {
-                    var device = JObject.Parse(second.Http.GetStringAsync($"/api/devices/{id}").Result);
+                    var device = second.Get($"/api/devices/{id}").body;
                     Assert.Equal("tcp", (string)device["properties"]["mode"]);
                     Assert.Equal("127.0.0.1", (string)device["properties"]["host"]);
                 }

@@ -7,6 +7,7 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using Newtonsoft.Json.Linq;
 
 namespace POSServer.Tests
 {
@@ -108,6 +109,27 @@ namespace POSServer.Tests
                 return run.ExitCode;
             }
         }
+
+        /// <summary>
+        /// Sends a request (a JSON body when json is given) and parses the JSON reply; a reply
+        /// that is a JSON string holding JSON is parsed once more.
+        /// </summary>
+        public (HttpStatusCode status, JToken body) Request(HttpMethod method, string url, string json = null)
+        {
+            var request = new HttpRequestMessage(method, url);
+            if (json != null)
+                request.Content = new StringContent(json, Encoding.UTF8, "application/json");
+            var response = Http.SendAsync(request).Result;
+            var text = response.Content.ReadAsStringAsync().Result;
+            var body = string.IsNullOrEmpty(text) ? null : JToken.Parse(text);
+            if (body?.Type == JTokenType.String && ((string)body).StartsWith("{"))
+                body = JToken.Parse((string)body);
+            return (response.StatusCode, body);
+        }
+
+        public (HttpStatusCode status, JToken body) Get(string url) => Request(HttpMethod.Get, url);
+
+        public (HttpStatusCode status, JToken body) Post(string url, string json = null) => Request(HttpMethod.Post, url, json);
 
         public void Stop()
         {
