@@ -95,9 +95,9 @@ namespace POSServer.TcpSocketServer
                         // Disposing the stream on exit also closes the socket underneath it.
                         using (client.GetStream())
                         {
-                            // Connected reflects only the last I/O, so a dropped peer may stay
-                            // listed until another operation fails on it.
-                            while (client.Connected)
+                            // Connected reflects only the last I/O; a socket that polls readable
+                            // with nothing to read has been closed by the peer.
+                            while (client.Connected && !(client.Client.Poll(0, SelectMode.SelectRead) && client.Available == 0))
                             {
                                 await Task.Delay(1000);
                             }

@@ -1018,6 +1018,8 @@ namespace POSServer.POSTerminals.KKM
                         else
                             throw TerminalStatuses.DataPacketError.GetServiceCommandException("Packet data = HEX > " + BitConverter.ToString(readBuffer));
                     }
+                    else
+                        result = Result.Ok(new BaseResponseDTO() { success = true });
                     return result;               
                 }
                 else

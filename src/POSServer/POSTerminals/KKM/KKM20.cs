@@ -17,6 +17,7 @@ namespace POSServer.POSTerminals.KKM
     {
         private readonly DeviceDTO deviceDTO;
         private readonly TcpClient client;
+        private readonly SocketDeviceClients socketDeviceClients;
 
         public override string LogFileName => "kkm";
 
@@ -33,13 +34,12 @@ namespace POSServer.POSTerminals.KKM
 
         /// <summary>
         /// A terminal whose host has dialled in to the socket server is reached over that
-        /// connection; otherwise the server connects to it.
+        /// connection; otherwise the server connects to it. The list is looked up at each
+        /// operation, so a terminal that dials in later is used too.
         /// </summary>
         public KKM20(DeviceDTO deviceDTO, SocketDeviceClients socketDeviceClients, string pathToLogs) : this(deviceDTO, pathToLogs)
         {
-            var host = (deviceDTO?.properties as TCPConnectPropertiesPOS)?.Host;
-            lock (socketDeviceClients.objDevice)
-                client = socketDeviceClients.SocketDevices.FirstOrDefault(d => d.IP == host && d.Client?.Connected == true)?.Client;
+            this.socketDeviceClients = socketDeviceClients;
         }
 
         /// <summary>
@@ -56,11 +56,24 @@ namespace POSServer.POSTerminals.KKM
             client = socketDevice.Client;
         }
 
+        /// <summary>
+        /// The connection of a dialled-in terminal at the device's host, or null.
+        /// </summary>
+        private TcpClient DialledIn()
+        {
+            if (client != null || socketDeviceClients == null)
+                return client;
+            var host = (deviceDTO?.properties as TCPConnectPropertiesPOS)?.Host;
+            lock (socketDeviceClients.objDevice)
+                return socketDeviceClients.SocketDevices.FirstOrDefault(d => d.IP == host && d.Client?.Connected == true)?.Client;
+        }
+
         private Result Run(OperationType operation, Parameters parameters = null)
         {
             Logger.Information($"Start run command \"{operation}\"");
+            var dialledIn = DialledIn();
             using (parameters)
-            using (var command = client != null ? new CommandBlock(deviceDTO, client, false, Logger) : new CommandBlock(deviceDTO, true, Logger))
+            using (var command = dialledIn != null ? new CommandBlock(deviceDTO, dialledIn, false, Logger) : new CommandBlock(deviceDTO, true, Logger))
                 return command.RunCommand(operation, parameters);
         }
 
@@ -89,7 +102,7 @@ namespace POSServer.POSTerminals.KKM
         {
             var parameters = Merchant(value.merchant_id);
             parameters.SetParameter(TAG.Amount, value.amount);
-            return Operation(OperationType.Purchase, TransactionType.Purchase, parameters);
+            return Operation(OperationType.Purchase, TransactionType.sale, parameters);
         }
 
         public override BaseResponseDTO Refund(PerformVoidDTO value)
@@ -97,24 +110,32 @@ namespace POSServer.POSTerminals.KKM
             var parameters = Merchant(value.merchant_id);
             parameters.SetParameter(TAG.Amount, value.amount);
             parameters.SetParameter(TAG.RRN, value.rrn);
-            return Operation(OperationType.Refund, TransactionType.Refund, parameters);
+            return Operation(OperationType.Refund, TransactionType.refund, parameters);
         }
 
         public override BaseResponseDTO Void(PerformVoidDTO value)
         {
             var parameters = Merchant(value.merchant_id);
             parameters.SetParameter(TAG.InvoiceNum, value.invoicenum ?? string.Empty);
-            return Operation(OperationType.Void, TransactionType.CashWithdrawal, parameters);
+            return Operation(OperationType.Void, TransactionType.void_transaction, parameters);
         }
 
         public override BaseResponseDTO GetBatchTotals(string merchant_id = "")
         {
-            return Operation(OperationType.BatchTotals, TransactionType.GetInfo, Merchant(merchant_id));
+            return Operation(OperationType.BatchTotals, TransactionType.query, Merchant(merchant_id));
+        }
+
+        /// <summary>
+        /// The terminal prints its journal; the operation ends at its ACK.
+        /// </summary>
+        public override BaseResponseDTO PrintBatchJournal(string merchant_id = "")
+        {
+            return Operation(OperationType.PrintBatchJournal, TransactionType.query, Merchant(merchant_id));
         }
 
         public override BaseResponseDTO Settlement(string merchant_id = "")
         {
-            return Operation(OperationType.Settlement, TransactionType.DayClose, Merchant(merchant_id));
+            return Operation(OperationType.Settlement, TransactionType.settlement, Merchant(merchant_id));
         }
     }
 }

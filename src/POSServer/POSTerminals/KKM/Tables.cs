@@ -75,6 +75,7 @@ namespace POSServer.POSTerminals.KKM
         BatchTotals = 5,
         Settlement = 6,
         LastOperationCancel = 7,
+        PrintBatchJournal = 8,
     }
 
     internal static class TableExtensions
@@ -114,9 +115,11 @@ namespace POSServer.POSTerminals.KKM
         public static int GetSymbol(this OperationType operation) => (int)operation;
 
         /// <summary>
-        /// Operations the terminal answers with a result packet after its ACK.
+        /// Operations the terminal answers with a result packet after its ACK; the others end at the
+        /// ACK (the journal is printed on the terminal).
         /// </summary>
-        public static bool IsWaitSecondPacket(this OperationType operation) => operation != OperationType.LastOperationCancel;
+        public static bool IsWaitSecondPacket(this OperationType operation) =>
+            operation != OperationType.LastOperationCancel && operation != OperationType.PrintBatchJournal;
 
         /// <summary>
         /// Operations a later session may cancel when they were left unfinished.
