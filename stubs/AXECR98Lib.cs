@@ -1,8 +1,8 @@
 // Stand-in for the AXECR98Lib COM type library (AxECR98.dll, Windows only) and the SSI ECR
 // terminal behind it: it keeps the terminal in-process. Each operation fills the transaction
 // fields and raises OnTrxComplete after the call returns, as the driver does; a purchase returns
-// the amount asked for with a new rrn and invoice number, and the settlement reports the payments
-// since the last one.
+// the amount asked for with a new rrn and invoice number, a refund needs the rrn of a purchase
+// (otherwise code 12), and the settlement reports the payments since the last one.
 using System;
 using System.Threading.Tasks;
 
@@ -29,6 +29,7 @@ namespace AXECR98Lib
         private static uint sales;
         private static uint refunds;
         private static double salesAmount;
+        private static readonly System.Collections.Generic.HashSet<string> purchases = new System.Collections.Generic.HashSet<string>();
 
         public event OnTrxCompleteEventHandler OnTrxComplete;
         public event OnMsgReceivedEventHandler OnMsgReceived;
@@ -94,6 +95,7 @@ namespace AXECR98Lib
         public void PosPurchaseMer(double amount, double addAmount, byte merchant)
         {
             Transaction(amount, addAmount, merchant, 0);
+            purchases.Add(rrn);
             sales++;
             salesAmount += amount;
             Complete(0);
@@ -101,9 +103,13 @@ namespace AXECR98Lib
 
         public void PosRefundRRNMer(ref string rrn, double amount, byte merchant)
         {
-            var original = rrn;
-            Transaction(amount, 0, merchant, 200000);
-            this.rrn = original;
+            if (!purchases.Contains(rrn))
+            {
+                Receipt = $"REFUND DECLINED RRN {rrn}";
+                Complete(12);
+                return;
+            }
+            Transaction(amount, 0, merchant, 200000, rrn);
             refunds++;
             Complete(0);
         }
@@ -129,7 +135,7 @@ namespace AXECR98Lib
             Complete(0);
         }
 
-        private void Transaction(double amount, double addAmount, byte merchant, int processingCode)
+        private void Transaction(double amount, double addAmount, byte merchant, int processingCode, string originalRrn = null)
         {
             var now = DateTime.Now;
             LastTrxAmount = amount;
@@ -137,7 +143,7 @@ namespace AXECR98Lib
             ProcessingCode = processingCode;
             InvoceNumber = ++lastInvoice;
             EcrReceiptNum = InvoceNumber;
-            rrn = now.ToString("yyMMddHHmmss");
+            rrn = originalRrn ?? now.ToString("yyMMdd") + InvoceNumber.ToString("D6");
             pan = "400000******0002";
             ApprovalCode = (100000 + InvoceNumber).ToString();
             MerchantId = merchant.ToString();

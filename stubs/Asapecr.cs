@@ -3,8 +3,10 @@
 // terminal Url; TRPOSX_Proc answers each Key=Value request (PUR, REF, SRV srv1/srv3, STL, JRN)
 // as the terminal would: a purchase approves the amount asked for with a new RRN and invoice
 // number, a refund needs the RRN of a purchase it made, totals and settlement count the payments
-// since the last settlement. An amount listed in the environment variable
-// ASAPECR_DECLINE_AMOUNTS (comma separated, minor units) is declined with ResponseCode 116.
+// since the last settlement, JRN finds a payment by its TRN. An amount listed in the environment
+// variable ASAPECR_DECLINE_AMOUNTS (comma separated, minor units, each optionally AMOUNT:CODE) is
+// declined with ResponseCode 116 (ProcessingCode 51) or CODE; with 27001 (no answer from the
+// host) the host did approve it, so the driver's JRN request finds the payment.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -88,28 +90,33 @@ namespace POSServer.POSTerminals.AsaPECr
                 ["MerchantNo"] = Get(req, "MerchantNo"),
             };
             uint.TryParse(Get(req, "TransactionAmount"), out var amount);
-            var declined = (Environment.GetEnvironmentVariable("ASAPECR_DECLINE_AMOUNTS") ?? "").Split(',').Contains(amount.ToString());
+            var declined = (Environment.GetEnvironmentVariable("ASAPECR_DECLINE_AMOUNTS") ?? "").Split(',')
+                .Select(d => d.Split(':')).FirstOrDefault(d => d[0].Trim() == amount.ToString());
+            var declineCode = declined?.Length == 2 ? declined[1].Trim() : "116";
             switch (Get(req, "MessageID"))
             {
                 case "PUR":
                 case "REF":
                     var refund = Get(req, "MessageID") == "REF";
                     var original = refund ? journal.FirstOrDefault(p => !p.Refund && p.RRN == Get(req, "TrxID")) : null;
-                    if (declined || (refund && original == null))
+                    if (declined != null || (refund && original == null))
                     {
-                        Decline(answer, declined ? "116" : "25", declined ? "51" : "12");
+                        if (declined == null)
+                            Decline(answer, "25", "12");
+                        else if (declineCode == "27001")
+                        {
+                            var lost = Book(req, amount, refund, now);
+                            batch.Add(lost);
+                            journal.Add(lost);
+                            Decline(answer, declineCode, "");
+                            answer["ErrorReason"] = "3";
+                        }
+                        else
+                            Decline(answer, declineCode, "51");
                         text = "DECLINED";
                         return answer;
                     }
-                    var payment = new Payment
-                    {
-                        RRN = now.ToString("yyMMdd") + (++invoice).ToString("D6"),
-                        TRN = Get(req, "TRN"),
-                        Amount = amount,
-                        Invoice = invoice,
-                        Refund = refund,
-                        Merchant = Get(req, "MerchantNo")
-                    };
+                    var payment = Book(req, amount, refund, now);
                     batch.Add(payment);
                     journal.Add(payment);
                     Approve(answer, payment);
@@ -139,7 +146,7 @@ namespace POSServer.POSTerminals.AsaPECr
                     answer["SalesAmount"] = sales.Sum(p => (long)p.Amount).ToString();
                     answer["RefundsCount"] = refunds.Count.ToString();
                     answer["RefundsAmount"] = refunds.Sum(p => (long)p.Amount).ToString();
-                    var journalLines = Get(req, "SRVsubfunction") == "3" ? string.Join("\n", batch.Select(p => $"{p.Invoice} {p.RRN} {p.Amount / 100.0:F2}")) : "";
+                    var journalLines = Get(req, "MessageID") == "SRV" && Get(req, "SRVsubfunction") == "3" ? string.Join("\n", batch.Select(p => $"{p.Invoice} {p.RRN} {p.Amount / 100.0:F2}")) : "";
                     text = $"{(Get(req, "MessageID") == "STL" ? "SETTLEMENT" : "TOTALS")} SALES {sales.Count} REFUNDS {refunds.Count}\n{journalLines}".TrimEnd();
                     if (Get(req, "MessageID") == "STL")
                         batch.Clear();
@@ -151,9 +158,20 @@ namespace POSServer.POSTerminals.AsaPECr
             }
         }
 
+        private static Payment Book(Dictionary<string, string> req, uint amount, bool refund, DateTime now) => new Payment
+        {
+            RRN = now.ToString("yyMMdd") + (++invoice).ToString("D6"),
+            TRN = Get(req, "TRN"),
+            Amount = amount,
+            Invoice = invoice,
+            Refund = refund,
+            Merchant = Get(req, "MerchantNo")
+        };
+
         private static void Approve(Dictionary<string, string> answer, Payment payment)
         {
             answer["Approve"] = "Y";
+            answer["MerchantNo"] = payment.Merchant;
             answer["AuthorizationID"] = (100000 + payment.Invoice).ToString();
             answer["InvoiceNumber"] = payment.Invoice.ToString();
             answer["PAN"] = "400000******0002";
