@@ -137,7 +137,10 @@ namespace POSServer.Controllers
                 {
                     case ProtocolType.IngenicoBPOS:
                     case ProtocolType.BPOS1_NO_CONFIRM:
-                        return new IngenicoBPOS().DriverProtocolInformation();
+                        // The driver object this machine has, as the setup map checks it.
+                        var bpos = new IngenicoBPOS();
+                        bpos.IsDriverInstalled();
+                        return bpos.DriverProtocolInformation();
                     case ProtocolType.SSIECR:
                         return new ECR98().DriverProtocolInformation();
                 }

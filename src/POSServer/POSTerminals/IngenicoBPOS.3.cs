@@ -78,11 +78,11 @@ namespace POSServer.POSTerminals
                 case "commopen":
                     {
                         // On 32-bit Windows the serial port is passed as a port number; elsewhere
-                        // the same config value is passed as a port name string.
+                        // as a port name string, a port number as its name COM<n>.
                         if (OS == OSFamily.win_x86)
                             POSTerminal.CommOpen((uint)config.serialPort, (uint)config.baudrate);
                         else
-                            POSTerminal.CommOpen((string)config.serialPort, (uint)config.baudrate);
+                            POSTerminal.CommOpen(config.serialPort is uint ? $"COM{config.serialPort}" : (string)config.serialPort, (uint)config.baudrate);
                         break;
                     }
                 case "commopenauto":

@@ -61,10 +61,11 @@ namespace POSServer.POSTerminals
                         // The purchase result is copied before confirmation, so a failed confirm
                         // still returns the terminal data together with the error code.
                         resultValue.result = getServerDataOfPurchase.result;
+                        resultValue.success = true;
 
                         // The explicit Confirm call and its status handling only run when
-                        // isConfirmEnabled is false; when it is true the response keeps the
-                        // purchase result but success stays false and code stays at its default.
+                        // isConfirmEnabled is false; when it is true the approved purchase is the
+                        // result.
                         if (!this.isConfirmEnabled)
                         {
                             Serilog.Log.Information($"Runing command \"{nameof(this.POSTerminal.Confirm)}\"");
@@ -163,8 +164,8 @@ namespace POSServer.POSTerminals
                         }
                     }
 
-                    // A failed confirm leaves getServerDataOfPurchase.success false, which keeps
-                    // the response unsuccessful even if nothing above set it.
+                    // A failed confirm leaves getServerDataOfPurchase.success false, which makes
+                    // the response unsuccessful.
                     if (!getServerDataOfPurchase.success)
                         resultValue.success = false;
                 }

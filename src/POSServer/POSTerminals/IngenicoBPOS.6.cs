@@ -39,7 +39,7 @@ namespace POSServer.POSTerminals
                         {
                             bRes.success = false;
                             TerminalStatuses statusCode = getStatusCode();
-                            if (statusCode == TerminalStatuses.ResultCodeIsUnknown)
+                            if (statusCode == TerminalStatuses.Unknown)
                             {
                                 bRes.code = TerminalStatuses.ResultCodeIsUnknown.Code();
                                 // When LastErrorCode equals 4, the terminal's ResponseCode is
@@ -82,7 +82,7 @@ namespace POSServer.POSTerminals
                     // nothing needs to be closed.
                     bRes.success = false;
                     TerminalStatuses statusCode = getStatusCode();
-                    if (statusCode == TerminalStatuses.ResultCodeIsUnknown)
+                    if (statusCode == TerminalStatuses.Unknown)
                     {
                         bRes.code = TerminalStatuses.ResultCodeIsUnknown.Code();
                         bRes.error = (POSTerminal.LastErrorCode != 4 ? string.Format("ErrorCode={0}", POSTerminal.LastErrorCode) : string.Format("ResponseCode={0}", POSTerminal.ResponseCode)) + " " + (!String.IsNullOrWhiteSpace(POSTerminal.LastErrorDescription) ? string.Format(": {0}", POSTerminal.LastErrorDescription) : ": Unknown description");

@@ -40,7 +40,7 @@ namespace POSServer.POSTerminals
                     // localized message, and an unknown one falls back to the terminal's raw error
                     // fields.
                     var resultCode = getStatusCode();
-                    if (resultCode == TerminalStatuses.ResultCodeIsUnknown)
+                    if (resultCode == TerminalStatuses.Unknown)
                     {
                         responseDTO.code = TerminalStatuses.ResultCodeIsUnknown.Code();
                         // When LastErrorCode is 4, the terminal's ResponseCode is reported instead
@@ -73,7 +73,7 @@ namespace POSServer.POSTerminals
             {
                 responseDTO.success = false;
                 var resultCode = getStatusCode();
-                if (resultCode == TerminalStatuses.ResultCodeIsUnknown)
+                if (resultCode == TerminalStatuses.Unknown)
                 {
                     responseDTO.code = TerminalStatuses.ResultCodeIsUnknown.Code();
                     responseDTO.error =

@@ -36,7 +36,7 @@ namespace POSServer.POSTerminals
                     // For an unmapped status, the raw terminal codes go into the description. When
                     // LastErrorCode is 4 the ResponseCode is shown instead, e.g. "ResponseCode=12
                     // : text".
-                    if (buf == TerminalStatuses.ResultCodeIsUnknown){
+                    if (buf == TerminalStatuses.Unknown){
                         result = Result.Fail(new ErrorResponse { 
                             success = false, 
                             code = TerminalStatuses.ResultCodeIsUnknown.Code(), 
@@ -56,7 +56,7 @@ namespace POSServer.POSTerminals
                 // The connection could not be opened, so the same error mapping is used without
                 // calling CommClose.
                 var buf = getStatusCode();
-                if (buf == TerminalStatuses.ResultCodeIsUnknown){
+                if (buf == TerminalStatuses.Unknown){
                     return Result.Fail(new ErrorResponse { 
                         success = false, 
                         code = TerminalStatuses.ResultCodeIsUnknown.Code(), 

@@ -137,7 +137,7 @@ namespace POSServer.POSTerminals
             // Falls back to a logs folder under the application path when no folder was given.
             if (String.IsNullOrWhiteSpace(PathToLogs))
             {
-                PathToLogs = POSServer.Program.applicationPath + @"\logs";
+                PathToLogs = Path.Combine(POSServer.Program.applicationPath, "logs");
             }
 
             try
