@@ -57,7 +57,7 @@ namespace POSServer
                 });
             });
 
-            services.AddSingleton<ScalesService>();
+            services.AddHostedService<ScalesService>();
 
             // Built here rather than resolved from the container, so Configure can start the same
             // instance that is registered as a singleton.

@@ -111,7 +111,8 @@ namespace CommonClasses.Devices
         }
 
         /// <summary>
-        /// Up to count bytes, as many as arrive before the read timeout; empty on silence.
+        /// Up to count bytes, as many as arrive before the read timeout; TimeoutException when
+        /// none arrive.
         /// </summary>
         public byte[] ReadData(int count)
         {
@@ -122,7 +123,7 @@ namespace CommonClasses.Devices
                 while (read < count)
                     read += port.Read(data, read, count - read);
             }
-            catch (TimeoutException)
+            catch (TimeoutException) when (read > 0)
             {
             }
             Array.Resize(ref data, read);

@@ -118,8 +118,8 @@ namespace POSServer.ScalesServer
         }
 
         /// <summary>
-        /// A ServiceCommandsExceptions already holds translated data and is passed through; any
-        /// other exception is mapped to a status first.
+        /// A ServiceCommandsExceptions or ScaleException already holds translated data and is passed
+        /// through; any other exception is mapped to a status first.
         /// </summary>
         public static ExceptionAdditionalData AdditionalData(this Exception ex)
         {
@@ -135,6 +135,15 @@ namespace POSServer.ScalesServer
                     ErrorCode = srvEx.ErrorCode,
                     ErrorMessage = srvEx.ErrorMessage,
                     ErrorDescription = srvEx.ErrorDescription
+                };
+            }
+            else if (ex is Exceptions.ScaleException scaleEx)
+            {
+                return new ExceptionAdditionalData
+                {
+                    ErrorCode = scaleEx.ErrorCode,
+                    ErrorMessage = scaleEx.ErrorMessage,
+                    ErrorDescription = scaleEx.ErrorDescription
                 };
             }
             else

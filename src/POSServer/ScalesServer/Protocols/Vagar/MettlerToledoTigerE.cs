@@ -53,12 +53,11 @@ namespace POSServer.ScalesServer.Protocols.Vagar
         /// </exception>
         private bool Open()
         {
-            if (DeviceManager == null)
+            if (DeviceManager?.IsConnected != true)
             {
-                // Serial settings are applied only when this instance creates its own
-                // DeviceManager. A manager passed to the constructor is used with whatever
-                // parameters it already has.
-                DeviceManager = new DeviceManager(ScaleDevice?.Properties, null);
+                // Serial settings are applied before each open, also to a manager passed to the
+                // constructor (ScalesService builds the shared ones without settings).
+                DeviceManager ??= new DeviceManager(ScaleDevice?.Properties, null);
 
                 switch (ScaleDevice?.Properties)
                 {
