@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using POSServer.ScalesServer;
 
 
 namespace POSServer.Interface

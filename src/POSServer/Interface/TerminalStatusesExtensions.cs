@@ -4,27 +4,10 @@ using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
 
-namespace POSServer.Interface
-{
-    /// <summary>
-    /// Carries the per-language descriptions ("[ua]=text") of a status field.
-    /// </summary>
-    [AttributeUsage(AttributeTargets.Field, Inherited = false, AllowMultiple = false)]
-    public sealed class DescriptionAdditionalAttribute : Attribute
-    {
-        public string[] DescriptionsError { get; }
-
-        public DescriptionAdditionalAttribute(params string[] descriptionsError)
-        {
-            DescriptionsError = descriptionsError;
-        }
-    }
-
-}
-
 namespace POSServer
 {
     using POSServer.Interface;
+    using POSServer.ScalesServer;
 
     /// <summary>
     /// Code and texts of a terminal status.
