@@ -50,8 +50,8 @@ namespace POSServer.POSTerminals
         {
             if (client is not null)
             {
-                // Only drops the reference; the transport is not disposed here, so its port or
-                // socket stays open until released elsewhere.
+                // Closes the transport's port or socket and drops the reference.
+                (client as IDisposable)?.Dispose();
                 client = null;
             }
             Log.Information("Manager disposed");
@@ -148,8 +148,8 @@ namespace POSServer.POSTerminals
                 //ждем ответ
                 Log.Information("Start read data from terminal");
                 bool flag = true;
-                // Loops until a chunk ends in a null byte; a Read returning 0 does not end it, so
-                // only a timeout exception breaks the loop when no terminator comes.
+                // Loops until a chunk ends in a null byte; a Read returning 0 (the terminal closed
+                // the connection) ends it too, and a timeout exception breaks it.
                 while(flag)
                 {
                     try
@@ -165,6 +165,10 @@ namespace POSServer.POSTerminals
                                 flag = false;
                             }
                             Log.Information("Data > HEX : " + BitConverter.ToString(data, 0, count));
+                        }
+                        else
+                        {
+                            flag = false;
                         }
                     }
                     catch(Exception ex)

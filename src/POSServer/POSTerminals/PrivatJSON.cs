@@ -636,7 +636,7 @@ namespace POSServer.POSTerminals
                     throw CommonClasses.ExceptionExtension.GetServiceCommandException(TerminalStatuses.ValueIsNullOrEmpty);
                 }
 
-                var @paramsData = root.@params;
+                var @paramsData = root.@params ?? new Dictionary<string, string>();
 
                 try
                 {
@@ -663,7 +663,7 @@ namespace POSServer.POSTerminals
                     {
                         (responseDTO as CommonClasses.BaseResponseDTO).success = false;
                         (responseDTO as CommonClasses.BaseResponseDTO).error = root.errorDescription;
-                        if (!isServiceMessage && root.@params.ContainsKey("responseCode"))
+                        if (!isServiceMessage && @paramsData.ContainsKey("responseCode"))
                         {
                             (responseDTO as CommonClasses.BaseResponseDTO).code = int.Parse(root.@params["responseCode"]);
                         }
@@ -1430,7 +1430,7 @@ namespace POSServer.POSTerminals
                 object responseDTO;
                 if (Response(Encoding.UTF8.GetString(buf, 0, canRead), out responseDTO))
                 {
-                    result = (responseDTO as Dictionary<int, string>);
+                    result = (responseDTO as List<Merchant>)?.ToDictionary(m => int.Parse(m.id), m => m.name);
                 }
                 stream.Close();
                 client.Close();

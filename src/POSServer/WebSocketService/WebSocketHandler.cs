@@ -104,8 +104,8 @@ namespace POSServer.WebSocketService
                     switch (result.MessageType)
                     {
                         case WebSocketMessageType.Text:
-                            var message = Encoding.UTF8.GetString(_buffer);
-                            OnMessage.Invoke(_socket, message.Substring(0, result.Count));
+                            var message = Encoding.UTF8.GetString(_buffer, 0, result.Count);
+                            OnMessage.Invoke(_socket, message);
                             break;
                         case WebSocketMessageType.Close:
                             OnClose.Invoke(_socket);
@@ -383,6 +383,7 @@ namespace POSServer.WebSocketService
                 switch (result)
                 {
                     case Result<DeviceDTO> r: SendAsync(JsonConvert.SerializeObject(r.GetData())); break;
+                    case Result<CommonClasses.SwaggerSchemas.Devices.POS.POSDeviceSearchResultSchema> r: SendAsync(JsonConvert.SerializeObject(r.GetData())); break;
                     case Result<HTTPValidationError> r: SendAsync(JsonConvert.SerializeObject(r.GetData())); break;
                     case Result<ValidationError> r: SendAsync(JsonConvert.SerializeObject(r.GetData())); break;
                     case Result<ErrorResponse> r: SendAsync(JsonConvert.SerializeObject(r.GetData())); break;
