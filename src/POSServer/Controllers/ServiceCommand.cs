@@ -50,13 +50,13 @@ namespace POSServer.Controllers
 
         /// <summary>
         /// Runs a command on a locked terminal; a terminal held by another command answers
-        /// DeviceBusy.
+        /// DeviceBusy, and a failure to build the manager or to run the command is the result.
         /// </summary>
-        private static Result Run(POSManager manager, string idOperation, Func<POSManager, Result> command)
+        private static Result Run(Func<POSManager> createManager, string idOperation, Func<POSManager, Result> command)
         {
             try
             {
-                using (manager)
+                using (var manager = createManager())
                 {
                     if (!manager.LockDevice(idOperation))
                         return Fail(TerminalStatuses.DeviceBusy);
@@ -69,17 +69,8 @@ namespace POSServer.Controllers
             }
         }
 
-        private static Result Run(string device_id, string idOperation, Func<POSManager, Result> command)
-        {
-            try
-            {
-                return Run(new POSManager(device_id), idOperation, command);
-            }
-            catch (Exception ex)
-            {
-                return Fail(ex);
-            }
-        }
+        private static Result Run(string device_id, string idOperation, Func<POSManager, Result> command) =>
+            Run(() => new POSManager(device_id), idOperation, command);
 
         /// <summary>
         /// Stores a terminal reply as the device's last result and returns it.
@@ -283,14 +274,7 @@ namespace POSServer.Controllers
         {
             if (device == null)
                 return Fail(TerminalStatuses.DeviceConfigNotFound);
-            try
-            {
-                return Run(new POSManager(device), null, m => m.POSInterface.GetTerminalInfo());
-            }
-            catch (Exception ex)
-            {
-                return Fail(ex);
-            }
+            return Run(() => new POSManager(device), null, m => m.POSInterface.GetTerminalInfo());
         }
 
         public static Result GetAcquirers(string device_id)
@@ -302,14 +286,7 @@ namespace POSServer.Controllers
         {
             if (device == null)
                 return Fail(TerminalStatuses.DeviceConfigNotFound);
-            try
-            {
-                return Run(new POSManager(device), null, m => Result.Ok(m.POSInterface.GetMerchants()));
-            }
-            catch (Exception ex)
-            {
-                return Fail(ex);
-            }
+            return Run(() => new POSManager(device), null, m => Result.Ok(m.POSInterface.GetMerchants()));
         }
 
         /// <summary>
