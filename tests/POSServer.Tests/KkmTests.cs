@@ -44,34 +44,26 @@ namespace POSServer.Tests
             this.server = server;
         }
 
-        private JToken Ok(string url, string json = "{}")
-        {
-            var (status, body) = server.Post(url, json);
-            Assert.True(status == HttpStatusCode.OK, $"{url}: {status} {body}");
-            Assert.True((bool)body["success"]);
-            return body["result"];
-        }
-
         [Fact]
         public void PurchaseCancelAndSettlement()
         {
             var id = server.DeviceId;
-            var first = Ok($"/api/pos/{id}/purchase", "{\"amount\":12550,\"id\":\"kkm-1\"}");
+            var first = server.PostOk($"/api/pos/{id}/purchase", "{\"amount\":12550,\"id\":\"kkm-1\"}");
             Assert.Equal(12550, (int)first["amount"]);
             Assert.Equal(1, (int)first["txn_type"]);
-            var second = Ok($"/api/pos/{id}/purchase", "{\"amount\":4000,\"id\":\"kkm-2\"}");
+            var second = server.PostOk($"/api/pos/{id}/purchase", "{\"amount\":4000,\"id\":\"kkm-2\"}");
             Assert.NotEqual((string)first["rrn"], (string)second["rrn"]);
 
-            var refund = Ok($"/api/pos/{id}/cancel", $"{{\"amount\":12550,\"rrn\":\"{first["rrn"]}\",\"id\":\"kkm-3\"}}");
+            var refund = server.PostOk($"/api/pos/{id}/cancel", $"{{\"amount\":12550,\"rrn\":\"{first["rrn"]}\",\"id\":\"kkm-3\"}}");
             Assert.Equal(12550, (int)refund["amount"]);
             Assert.Equal(2, (int)refund["txn_type"]);
-            var voided = Ok($"/api/pos/{id}/cancel", $"{{\"invoicenum\":\"{second["invoice_num"]}\",\"id\":\"kkm-4\"}}");
+            var voided = server.PostOk($"/api/pos/{id}/cancel", $"{{\"invoicenum\":\"{second["invoice_num"]}\",\"id\":\"kkm-4\"}}");
             Assert.Equal(4000, (int)voided["amount"]);
 
             // The journal print ends at the terminal's ACK.
-            Ok($"/api/pos/{id}/print_batch_journal");
+            server.PostOk($"/api/pos/{id}/print_batch_journal");
 
-            var totals = Ok($"/api/pos/{id}/settlement");
+            var totals = server.PostOk($"/api/pos/{id}/settlement");
             Assert.Equal(new[] { 2, 16550, 2, 16550 }, new[] { "totals_debit_num", "totals_debit_amt", "totals_credit_num", "totals_credit_amt" }.Select(k => (int)totals[k]));
         }
 
@@ -104,7 +96,7 @@ namespace POSServer.Tests
             using (var terminal = new StandIn("kkm_terminal.py", server.Folder, "--dial", $"127.0.0.1:{server.TcpPort}"))
             {
                 Assert.True(Listed(true));
-                Assert.Equal(700, (int)Ok($"/api/pos/{id}/purchase", "{\"amount\":700,\"id\":\"kkm-6\"}")["amount"]);
+                Assert.Equal(700, (int)server.PostOk($"/api/pos/{id}/purchase", "{\"amount\":700,\"id\":\"kkm-6\"}")["amount"]);
                 Assert.Contains("oper 1 -> 00", terminal.Output);
             }
             Assert.False(Listed(false));

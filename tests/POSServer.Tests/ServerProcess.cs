@@ -131,6 +131,16 @@ namespace POSServer.Tests
 
         public (HttpStatusCode status, JToken body) Post(string url, string json = null) => Request(HttpMethod.Post, url, json);
 
+        /// <summary>
+        /// Posts and asserts a 200 reply with success true; returns its result.
+        /// </summary>
+        public JToken PostOk(string url, string json = null)
+        {
+            var (status, body) = Post(url, json ?? "{}");
+            Xunit.Assert.True(status == HttpStatusCode.OK && (bool)body["success"], $"{url}: {status} {body}");
+            return body["result"];
+        }
+
         public void Stop()
         {
             if (process != null && !process.HasExited)

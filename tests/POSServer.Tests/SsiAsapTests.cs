@@ -35,13 +35,6 @@ namespace POSServer.Tests
                 ["properties"] = new JObject { ["mode"] = "tcp", ["Host"] = "127.0.0.1", ["Port"] = port, ["MerchantId"] = merchant }
             }.ToString()).body["id"];
 
-        private JToken Ok(string url, string json = null)
-        {
-            var (status, body) = server.Post(url, json ?? "{}");
-            Assert.True(status == HttpStatusCode.OK && (bool)body["success"], $"{url}: {status} {body}");
-            return body["result"];
-        }
-
         private static string Pay(uint amount, string id) => $"{{\"amount\":{amount},\"id\":\"{id}\"}}";
 
         [Fact]
@@ -55,25 +48,25 @@ namespace POSServer.Tests
                 Assert.Equal(HttpStatusCode.OK, status);
                 Assert.Equal("SSI00001", (string)info["result"]["terminal_id"]);
 
-                var purchase = Ok($"/api/pos/{id}/purchase", Pay(1234, "s-1"));
+                var purchase = server.PostOk($"/api/pos/{id}/purchase", Pay(1234, "s-1"));
                 Assert.Equal(1234, (int)purchase["amount"]);
                 Assert.Equal(1, (int)purchase["txn_type"]);
-                var refund = Ok($"/api/pos/{id}/cancel", $"{{\"amount\":1234,\"rrn\":\"{purchase["rrn"]}\",\"id\":\"s-2\"}}");
+                var refund = server.PostOk($"/api/pos/{id}/cancel", $"{{\"amount\":1234,\"rrn\":\"{purchase["rrn"]}\",\"id\":\"s-2\"}}");
                 Assert.Equal(2, (int)refund["txn_type"]);
                 Assert.NotEqual((string)purchase["rrn"], (string)refund["rrn"]);
 
-                var second = Ok($"/api/pos/{id}/purchase", Pay(500, "s-3"));
-                var voided = Ok($"/api/pos/{id}/cancel", $"{{\"amount\":500,\"invoicenum\":\"{second["invoice_num"]}\",\"id\":\"s-4\"}}");
+                var second = server.PostOk($"/api/pos/{id}/purchase", Pay(500, "s-3"));
+                var voided = server.PostOk($"/api/pos/{id}/cancel", $"{{\"amount\":500,\"invoicenum\":\"{second["invoice_num"]}\",\"id\":\"s-4\"}}");
                 Assert.Equal(3, (int)voided["txn_type"]);
                 Assert.Equal(500, (int)voided["amount"]);
 
-                var totals = Ok($"/api/pos/{id}/get_batch_totals");
+                var totals = server.PostOk($"/api/pos/{id}/get_batch_totals");
                 Assert.Equal(new[] { 1, 1234, 1, 1234 }, new[] { (int)totals["totals_debit_num"], (int)totals["totals_debit_amt"], (int)totals["totals_cancelled_num"], (int)totals["totals_cancelled_amt"] });
-                var settlement = Ok($"/api/pos/{id}/settlement");
+                var settlement = server.PostOk($"/api/pos/{id}/settlement");
                 Assert.Equal(6, (int)settlement["txn_type"]);
                 Assert.Equal(1234, (int)settlement["totals_debit_amt"]);
-                Assert.Equal((string)settlement["receipt"], (string)Ok($"/api/pos/{id}/print_last_settle_copy")["receipt"]);
-                Assert.Equal(0, (int)Ok($"/api/pos/{id}/print_batch_totals")["totals_debit_num"]);
+                Assert.Equal((string)settlement["receipt"], (string)server.PostOk($"/api/pos/{id}/print_last_settle_copy")["receipt"]);
+                Assert.Equal(0, (int)server.PostOk($"/api/pos/{id}/print_batch_totals")["totals_debit_num"]);
 
                 Assert.Equal(9006, (int)server.Post($"/api/pos/{id}/print_batch_journal").body["code"]);
             }
@@ -92,7 +85,7 @@ namespace POSServer.Tests
                 Assert.Contains("(E17)", (string)error["description"]);
 
                 // E10: the terminal lost the host's answer; the payment is found by its uid.
-                Assert.Equal(888, (int)Ok($"/api/pos/{id}/purchase", Pay(888, "e-2"))["amount"]);
+                Assert.Equal(888, (int)server.PostOk($"/api/pos/{id}/purchase", Pay(888, "e-2"))["amount"]);
             }
 
             // The SSI ECR driver is a Windows COM object, which this machine does not have.
@@ -104,15 +97,15 @@ namespace POSServer.Tests
         public void AsapPurchaseRefundSettlementAndDecline()
         {
             var id = Register("Tactilion_P2000L", "Asap_PEC", 57771, "M0001");
-            var purchase = Ok($"/api/pos/{id}/purchase", Pay(1234, "a-1"));
+            var purchase = server.PostOk($"/api/pos/{id}/purchase", Pay(1234, "a-1"));
             Assert.Equal(new object[] { 1234, 1, "M0001" }, new object[] { (int)purchase["amount"], (int)purchase["txn_type"], (string)purchase["merchant_id"] });
-            var refund = Ok($"/api/pos/{id}/cancel", $"{{\"amount\":1234,\"rrn\":\"{purchase["rrn"]}\",\"id\":\"a-2\"}}");
+            var refund = server.PostOk($"/api/pos/{id}/cancel", $"{{\"amount\":1234,\"rrn\":\"{purchase["rrn"]}\",\"id\":\"a-2\"}}");
             Assert.Equal(2, (int)refund["txn_type"]);
 
             // 888 gets ResponseCode 27001: the driver asks the journal (JRN) for the payment.
-            Assert.Equal(888, (int)Ok($"/api/pos/{id}/purchase", Pay(888, "a-3"))["amount"]);
+            Assert.Equal(888, (int)server.PostOk($"/api/pos/{id}/purchase", Pay(888, "a-3"))["amount"]);
 
-            var settlement = Ok($"/api/pos/{id}/settlement");
+            var settlement = server.PostOk($"/api/pos/{id}/settlement");
             Assert.Equal("2", (string)settlement["additional_properties"]["SalesCount"]);
             Assert.Equal(888, (int)settlement["amount"]);
 
