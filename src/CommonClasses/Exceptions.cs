@@ -1,7 +1,5 @@
 using System;
-using System.IO;
-using System.Net.Sockets;
-using Newtonsoft.Json;
+using CommonClasses.SystemErrors;
 using POSServer;
 using POSServer.Interface;
 using Serilog;
@@ -14,65 +12,21 @@ namespace CommonClasses
     public static class ExceptionExtension
     {
         //Must be changed global language setting on change UI language
-        public static string LanguageCode { get; set; } = "ua";
+        public static string LanguageCode { get => SystemErrors.SystemErrors.LanguageCode; set => SystemErrors.SystemErrors.LanguageCode = value; }
 
         /// <summary>
-        /// Case order matters: derived exception types come before their bases.
-        /// </summary>
-        public static TerminalStatuses GetExceptionStatus(this Exception ex)
-        {
-            switch (ex)
-            {
-                case ArgumentNullException _:
-                case ArgumentOutOfRangeException _:
-                case ArgumentException _:
-                    return TerminalStatuses.ArgumentError;
-                case IOException ioex:
-                    return ioex.InnerException is SocketException innerEx ? innerEx.GetExceptionStatus() : TerminalStatuses.IOException;
-                case JsonException _:
-                    return TerminalStatuses.JsonFormatError;
-                case NotSupportedException _:
-                    return TerminalStatuses.MethodIsNotSupported;
-                case ObjectDisposedException _:
-                    return TerminalStatuses.Exception;
-                case InvalidOperationException _:
-                    return TerminalStatuses.CommandExecutionError;
-                case SocketException sex:
-                    switch (sex.SocketErrorCode)
-                    {
-                        case SocketError.ConnectionRefused: return TerminalStatuses.ConnectionRefused;
-                        case SocketError.HostNotFound: return TerminalStatuses.HostNotFound;
-                        case SocketError.HostUnreachable: return TerminalStatuses.HostUnreachable;
-                        case SocketError.NetworkUnreachable: return TerminalStatuses.NetworkUnreachable;
-                        case SocketError.TimedOut: return TerminalStatuses.TimedOut;
-                        default: return TerminalStatuses.Exception;
-                    }
-                case TimeoutException _:
-                    return TerminalStatuses.TimedOut;
-                case UnauthorizedAccessException _:
-                    return TerminalStatuses.UnauthorizedAccess;
-                default:
-                    Log.Fatal($"Unsupport exception status for type: '{ex.GetType()}' > {ex.StackTrace}");
-                    return TerminalStatuses.Exception;
-            }
-        }
-
-        /// <summary>
-        /// A ServiceCommandsExceptions passes its own data through; any other exception is mapped
-        /// to a status first.
+        /// Code and texts of the exception as SystemErrors.GetErrorData maps it; a
+        /// ServiceCommandsExceptions passes its own data through.
         /// </summary>
         public static ExceptionAdditionalData AdditionalData(this Exception ex)
         {
-            if (ex is ServiceCommandsExceptions srvEx)
+            var data = ex.GetErrorData();
+            return new ExceptionAdditionalData
             {
-                return new ExceptionAdditionalData
-                {
-                    ErrorCode = srvEx.ErrorCode,
-                    ErrorMessage = srvEx.ErrorMessage,
-                    ErrorDescription = srvEx.ErrorDescription
-                };
-            }
-            return ex.GetExceptionStatus().AdditionalData(ex.Message);
+                ErrorCode = data.Code,
+                ErrorMessage = data.Message,
+                ErrorDescription = data.Description
+            };
         }
 
         /// <summary>

@@ -54,6 +54,8 @@ namespace POSServer
             // Each controller gets a lower-cased subfolder under RootPathToLogs. This must be set
             // before _next runs so that downstream logs land there.
             CommonClasses.Logger.LoggerContext.PathToLogs = Path.Combine(CommonClasses.Logger.LoggerContext.RootPathToLogs, controller.ToLower());
+            // The body stays readable after model binding, for the validation filter.
+            context.Request.EnableBuffering();
 
             await _next.Invoke(context);
         }

@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -20,9 +19,9 @@ namespace POSServer.Tests
         {
             public Server()
             {
-                // The stand-ins decline these amounts; the server inherits the variables.
-                Environment.SetEnvironmentVariable("BPOS_DECLINE_AMOUNTS", Declined.ToString());
-                Environment.SetEnvironmentVariable("CARDPAY_DECLINE_AMOUNTS", Declined.ToString());
+                // The stand-ins decline these amounts.
+                EnvironmentVariables["BPOS_DECLINE_AMOUNTS"] = Declined.ToString();
+                EnvironmentVariables["CARDPAY_DECLINE_AMOUNTS"] = Declined.ToString();
                 Start();
             }
         }

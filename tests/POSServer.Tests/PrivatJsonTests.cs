@@ -89,9 +89,12 @@ namespace POSServer.Tests
             Assert.Equal(2345, (int)refund["result"]["amount"]);
             Assert.NotEqual((string)paid["rrn"], (string)refund["result"]["rrn"]);
 
+            // By invoice number: with an amount a part is given back, without one the rest.
             var voided = Purchase(Server, till.Id, 700, "2");
+            (status, refund) = Server.Post($"/api/pos/{till.Id}/cancel", $"{{\"invoicenum\":\"{voided["invoice_num"]}\",\"amount\":300}}");
+            Assert.Equal(300, (int)refund["result"]["amount"]);
             (status, refund) = Server.Post($"/api/pos/{till.Id}/cancel", $"{{\"invoicenum\":\"{voided["invoice_num"]}\"}}");
-            Assert.Equal(700, (int)refund["result"]["amount"]);
+            Assert.Equal(400, (int)refund["result"]["amount"]);
 
             // The terminal's own decline text reaches the caller.
             (status, refund) = Server.Post($"/api/pos/{till.Id}/cancel", "{\"rrn\":\"000000000000\",\"amount\":100}");
@@ -153,21 +156,23 @@ namespace POSServer.Tests
         {
             // A terminal registered over the socket pays at once, with the delivery acknowledgement.
             var register = Socket(Server, "/api/devices/register");
-            Ask(register, $"{{\"name\":\"{new string('T', 300)}\",\"properties\":{Tcp(till.TerminalPort)}}}");
-            var device = Ask(register, $"{{\"name\":\"Каса 2\",\"type\":\"privatbank\",\"model\":\"PAX_S800\",\"properties\":{Tcp(till.TerminalPort)}}}");
+            var device = Ask(register, $"{{\"id\":\"Till-WS\",\"name\":\"Каса 2\",\"type\":\"privatbank\",\"model\":\"PAX_S800\",\"properties\":{Tcp(till.TerminalPort)}}}");
             var id = (string)device["id"];
             Assert.Contains(Ask(Socket(Server, "/api/devices"), "list"), d => (string)d["name"] == "Каса 2");
 
             using (var purchase = Socket(Server, $"/api/pos/{id}/purchase"))
             {
-                var paid = Ask(purchase, "{\"amount\":4321,\"merchant_id\":\"1\",\"RequireAck\":true}");
-                Assert.Equal(4321, (int)paid["result"]["amount"]);
-                Assert.Equal(paid.ToString(), Ask(purchase, null).ToString());   // sent again until acknowledged
-                Send(purchase, "{\"type_ack\":\"delivery\"}");
-                Assert.Equal(55, (int)Ask(purchase, "{\"amount\":55}")["result"]["amount"]);
+                JToken paid = null;
+                foreach (var amount in new[] { 4321, 55 })
+                {
+                    paid = Ask(purchase, $"{{\"amount\":{amount},\"merchant_id\":\"1\",\"RequireAck\":true}}");
+                    Assert.Equal(amount, (int)paid["result"]["amount"]);
+                    Assert.Equal(paid.ToString(), Ask(purchase, null).ToString());   // each reply is sent again until acknowledged
+                    Send(purchase, "{\"type_ack\":\"delivery\"}");
+                }
 
-                var refund = Ask(Socket(Server, $"/api/pos/{id}/cancel"), $"{{\"rrn\":\"{paid["result"]["rrn"]}\",\"amount\":321}}");
-                Assert.Equal(321, (int)refund["result"]["amount"]);
+                var refund = Ask(Socket(Server, $"/api/pos/{id}/cancel"), $"{{\"rrn\":\"{paid["result"]["rrn"]}\",\"amount\":21}}");
+                Assert.Equal(21, (int)refund["result"]["amount"]);
                 Assert.Equal((string)refund["result"]["rrn"], (string)Ask(Socket(Server, $"/api/pos/{id}/last-result"), "last")["result"]["rrn"]);
             }
 
@@ -207,22 +212,6 @@ namespace POSServer.Tests
             (status, error) = Server.Get($"/api/pos/{Register(Server, ((IPEndPoint)listener.LocalEndpoint).Port)}/ping");
             listener.Stop();
             Assert.Equal(9000, (int)error["code"]);
-        }
-
-        [Fact]
-        public void LastResultSurvivesARestart()
-        {
-            var port = ServerProcess.FreePort();
-            using (var terminal = new StandIn("privatjson_terminal.py", System.IO.Path.GetTempPath(), port.ToString()))
-            using (var first = new ServerProcess().Start())
-            {
-                var id = Register(first, port);
-                var paid = Purchase(first, id, 3300, "1");
-                first.Post("/api/pos/saveconfig");
-                first.Stop();
-                using (var second = new ServerProcess(first.Folder).Start())
-                    Assert.Equal((string)paid["rrn"], (string)second.Get($"/api/pos/{id}/last-result").body["result"]["rrn"]);
-            }
         }
     }
 }

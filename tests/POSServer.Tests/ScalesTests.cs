@@ -16,16 +16,13 @@ namespace POSServer.Tests
         [Fact]
         public void RegisteredScaleIsKeptOverRestartWeighedFoundAndDeleted()
         {
-            string id, folder;
-            using (var first = new ServerProcess().Start())
-            {
-                Assert.Equal("MettlerToledoTigerE", (string)first.Get("/api/scales/setup_map").body[0]["protocols"][0]["value"]);
-                var (status, registered) = first.Post("/api/scales/devices/register", Scale(7));
-                Assert.Equal(HttpStatusCode.OK, status);
-                id = (string)registered["ResultData"]["id"];
-                folder = first.Folder;
-            }
-            using var server = new ServerProcess(folder).Start();
+            using var first = new ServerProcess().Start();
+            Assert.Equal("MettlerToledoTigerE", (string)first.Get("/api/scales/setup_map").body[0]["protocols"][0]["value"]);
+            var (registerStatus, registered) = first.Post("/api/scales/devices/register", Scale(7));
+            Assert.Equal(HttpStatusCode.OK, registerStatus);
+            var id = (string)registered["ResultData"]["id"];
+            first.Stop();
+            using var server = new ServerProcess(first.Folder).Start();
             using var scale = new StandIn("scale.py", server.Folder, "7", "1234", "2500");
             Assert.Equal(id, (string)server.Get("/api/scales/devices").body.Single()["id"]);
             Assert.Equal("Scale 7", (string)server.Get($"/api/scales/devices/{id}").body["name"]);
@@ -37,6 +34,14 @@ namespace POSServer.Tests
             }
             var found = server.Get("/api/scales/devices/search").body["ResultData"]["scale_devices"];
             Assert.Equal(7, (int)found.Single()["properties"]["port"]);
+
+            // An update of the scale: the next weighing goes to its new port.
+            using (new StandIn("scale.py", server.Folder, "9", "850", "1000"))
+            {
+                server.Post("/api/scales/devices/register", Scale(9).Insert(1, $"\"id\":\"{id}\","));
+                Assert.Equal(9, (int)server.Get($"/api/scales/devices/{id}").body["properties"]["port"]);
+                Assert.Equal(850, (int)server.Get($"/api/scales/{id}/weight").body["ResultData"]["result"]["weight"]);
+            }
 
             Assert.Equal(HttpStatusCode.OK, server.Request(HttpMethod.Delete, $"/api/scales/devices/{id}").status);
             Assert.Empty(server.Get("/api/scales/devices").body);

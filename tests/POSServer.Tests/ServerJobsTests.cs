@@ -71,6 +71,10 @@ namespace POSServer.Tests
             (status, info) = Get("/api/pos/protocol/SSIECR");
             Assert.Equal(HttpStatusCode.ServiceUnavailable, status);
             Assert.Equal(9011, (int)info["code"]);
+
+            // Install: PrivatJSON needs no driver; the COM driver cannot be installed here.
+            Assert.True((bool)Send(HttpMethod.Post, "/api/pos/protocol/PrivatJSON").body["success"]);
+            Assert.Equal(9011, (int)Send(HttpMethod.Post, "/api/pos/protocol/SSIECR").body["code"]);
         }
 
         [Fact]
@@ -106,9 +110,10 @@ namespace POSServer.Tests
         [Fact]
         public void InvalidRegistrationBodyIsAValidationError()
         {
-            var (status, error) = Send(HttpMethod.Post, "/api/devices/register", "{\"name\":\"x\",\"properties\":{\"mode\":\"bogus\"}}");
+            var (status, error) = Send(HttpMethod.Post, "/api/devices/register", "{\"name\":\"x\",\"protocol\":\"PrivatJSON\",\"properties\":{\"mode\":\"bluetooth\"}}");
             Assert.Equal(HttpStatusCode.BadRequest, status);
-            Assert.StartsWith("9021", (string)error["msg"]);
+            Assert.StartsWith("9301", (string)error["msg"]);   // unsupported connect mode, in the body checked
+            Assert.Contains("{\"mode\":\"bluetooth\"}", (string)error["msg"]);
         }
 
         [Fact]
@@ -134,11 +139,12 @@ namespace POSServer.Tests
         [Fact]
         public void SavedConfigurationSurvivesARestart()
         {
-            string id;
+            var port = ServerProcess.FreePort();
             using (var first = new ServerProcess().Start())
+            using (new StandIn("privatjson_terminal.py", first.Folder, port.ToString()))
             {
-                id = (string)first.Post("/api/devices/register",
-                    "{\"name\":\"Till 2\",\"protocol\":\"PrivatJSON\",\"properties\":{\"mode\":\"tcp\",\"Host\":\"127.0.0.1\",\"Port\":2000}}").body["id"];
+                var id = PrivatJsonTests.Register(first, port);
+                var paid = PrivatJsonTests.Purchase(first, id, 3300, "1");
                 Assert.Equal(HttpStatusCode.OK, first.Post("/api/pos/saveconfig").status);
                 first.Stop();
 
@@ -147,6 +153,7 @@ namespace POSServer.Tests
                     var device = second.Get($"/api/devices/{id}").body;
                     Assert.Equal("tcp", (string)device["properties"]["mode"]);
                     Assert.Equal("127.0.0.1", (string)device["properties"]["host"]);
+                    Assert.Equal((string)paid["rrn"], (string)second.Get($"/api/pos/{id}/last-result").body["result"]["rrn"]);
                 }
             }
         }

@@ -13,7 +13,7 @@ namespace POSServer.Tests
 {
     /// <summary>
     /// The built server started as a user starts it: in its own folder with config/server.json on
-    /// free ports and --config/--logs switches; stopped (killed) on Dispose.
+    /// free ports and --config/--logs switches.
     /// </summary>
     public class ServerProcess : IDisposable
     {
@@ -25,6 +25,10 @@ namespace POSServer.Tests
         public int Port { get; } = FreePort();
         public int TcpPort { get; } = FreePort();
         public HttpClient Http { get; }
+        /// <summary>
+        /// Variables given to this server's process only (the stand-ins' decline settings).
+        /// </summary>
+        public Dictionary<string, string> EnvironmentVariables { get; } = new Dictionary<string, string>();
         public string Output { get { lock (output) return output.ToString(); } }
 
         public ServerProcess(string folder = null)
@@ -64,6 +68,8 @@ namespace POSServer.Tests
                 info.ArgumentList.Add(arg);
             foreach (var arg in args)
                 info.ArgumentList.Add(arg);
+            foreach (var variable in EnvironmentVariables)
+                info.Environment[variable.Key] = variable.Value;
             return info;
         }
 
@@ -150,10 +156,15 @@ namespace POSServer.Tests
             }
         }
 
+        /// <summary>
+        /// Stops the server and removes its folder.
+        /// </summary>
         public void Dispose()
         {
             Stop();
             Http.Dispose();
+            if (Directory.Exists(Folder))
+                Directory.Delete(Folder, true);
         }
     }
 }

@@ -1,4 +1,3 @@
-using System;
 using System.Net;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -16,7 +15,7 @@ namespace POSServer.Tests
             public Server()
             {
                 // The Asapecr stand-in declines these amounts; 27001 is "no answer from the host".
-                Environment.SetEnvironmentVariable("ASAPECR_DECLINE_AMOUNTS", "777,888:27001");
+                EnvironmentVariables["ASAPECR_DECLINE_AMOUNTS"] = "777,888:27001";
                 Start();
             }
         }

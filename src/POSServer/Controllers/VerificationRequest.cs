@@ -17,20 +17,19 @@ namespace POSServer.Controllers
     static class VerificationRequest
     {
         /// <summary>
-        /// Copies the request body into memory and rewinds the body when it can seek, so model
-        /// binding can still read it.
+        /// Copies the request body into memory, from its start when the body can seek.
         /// </summary>
         internal static string getBodyRequest(this HttpContext httpContext)
         {
             MemoryStream ms = new MemoryStream();
-            // The copy is started but not awaited, so the buffer holds only what was copied by the
-            // time it is read below.
-            httpContext.Request.Body.CopyToAsync(ms);
-
+            // The body was buffered where the request entered (ControllerLogMiddleware), so after
+            // model binding read it, it is rewound and copied whole.
             if (httpContext.Request.Body.CanSeek)
             {
                 httpContext.Request.Body.Seek(0, SeekOrigin.Begin);
             }
+            httpContext.Request.Body.CopyTo(ms);
+
             // The buffer must be rewound before reading, or ReadToEnd would start at its end and
             // return an empty string.
             ms.Seek(0, SeekOrigin.Begin);

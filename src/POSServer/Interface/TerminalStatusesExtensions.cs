@@ -3,12 +3,11 @@ using System.ComponentModel;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
+using POSServer.Interface;
+using POSServer.ScalesServer;
 
 namespace POSServer
 {
-    using POSServer.Interface;
-    using POSServer.ScalesServer;
-
     /// <summary>
     /// Code and texts of a terminal status.
     /// </summary>

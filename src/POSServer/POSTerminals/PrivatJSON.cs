@@ -1124,6 +1124,9 @@ namespace POSServer.POSTerminals
         public override BaseResponseDTO Void(PerformVoidDTO value)
         {
             Log.Information(string.Format("Start run command \"{0}\"", "Void"));
+            // A cancel by invoice number with an amount is partial: Refund sends it as WithdrawalPartly.
+            if (string.IsNullOrWhiteSpace(value.rrn) && value.amount > 0)
+                return Refund(value);
             var resultBaseDTO = new CommonClasses.BaseResponseDTO();
             resultBaseDTO.result = new CommonClasses.ResponseDTO();
             object responseDTO = null;

@@ -88,8 +88,10 @@ namespace POSServer.ScalesServer
                 // already exists; GetOrAdd then throws the new one away.
                 DeviceManager existDevice = _deviceManagersById.GetOrAdd(scaleDTO?.Properties.GetConnectionPath(), new DeviceManager(scaleDTO?.Properties));
                 // The protocol is not supported when CreateManager returns null, and that null is
-                // what gets stored.
-                ScaleInterfaceBase existManager = _scaleManagerById.GetOrAdd(scaleDTO?.Id, CreateManager(scaleDTO, existDevice));
+                // what gets stored. A cached driver is kept only while it serves the settings
+                // configured now.
+                ScaleInterfaceBase existManager = _scaleManagerById.AddOrUpdate(scaleDTO?.Id, CreateManager(scaleDTO, existDevice),
+                    (id, cached) => cached?.ScaleDevice == scaleDTO ? cached : CreateManager(scaleDTO, existDevice));
                 Program.ScaleDevicesManager.GetOrAdd(scaleDTO?.Id, existManager);
             }
             catch (Exception e)

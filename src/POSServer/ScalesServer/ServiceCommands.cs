@@ -183,6 +183,9 @@ namespace POSServer.ScalesServer
             var deviceId = devicesConfig.RegisterDevice(deviceDTO);
             if (found && string.IsNullOrEmpty(deviceId) == false && Program.ScaleDevicesManager.ContainsKey(deviceId))
             {
+                // An update: the driver of the old settings is dropped and one for the new settings is registered.
+                Program.ScaleDevicesManager.TryRemove(deviceId, out _);
+                new ScaleManager(deviceDTO).Dispose();
             }
             return Result.Ok(deviceDTO);
         }

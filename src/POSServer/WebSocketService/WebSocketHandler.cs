@@ -50,7 +50,7 @@ namespace POSServer.WebSocketService
         public WebSocketHandler(WebSocket socket, HttpContext context)
         {
             _socket = socket;
-            Uri = new Uri($"{context.Request.Scheme}://{context.Request.Host}{context.Request.PathBase}{context.Request.Path}".ToLower());
+            Uri = new Uri($"{context.Request.Scheme}://{context.Request.Host}{context.Request.PathBase}{context.Request.Path}");
         }
 
         TaskCompletionSource<bool> responseAck = new TaskCompletionSource<bool>();
@@ -60,6 +60,8 @@ namespace POSServer.WebSocketService
             if (_socket?.State == WebSocketState.Open)
             {
                 byte[] mess = Encoding.UTF8.GetBytes(message);
+                // Each reply that requires an acknowledgement waits for its own.
+                var ack = requireAck ? responseAck = new TaskCompletionSource<bool>() : null;
 
                 try
                 {
@@ -78,7 +80,7 @@ namespace POSServer.WebSocketService
                 {
                     while (_socket?.State == WebSocketState.Open & requireAck)
                     {
-                        if (await Task.WhenAny(responseAck.Task, Task.Delay(5000)) == responseAck.Task && responseAck.Task.Result)
+                        if (await Task.WhenAny(ack.Task, Task.Delay(5000)) == ack.Task && ack.Task.Result)
                         {
                             return;
                         }
@@ -149,7 +151,7 @@ namespace POSServer.WebSocketService
             bool acceptSocket = true;
 
             var socket = await context.WebSockets.AcceptWebSocketAsync();
-            var h = new WebSocketHandler(socket, $"{context.Request.Scheme}://{context.Request.Host}{context.Request.Path}".ToLower());
+            var h = new WebSocketHandler(socket, $"{context.Request.Scheme}://{context.Request.Host}{context.Request.Path}");
 
             h.OnOpen += new Action<WebSocket>(_socket => {
                 
@@ -166,11 +168,11 @@ namespace POSServer.WebSocketService
 
             switch (uri.AbsolutePath)
             {
-                case var p when p.StartsWith("/api/devices"):
+                case var p when p.StartsWith("/api/devices", StringComparison.OrdinalIgnoreCase):
                     {
                         var command = uri.Segments.Length == 4 ? uri.Segments[3].Replace("/", "") : "info";
 
-                        switch (command)
+                        switch (command.ToLower())
                         {
                             // api/devices/search
                             case "search":
@@ -200,7 +202,7 @@ namespace POSServer.WebSocketService
                         }
                         break;
                     }
-                case var p when p.StartsWith("/api/pos"):
+                case var p when p.StartsWith("/api/pos", StringComparison.OrdinalIgnoreCase):
                     {
                         var command = 
                             uri.Segments.Length == 5 ? uri.Segments[4].Replace("/", "") :
@@ -208,7 +210,7 @@ namespace POSServer.WebSocketService
 
                         var device_id = uri.Segments.Length == 5 ? uri.Segments[3].Replace("/", "") :"";
 
-                        switch (command)
+                        switch (command.ToLower())
 
                         {
                             // api/POS/search

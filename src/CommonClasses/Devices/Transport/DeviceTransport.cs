@@ -143,7 +143,8 @@ namespace CommonClasses.Devices.Transport
         }
 
         /// <summary>
-        /// Bytes written, or null on failure or cancel.
+        /// Bytes written, or null on failure. A write runs to its end: the token (KKM gives control
+        /// bytes 150 ms) does not cut it off part-way.
         /// </summary>
         public async Task<int?> WriteAsync(byte[] buffer, int offset, int count, CancellationToken token)
         {
@@ -151,8 +152,8 @@ namespace CommonClasses.Devices.Transport
             {
                 if (!Open())
                     return null;
-                await Stream.WriteAsync(buffer, offset, count, token);
-                await Stream.FlushAsync(token);
+                await Stream.WriteAsync(buffer, offset, count);
+                await Stream.FlushAsync();
                 return count;
             }
             catch (Exception ex)

@@ -506,7 +506,7 @@ namespace POSServer.POSTerminals.SSI.ECR
                         // becomes 123.45.
                         command.POSTerminal.PosPurchaseMer(value.amount / 100.0, value.discount / 100.0, txtMerchant);
 
-                        resp = command.GetResponse();
+                        resp = command.GetResponse(FinTrx: true);
 
                         if (resp.success) {
                             // The response gets the purchase txn_type of 1 only when the driver
@@ -560,7 +560,7 @@ namespace POSServer.POSTerminals.SSI.ECR
                         // rrn is copied into a local because the driver method takes it by ref.
                         command.POSTerminal.PosRefundRRNMer(ref rrn, value.amount / 100d, txtMerchant);
 
-                        resp = command.GetResponse();
+                        resp = command.GetResponse(FinTrx: true);
 
                         if (resp.success) {
                             if ((resp.result != null) && (resp.result.txn_type == 0))
