@@ -35,6 +35,8 @@ namespace POSServer.Tests
             var (status, doc) = Get("/swagger/v1/swagger.json");
             Assert.Equal(HttpStatusCode.OK, status);
             Assert.NotNull(doc["paths"]["/api/pos/{device_id}/purchase"]);
+            // Names without a JsonProperty are documented camel-cased, as GET /api/devices/{id} writes them.
+            Assert.Equal(new[] { "host", "port" }, ((JObject)doc["components"]["schemas"]["TCPConnectPropertiesPOS"]["properties"]).Properties().Select(p => p.Name).OrderBy(n => n));
             Assert.Equal(HttpStatusCode.OK, server.Http.GetAsync("/swagger/index.html").Result.StatusCode);
         }
 

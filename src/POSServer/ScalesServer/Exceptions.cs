@@ -217,7 +217,7 @@ namespace POSServer.ScalesServer
         //(System.ObjectDisposedException) Cannot access a disposed object. Object name: 'System.Net.Sockets.NetworkStream'.
         public ServiceCommandsExceptions(Exception ex, ScaleStatuses? status = null)
         {
-            var ad = ex.AdditionalData();
+            var ad = status?.AdditionalData(ex.Message) ?? ex.AdditionalData();
             ErrorCode = ad.ErrorCode;
             ErrorDescription = ad.ErrorDescription;
             ErrorMessage = ad.ErrorMessage;

@@ -105,8 +105,8 @@ namespace POSServer.ScalesServer
                     if (!string.IsNullOrWhiteSpace(deviceConfig.Id) && scaleInterface != null)
                     {
                         // GetOrAdd keeps the entry that is already present if another thread
-                        // registered one first, but this instance still keeps its own driver.
-                        Program.ScaleDevicesManager.GetOrAdd(deviceConfig.Id, scaleInterface);
+                        // registered one first, and this instance then uses that driver.
+                        scaleInterface = Program.ScaleDevicesManager.GetOrAdd(deviceConfig.Id, scaleInterface);
                     }
                 }
                 catch (Exception e)

@@ -63,9 +63,9 @@ namespace POSServer.Swagger
             }
             else
             {
-                // Renames each schema property to the name Newtonsoft serializes it under, so the
-                // documented keys match the JSON on the wire.
-                if (new JsonSerializer().ContractResolver.ResolveContract(context.Type) is JsonObjectContract jsonObjectContract)
+                // Renames each schema property to its JsonProperty name, other names camel-cased as
+                // the API writes them, so the documented keys match the JSON on the wire.
+                if (new DefaultContractResolver { NamingStrategy = new CamelCaseNamingStrategy() }.ResolveContract(context.Type) is JsonObjectContract jsonObjectContract)
                 {
                     foreach (var property in jsonObjectContract.Properties)
                     {

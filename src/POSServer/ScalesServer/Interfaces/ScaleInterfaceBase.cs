@@ -68,7 +68,7 @@ namespace POSServer.ScalesServer.Interfaces
         {
             bool res = false;
             // Passes when either id is given. With only idOperation set, the lock is taken with an
-            // empty or null processId.
+            // empty processId.
             if (string.IsNullOrEmpty(idProcess) && string.IsNullOrEmpty(idOperation))
             {
                 return res;
@@ -82,7 +82,7 @@ namespace POSServer.ScalesServer.Interfaces
                 else
                 {
                     isLocked = true;
-                    processId = idProcess;
+                    processId = idProcess ?? string.Empty;
                     isConnected = true;
                     res = true;
                 }
@@ -105,10 +105,10 @@ namespace POSServer.ScalesServer.Interfaces
                         isConnected = false;
                     }
                 }
+                // Returns true whenever the device ends up unlocked, including when it was not
+                // locked at all.
+                return !isLocked;
             }
-            // Returns true whenever the device ends up unlocked, including when it was not locked
-            // at all.
-            return !isLocked;
         }
 
         public virtual Result GetWeight(WeightRequest request = null)

@@ -222,17 +222,16 @@ namespace POSServer.ScalesServer.Protocols.Vagar
 
             if (request != null)
             {
-                // Updated before the write, so if sending fails the next call with the same price
-                // will not resend it.
+                // The cached price is updated only after the write, so if sending fails the next
+                // call with the same price sends it again.
                 if(request?.Price != defaultPrice)
                 {
-                    defaultPrice = request.Price;
                     byte[] cmdSetPrice = CommandToByte(Command.SetPrice);
                         if (cmdSetPrice != null)
                     {
                         // When a price is sent, the packet is set-price, then six price digits,
                         // then the get-weight command, all in one write.
-                        packet = cmdSetPrice.Concat(IntToBytes((int)defaultPrice)).ToArray();
+                        packet = cmdSetPrice.Concat(IntToBytes((int)request.Price)).ToArray();
                     }
                 }
             }
@@ -269,6 +268,7 @@ namespace POSServer.ScalesServer.Protocols.Vagar
                 // Stale bytes are flushed so the reply read next belongs to this command.
                 DeviceManager.ClearStream();
                 DeviceManager.WriteData(packet);
+                defaultPrice = request?.Price ?? defaultPrice;
 
                 // Fixed one-second wait to let the scale assemble its full reply before reading.
                 Thread.Sleep(1000);

@@ -15,9 +15,9 @@ namespace POSServer.ScalesServer.Swagger.Filters.Schemas
         public void Apply(OpenApiSchema schema, SchemaFilterContext context)
         {
             // Получаем сериализованную схему объекта с учетом JsonProperty
-            var serializer = new JsonSerializer();
-            // Uses the default Newtonsoft contract resolver, so JsonProperty names are applied but
-            // any custom resolver settings are not.
+            var serializer = new JsonSerializer { ContractResolver = new DefaultContractResolver { NamingStrategy = new CamelCaseNamingStrategy() } };
+            // Camel-case names as the API writes them; explicit JsonProperty names are kept as
+            // given.
             var contract = serializer.ContractResolver.ResolveContract(context.Type) as JsonObjectContract;
             if (contract != null)
             {
