@@ -358,7 +358,9 @@ namespace CommonClasses
                     protocolTypes.Add(GetProtocolInformation(ProtocolType.KKM_3_0, deviceType));
                     break;
                 case DeviceModel.QR:
-                    protocolTypes.Add(GetProtocolInformation(ProtocolType.QRPay, deviceType));                    
+                    // QRPay has no protocol information yet, so no null entry is added for it.
+                    if (GetProtocolInformation(ProtocolType.QRPay, deviceType) is POSProtocolSchema qrPay)
+                        protocolTypes.Add(qrPay);
                     break;
                 case DeviceModel.Verifone_All:
                     protocolTypes.Add(GetProtocolInformation(ProtocolType.PrivatJSON, deviceType));

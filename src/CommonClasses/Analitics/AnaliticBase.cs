@@ -19,9 +19,9 @@ namespace CommonClasses.Analitics
 
         }
         /// <summary>
-        /// This overload sets only client_id. It does not chain to the parameterless constructor.
+        /// This overload sets client_id after the parameterless constructor has set event_date.
         /// </summary>
-        public AnaliticBase(string clientId)
+        public AnaliticBase(string clientId) : this()
         {
             client_id = clientId;
         }

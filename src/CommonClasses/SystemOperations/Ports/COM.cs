@@ -23,9 +23,8 @@ namespace CommonClasses.SystemOperations.Ports
 
                     foreach (string port in strComPorts)
                     {
-                        // Add throws on a duplicate port name; the catch then returns only the
-                        // ports added so far.
-                        comDevList.Add(port, port);
+                        // A port name reported twice is listed once.
+                        comDevList[port] = port;
                     }
                 }
             }

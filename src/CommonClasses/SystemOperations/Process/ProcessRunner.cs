@@ -41,7 +41,7 @@ namespace CommonClasses.SystemOperations.Process
             eventHandled = new TaskCompletionSource<int>();
             {
                 //Создаём новый процесс и сразу конфигурируем запуск
-                System.Diagnostics.Process runProcess = new System.Diagnostics.Process();
+                using System.Diagnostics.Process runProcess = new System.Diagnostics.Process();
 
                 //расширения файла процесса  
                 string extension = string.Empty;
@@ -124,7 +124,7 @@ namespace CommonClasses.SystemOperations.Process
                         runProcess.BeginErrorReadLine();
                     }
                     //Дожидаемся завершения процесса после вызова обработчика Exited
-                    exitCode = await Task.WhenAny(eventHandled.Task).Result;
+                    exitCode = await eventHandled.Task;
                 }
                 catch (ArgumentNullException ane)
                 { Log.Fatal(ane.Message ?? ""); }
