@@ -69,12 +69,12 @@ namespace POSServer
                                 {
                                     dtoDevice.protocol = CommonClasses.Terminals.GetProtocolType(dtoDevice.model);
                                 }
-                            }
 
-                            this.Add(dtoDevice.id, dtoDevice);
-                            // Every loaded entry is also registered in Program.devices as a live
-                            // Device.
-                            Program.devices.Add(dtoDevice.id, new Device(dtoDevice));
+                                this.Add(dtoDevice.id, dtoDevice);
+                                // Every loaded entry is also registered in Program.devices as a live
+                                // Device; as in Add, an id loaded again replaces the earlier one.
+                                Program.devices[dtoDevice.id] = new Device(dtoDevice);
+                            }
                         }
                         Log.Information("Load devices > " + JsonConvert.SerializeObject(Program.devices));
 
@@ -101,7 +101,7 @@ namespace POSServer
                 if (!File.Exists(fileConfig))
                 {
                     string p = System.IO.Path.GetDirectoryName(fileConfig);
-                    if (!System.IO.Directory.Exists(p))
+                    if (!string.IsNullOrEmpty(p) && !System.IO.Directory.Exists(p))
                     {
                         System.IO.Directory.CreateDirectory(p);
                     }

@@ -87,7 +87,9 @@ namespace POSServer
             string linkSendLogs = "https://logging-service.example";
 
             // A first logger with a fixed 31-day retention covers the config load, because the
-            // real retention is only known once server.json has been read.
+            // real retention is only known once server.json has been read. A logger left by an
+            // earlier run (the service start path) is flushed and closed first.
+            Log.CloseAndFlush();
             Log.Logger = (Serilog.ILogger)CommonClasses.Logs.loggerConfiguration("pos_.log", 31, levelSendSentry, linkSendLogs).CreateLogger();
 
             string striPathConfig = (string)settings.Consts[TypeConst.pathConfig];
@@ -119,14 +121,14 @@ namespace POSServer
 
             string pathScaleConfig = Path.Combine(striPathConfig, "scales.cfg");
             // With no scales.cfg, a default configuration is written to disk first, so the file
-            // exists on later starts.
+            // exists on later starts. A second run (the service start path) replaces the entry.
             if (File.Exists(pathScaleConfig))
-                scaleDevicesConfig.Add(DeviceCategory.Scale, new ScaleDevicesConfig(pathScaleConfig));
+                scaleDevicesConfig[DeviceCategory.Scale] = new ScaleDevicesConfig(pathScaleConfig);
             else
             {
                 ScaleDevicesConfig _scaleDevicesConfig = new ScaleDevicesConfig();
                 _scaleDevicesConfig.SaveConfig(pathScaleConfig);
-                scaleDevicesConfig.Add(DeviceCategory.Scale, _scaleDevicesConfig);
+                scaleDevicesConfig[DeviceCategory.Scale] = _scaleDevicesConfig;
             }
         }
 

@@ -148,9 +148,9 @@ namespace POSServer
                 KeepAliveInterval = TimeSpan.FromSeconds(60),
                 ReceiveBufferSize = 10240
             });
-            // Fire-and-forget: the pipeline setup does not wait for the socket server, and any
-            // exception StartAsync throws is never observed here.
-            Task.Run(() => tcpSocketServer.StartAsync());
+            // Fire-and-forget: the pipeline setup does not wait for the socket server; an
+            // exception StartAsync throws (its port already in use) is logged.
+            Task.Run(() => tcpSocketServer.StartAsync()).ContinueWith(t => Log.Fatal(t.Exception, "TCP server is not started"), TaskContinuationOptions.OnlyOnFaulted);
 
             app.UseSwagger();
             app.UseSwaggerUI(c =>

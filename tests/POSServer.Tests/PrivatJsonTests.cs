@@ -158,6 +158,9 @@ namespace POSServer.Tests
             var register = Socket(Server, "/api/devices/register");
             var device = Ask(register, $"{{\"id\":\"Till-WS\",\"name\":\"Каса 2\",\"type\":\"privatbank\",\"model\":\"PAX_S800\",\"properties\":{Tcp(till.TerminalPort)}}}");
             var id = (string)device["id"];
+            // The same registration sent in two frames is one message.
+            register.SendAsync(Encoding.UTF8.GetBytes("{\"id\":\"Till-WS\",\"name\":\"Каса 2\","), WebSocketMessageType.Text, false, CancellationToken.None).Wait();
+            Assert.Equal(id, (string)Ask(register, $"\"type\":\"privatbank\",\"model\":\"PAX_S800\",\"properties\":{Tcp(till.TerminalPort)}}}")["id"]);
             Assert.Contains(Ask(Socket(Server, "/api/devices"), "list"), d => (string)d["name"] == "Каса 2");
 
             using (var purchase = Socket(Server, $"/api/pos/{id}/purchase"))

@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Text;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -85,6 +86,8 @@ namespace POSServer.Tests
             Assert.Equal(HttpStatusCode.OK, status);
             var id = (string)device["id"];
             Assert.Equal("PrivatJSON", (string)device["protocol"]);
+            // Registering it again updates it; the reply is the device object, not a string holding it.
+            Assert.StartsWith("{", server.Http.PostAsync("/api/devices/register", new StringContent(device.ToString(), Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
 
             var (_, list) = Get("/api/devices");
             Assert.Contains(list, d => (string)d["id"] == id);
@@ -148,12 +151,19 @@ namespace POSServer.Tests
                 Assert.Equal(HttpStatusCode.OK, first.Post("/api/pos/saveconfig").status);
                 first.Stop();
 
-                using (var second = new ServerProcess(first.Folder).Start())
+                using (var second = new ServerProcess(first.Folder))
                 {
+                    // Its socket port still held (as by an earlier instance): the server says so
+                    // and serves on.
+                    var held = new TcpListener(IPAddress.Any, second.TcpPort);
+                    held.Start();
+                    second.Start();
                     var device = second.Get($"/api/devices/{id}").body;
                     Assert.Equal("tcp", (string)device["properties"]["mode"]);
                     Assert.Equal("127.0.0.1", (string)device["properties"]["host"]);
                     Assert.Equal((string)paid["rrn"], (string)second.Get($"/api/pos/{id}/last-result").body["result"]["rrn"]);
+                    Assert.Contains("TCP server is not started", second.Output);
+                    held.Stop();
                 }
             }
         }

@@ -34,13 +34,14 @@ namespace POSServer.AnaliticServices
             {
                 if (httpClient == null)
                 {
-                    // BaseAddress and the headers are set before the first request; the relative
+                    // BaseAddress and the headers are set before the client is shared; the relative
                     // URL below depends on BaseAddress.
-                    httpClient = new HttpClient();
+                    var client = new HttpClient();
 
-                    httpClient.BaseAddress = new Uri(serviceUrl);
-                    httpClient.DefaultRequestHeaders.Add("X-Access-Token", token);
-                    httpClient.DefaultRequestHeaders.Add("X-Service", service);
+                    client.BaseAddress = new Uri(serviceUrl);
+                    client.DefaultRequestHeaders.Add("X-Access-Token", token);
+                    client.DefaultRequestHeaders.Add("X-Service", service);
+                    httpClient = client;
                 }
 
                 success = true;

@@ -630,7 +630,7 @@ namespace POSServer.Controllers
             {
                 Converters = new List<JsonConverter> { new StringEnumConverter() } // pass out enum values as string
             });
-            return Ok(_str);
+            return Content(_str, "application/json");
         }
 
         [HttpDelete("/api/[controller]/devices/{device_id}")]

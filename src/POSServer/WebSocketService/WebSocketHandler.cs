@@ -54,6 +54,8 @@ namespace POSServer.WebSocketService
         }
 
         TaskCompletionSource<bool> responseAck = new TaskCompletionSource<bool>();
+        // One send at a time: replies and their repeats are not awaited by the callers.
+        readonly SemaphoreSlim sendLock = new SemaphoreSlim(1, 1);
 
         public async Task SendAsync(string message, bool requireAck = false)
         {
@@ -65,7 +67,9 @@ namespace POSServer.WebSocketService
 
                 try
                 {
-                    await _socket?.SendAsync(new ArraySegment<byte>(mess, 0, mess.Length), WebSocketMessageType.Text, true, CancellationToken.None);
+                    await sendLock.WaitAsync();
+                    try { await _socket?.SendAsync(new ArraySegment<byte>(mess, 0, mess.Length), WebSocketMessageType.Text, true, CancellationToken.None); }
+                    finally { sendLock.Release(); }
 
                     Log.Information($"Return : {message}");
 
@@ -85,7 +89,9 @@ namespace POSServer.WebSocketService
                             return;
                         }
 
-                        await _socket?.SendAsync(new ArraySegment<byte>(mess, 0, mess.Length), WebSocketMessageType.Text, true, CancellationToken.None);
+                        await sendLock.WaitAsync();
+                        try { await _socket?.SendAsync(new ArraySegment<byte>(mess, 0, mess.Length), WebSocketMessageType.Text, true, CancellationToken.None); }
+                        finally { sendLock.Release(); }
 
                         Log.Information($"Repeat send answer ...");
                     }
@@ -114,6 +120,9 @@ namespace POSServer.WebSocketService
                             break;
                     }
                 });
+                // The client's close frame is answered with the server's close.
+                if (_socket.State == WebSocketState.CloseReceived)
+                    await _socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, string.Empty, CancellationToken.None);
             }
             catch (Exception ex)
             {
@@ -129,7 +138,17 @@ namespace POSServer.WebSocketService
             while (socket.State == WebSocketState.Open)
             {
                 var result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
-                handler.Invoke(result, buffer);
+                // A message longer than the buffer, or sent in several frames, is read whole
+                // (the buffer grows) and handled once.
+                int count = result.Count;
+                while (!result.EndOfMessage)
+                {
+                    if (count == buffer.Length)
+                        Array.Resize(ref buffer, buffer.Length * 2);
+                    result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer, count, buffer.Length - count), CancellationToken.None);
+                    count += result.Count;
+                }
+                handler.Invoke(new WebSocketReceiveResult(count, result.MessageType, true, result.CloseStatus, result.CloseStatusDescription), buffer);
             }
         }
 
@@ -318,6 +337,10 @@ namespace POSServer.WebSocketService
             if (acceptSocket)
             {
                 await h.Run();
+            }
+            else
+            {
+                await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, string.Empty, CancellationToken.None);
             }
         }
 

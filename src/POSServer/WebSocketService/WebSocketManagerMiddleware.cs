@@ -39,7 +39,7 @@ namespace POSServer.WebSocketService
                     {
                         case WebSocketMessageType.Text:
                             // Only result.Count bytes are decoded, because the shared buffer still
-                            // holds bytes from earlier, longer frames.
+                            // holds bytes from earlier, longer messages.
                             string message = Encoding.UTF8.GetString(buffer, 0, result.Count);
                             // A client that pads its text with NUL characters has everything from
                             // the first NUL onward cut off before OnMessage sees it.
@@ -48,9 +48,8 @@ namespace POSServer.WebSocketService
                             break;
                         
                         case WebSocketMessageType.Binary:
-                            // The whole 1024-byte buffer is passed on without result.Count, so the
-                            // handler cannot tell where the payload ends.
-                            _connection.OnBinary(webSocket, buffer);
+                            // Only the result.Count bytes of the message are passed on.
+                            _connection.OnBinary(webSocket, new ArraySegment<byte>(buffer, 0, result.Count).ToArray());
                             break;
                         
                         case WebSocketMessageType.Close:
@@ -61,6 +60,9 @@ namespace POSServer.WebSocketService
                             break;
                     }
                 });
+                // The client's close frame is answered with the server's close.
+                if (webSocket.State == WebSocketState.CloseReceived)
+                    await webSocket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, string.Empty, CancellationToken.None);
             }
             else 
             {
@@ -69,8 +71,8 @@ namespace POSServer.WebSocketService
         }
 
         /// <summary>
-        /// Reads frames into one reused 1024-byte buffer until the socket is no longer open; a
-        /// message longer than that arrives as several handler calls.
+        /// Reads each message whole into one reused buffer, 1024 bytes at first and grown for a
+        /// longer message, until the socket is no longer open.
         /// </summary>
         private async Task Receive(WebSocket socket, Action<WebSocketReceiveResult, byte[]> handler)
         {
@@ -79,9 +81,17 @@ namespace POSServer.WebSocketService
             {
                 WebSocketReceiveResult result = await socket.ReceiveAsync(buffer: new ArraySegment<byte>(buffer), 
                     cancellationToken: CancellationToken.None);
-                // The handler runs before the next receive and sees the buffer as this frame left
-                // it.
-                handler(result, buffer);
+                int count = result.Count;
+                while (!result.EndOfMessage)
+                {
+                    if (count == buffer.Length)
+                        Array.Resize(ref buffer, buffer.Length * 2);
+                    result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer, count, buffer.Length - count), CancellationToken.None);
+                    count += result.Count;
+                }
+                // The handler runs before the next receive and sees the buffer as this message
+                // left it, result.Count being the message's length.
+                handler(new WebSocketReceiveResult(count, result.MessageType, true, result.CloseStatus, result.CloseStatusDescription), buffer);
             }
         }
     }
