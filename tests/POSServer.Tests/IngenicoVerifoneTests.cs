@@ -52,6 +52,8 @@ namespace POSServer.Tests
             var (status, info) = server.Get("/api/pos/protocol/IngenicoBPOS");
             Assert.Equal(HttpStatusCode.OK, status);
             Assert.True((bool)info["ResultData"]["driver_installed"]);
+            // Install finds the driver this machine has instead of asking to register it.
+            Assert.True((bool)Post("/api/pos/protocol/IngenicoBPOS")["Success"]);
 
             const string tcp = "{\"mode\":\"tcp\",\"Host\":\"127.0.0.1\",\"Port\":3101}";
             var terminal = Post("/api/pos/device/IngenicoBPOS/information", tcp)["result"];

@@ -74,7 +74,7 @@ namespace POSServer.Tests
 
             // Install: PrivatJSON needs no driver; the COM driver cannot be installed here.
             Assert.True((bool)Send(HttpMethod.Post, "/api/pos/protocol/PrivatJSON").body["success"]);
-            Assert.Equal(9011, (int)Send(HttpMethod.Post, "/api/pos/protocol/SSIECR").body["code"]);
+            Assert.Equal(9001, (int)Send(HttpMethod.Post, "/api/pos/protocol/SSIECR").body["code"]);
         }
 
         [Fact]

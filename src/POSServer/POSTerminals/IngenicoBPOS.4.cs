@@ -18,9 +18,9 @@ namespace POSServer.POSTerminals
             {
                 #region CALL DLL REGISTER
 
-                // An existing driver object skips registration and goes straight to protocol
-                // information.
-                if (POSTerminal == null)
+                // An existing driver object, or one CreateObject can create, skips registration and
+                // goes straight to protocol information.
+                if (POSTerminal == null && !CreateObject())
                 {
                     // Only 32-bit Windows registers the driver; other OS families throw
                     // DriverNotRegistered, which the catch below returns as a failed Result.

@@ -188,6 +188,14 @@ namespace POSServer.POSTerminals
                 // exception from it leaves this method.
                 this.POSTerminal.CommClose();
             }
+            else if (this.POSTerminal == null)
+            {
+                // No driver object: there is no status to read, as OpenConnect reports it.
+                resultValue.success = false;
+                resultValue.code = TerminalStatuses.DriverNotRegistered.Code();
+                resultValue.error = TerminalStatuses.DriverNotRegistered.Description(this.lang);
+                resultValue.msg = TerminalStatuses.DriverNotRegistered.DescriptionAdditional(this.lang);
+            }
             else
             {
                 resultValue.success = false;

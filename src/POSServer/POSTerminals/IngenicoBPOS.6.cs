@@ -76,6 +76,13 @@ namespace POSServer.POSTerminals
                     // only when the link was opened.
                     POSTerminal.CommClose();
                 }
+                else if (POSTerminal == null)
+                {
+                    bRes.success = false;
+                    bRes.code = TerminalStatuses.DriverNotRegistered.Code();
+                    bRes.error = TerminalStatuses.DriverNotRegistered.Description(lang);
+                    bRes.msg = TerminalStatuses.DriverNotRegistered.DescriptionAdditional(lang);
+                }
                 else
                 {
                     // The link could not be opened, so the status comes from the open attempt and

@@ -232,8 +232,8 @@ namespace POSServer.POSTerminals
 
       try
       {
-        // Blank maps to 0. An unparsable value throws before any terminal command, so the response
-        // keeps what OpenConnect set, and the link is still closed.
+        // Blank maps to 0. An unparsable value throws before any terminal command; the catch
+        // reports it as a failure, and the link is still closed.
         byte merchantId = string.IsNullOrWhiteSpace(merchant_id) ? (byte)0 : byte.Parse(merchant_id);
         POSTerminal.Settlement(merchantId);
         BaseResponseDTO commandResult = ReturnValues();
@@ -259,6 +259,11 @@ namespace POSServer.POSTerminals
       catch (Exception e)
       {
         Log.Fatal(e.Message ?? "");
+        ExceptionAdditionalData exData = e.AdditionalData();
+        response.success = false;
+        response.code = exData.ErrorCode;
+        response.error = exData.ErrorMessage;
+        response.msg = exData.ErrorDescription;
       }
       POSTerminal.CommClose();
 
@@ -291,6 +296,11 @@ namespace POSServer.POSTerminals
       catch (Exception e)
       {
         Log.Fatal(e.Message ?? "");
+        ExceptionAdditionalData exData = e.AdditionalData();
+        response.success = false;
+        response.code = exData.ErrorCode;
+        response.error = exData.ErrorMessage;
+        response.msg = exData.ErrorDescription;
       }
 
       POSTerminal.CommClose();

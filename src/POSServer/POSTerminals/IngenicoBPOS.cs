@@ -79,6 +79,7 @@ namespace POSServer.POSTerminals
         {
             PathToLogs = pathToLogs;
             id = deviceConfig.id;
+            // True for BPOS1_NO_CONFIRM: Purchase and Refund send Confirm only while it is false.
             isConfirmEnabled = deviceConfig.protocol == CommonClasses.ProtocolType.BPOS1_NO_CONFIRM;
             isPrivatBank = deviceConfig.type == DeviceType.privatbank;
 
@@ -246,7 +247,7 @@ namespace POSServer.POSTerminals
 
             while (wait)
             {
-                if ((((POSTerminal).LastResult()) == 2) && ((LastStatMsgCode == ((POSTerminal).LastStatMsgCode))))
+                if ((((POSTerminal).LastResult) == 2) && ((LastStatMsgCode == ((POSTerminal).LastStatMsgCode))))
                 {
                     result = true;
                     wait = false;

@@ -51,8 +51,8 @@ namespace POSServer.POSTerminals
 
                             POSTerminal.Confirm();
                             base_result = ReturnValues();
-                            // If confirm fails, nothing is changed here. success is still true and
-                            // the code from the refund step stays.
+                            // A failed confirm leaves the refund unconfirmed, so it is reported as
+                            // a failure with the terminal's error code and text, as in Purchase.
                             if (base_result.success)
                             {
                                 response_result.success = true;
@@ -85,6 +85,12 @@ namespace POSServer.POSTerminals
                                     Log.Fatal(e.Message ?? "");
                                 }
 
+                            }
+                            else
+                            {
+                                response_result.success = false;
+                                response_result.code = POSTerminal.LastErrorCode;
+                                response_result.error = POSTerminal.LastErrorDescription;
                             }
                         }
                     }
@@ -134,6 +140,13 @@ namespace POSServer.POSTerminals
                 // CommClose runs whether the refund worked or threw, because exceptions are caught
                 // above. It does not run when the link never opened.
                 POSTerminal.CommClose();
+            }
+            else if (POSTerminal == null)
+            {
+                response_result.success = false;
+                response_result.code = TerminalStatuses.DriverNotRegistered.Code();
+                response_result.error = TerminalStatuses.DriverNotRegistered.Description(lang);
+                response_result.msg = TerminalStatuses.DriverNotRegistered.DescriptionAdditional(lang);
             }
             else
             {

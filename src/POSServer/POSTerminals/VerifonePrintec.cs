@@ -39,11 +39,11 @@ namespace POSServer.POSTerminals
 
         /// <summary>
         /// This constructor leaves the connect path empty, so the driver gets an empty connection
-        /// target. Combining a null pathToLogs throws, so callers must pass a log folder despite
-        /// the default.
+        /// target. Without a log folder the logs folder under the application path is used.
         /// </summary>
         public VerifonePrintec(string pathToLogs = null)
         {
+            pathToLogs = String.IsNullOrWhiteSpace(pathToLogs) ? Path.Combine(Program.applicationPath, "logs") : pathToLogs;
             posApi = new PosApi();
             string logName = Path.Combine(pathToLogs, $"printec_{DateTime.Now.ToString("yyyyMMdd")}.log");
             _driver = new POSDriver() { posApi = posApi, connectPath = _connectPath, logName = logName };
@@ -55,6 +55,7 @@ namespace POSServer.POSTerminals
 
         public VerifonePrintec(DeviceDTO deviceConfig, string pathToLogs = null)
         {
+            pathToLogs = String.IsNullOrWhiteSpace(pathToLogs) ? Path.Combine(Program.applicationPath, "logs") : pathToLogs;
             id = deviceConfig.id;
             posApi = new PosApi();
             switch (deviceConfig.properties)

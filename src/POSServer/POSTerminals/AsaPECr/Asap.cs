@@ -73,9 +73,8 @@ namespace POSServer.POSTerminals.AsaPECr
             string fileOperationName = $"{TerminalId}_oper.data";
             fileOperation = Path.Combine(appDir, fileOperationName);
 
-            // pathToLogs is passed to Path.Combine without a null check, and Path.Combine throws
-            // on null.
-            logger = CommonClasses.Logs.loggerConfiguration(Path.Combine(pathToLogs, "asapecr_.log"), 31, this.SentryPointLog).CreateLogger();
+            // Without a log folder the logs folder under the application directory is used.
+            logger = CommonClasses.Logs.loggerConfiguration(Path.Combine(String.IsNullOrWhiteSpace(pathToLogs) ? Path.Combine(appDir, "logs") : pathToLogs, "asapecr_.log"), 31, this.SentryPointLog).CreateLogger();
 
             string pathToLog = String.IsNullOrWhiteSpace(pathToConfig) ? appDir : Path.Combine(appDir, pathToConfig);
 

@@ -344,10 +344,10 @@ namespace POSServer.POSTerminals.AsaPECr
                                                     TRN = transactionConfig.TRN
                                                     };
 
-                                                // This overwrites the operation file with the JRN
-                                                // request. The next getTransactionConfig therefore
-                                                // loads these journal-request values.
-                                                req = asapCommonRequest.SaveToFile(fileOperation);
+                                                // The JRN request is sent as text only, so the
+                                                // operation file keeps the values of the original
+                                                // command, such as the receipt counter.
+                                                req = KeyValueFile.Write(asapCommonRequest);
 
                                                 while (cnt > 0)
                                                     {
@@ -690,6 +690,20 @@ namespace POSServer.POSTerminals.AsaPECr
                             );
                         }
                     }
+                else
+                    {
+                    // A negative TRPOSX_GetRsp result means no reply was fetched, reported like a
+                    // negative TRPOSX_Proc result.
+                    result = Result.Fail(
+                        new ErrorResponse()
+                            {
+                            success = false,
+                            code = TerminalStatuses.NoConnectionWithHost.Code(),
+                            description = TerminalStatuses.NoConnectionWithHost.Description(lang) ?? "",
+                            error = TerminalStatuses.NoConnectionWithHost.DescriptionAdditional(lang)
+                            }
+                        );
+                    }
                 }
 
 
@@ -709,8 +723,8 @@ namespace POSServer.POSTerminals.AsaPECr
                         );
                 }
 
-            // The result is still null when the reply was approved, and also when TRPOSX_GetRsp
-            // returned a negative value. In both cases Ok is returned with the parsed data.
+            // The result is still null only when the reply was approved; Ok is returned with the
+            // parsed data.
             if (result == null)
                 result = Result.Ok(commonData);
 

@@ -292,6 +292,9 @@ namespace POSServer.POSTerminals.SSI
                                         // the terminal. The final outcome must be fetched once the
                                         // terminal is idle again.
                                         var terminalStatus = Interface.TerminalStatuses.None;
+                                        // At most 180 polls, about three minutes, for the card
+                                        // holder and the bank.
+                                        int attempts = 180;
                                         do
                                         {
 
@@ -328,7 +331,18 @@ namespace POSServer.POSTerminals.SSI
                                             }
                                         } while (result.Success
                                                     && terminalStatus != POSServer.Interface.TerminalStatuses.StandbyMode
-                                                    && terminalStatus != POSServer.Interface.TerminalStatuses.WaitingNextStep);
+                                                    && terminalStatus != POSServer.Interface.TerminalStatuses.WaitingNextStep
+                                                    && --attempts > 0);
+
+                                        // The terminal never came back to standby: the outcome is
+                                        // unknown, so no last result is fetched.
+                                        if (result.Success && attempts == 0)
+                                        {
+                                            ErrorResponse errorResponse = new ErrorResponse() { success = false, code = POSServer.Interface.TerminalStatuses.TimedOut.Code() };
+                                            errorResponse.description = string.Format("{0} => {1} ({2})", POSServer.Interface.TerminalStatuses.TimedOut.Description(lang), cmd, terminalStatus);
+                                            errorResponse.error = POSServer.Interface.TerminalStatuses.TimedOut.DescriptionAdditional(lang);
+                                            result = Result.Fail(errorResponse);
+                                        }
 
 
                                         // The final data is fetched only after a successful wait.

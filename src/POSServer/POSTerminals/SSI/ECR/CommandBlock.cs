@@ -88,6 +88,9 @@ namespace POSServer.POSTerminals.SSI.ECR
                 }
                 else
                 {
+                    // The link was opened above, so it is closed again before the failure is
+                    // returned.
+                    _posDriver.posApi.PosClose();
                     result = Result.Fail(new ErrorResponse()
                     {
                         success = false,
@@ -147,14 +150,14 @@ namespace POSServer.POSTerminals.SSI.ECR
         }
 
         /// <summary>
-        /// Reads the first two of six digits, padding short values on the right: 0 becomes
-        /// "000000", giving 00 for Purchase; 200000 gives 20 for Refund. Anything else stays
-        /// undefined.
+        /// Reads the first two of six digits, restoring the leading zeros an integer drops: 0
+        /// becomes "000000", giving 00 for Purchase; 200000 gives 20 for Refund; 20000 is
+        /// "020000", 02. Anything else stays undefined.
         /// </summary>
         byte GetTransactionType(int processingCode)
         {
             TransactionType txn_type = TransactionType.undefined;
-            if (int.TryParse(processingCode.ToString().PadRight(6, '0').Substring(0, 2), out int result))
+            if (int.TryParse(processingCode.ToString().PadLeft(6, '0').Substring(0, 2), out int result))
                 switch (result)
                 {
                     default:
@@ -333,6 +336,7 @@ namespace POSServer.POSTerminals.SSI.ECR
         public void PerformOperationAndWait(Action<object> operation, int timeoutMs)
         {
             baseResponse = new BaseResponseDTO { success = false };
+            waitForTrxComplete.Reset();
             cancellationTokenSource = new CancellationTokenSource();
             CancellationToken token = cancellationTokenSource.Token;
             // A call that throws returns early, with its error details already stored in
@@ -392,8 +396,9 @@ namespace POSServer.POSTerminals.SSI.ECR
                 }
             }
             // Cleared last, after any confirm, which releases the polling loops in Response and
-            // GetResponse.
+            // GetResponse and the wait in PerformOperationAndWait.
             waitConfirm = false;
+            waitForTrxComplete.Set();
 
             if (auth_resp_code != 0)
             {

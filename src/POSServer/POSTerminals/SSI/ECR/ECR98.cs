@@ -358,10 +358,9 @@ namespace POSServer.POSTerminals.SSI.ECR
         public override Result DriverProtocolInstall() {
             Log.Information("Start run command \"DriverProtocolInstall\"");
             try {
-                POSDriver POS = new POSDriver();
-                // The regsvr32 branch depends on the same null check, so it never runs either. OS
-                // is only set once CreateObject has run.
-                if (POS == null) {
+                // CreateObject finds whether the driver is registered and sets OS, which the
+                // branch below reads.
+                if (!CreateObject()) {
                     if (OS == OSFamily.win_x86) {
                         var prc = new ProcessRunner();
                         var res = prc.StartProcess("regsvr32", @"""" + Program.applicationPath + @"\AxECR98.dll""", true).Result;
