@@ -132,7 +132,7 @@ class Terminal:
                     continue
                 try:
                     answer = self.answer(json.loads(frame.decode("utf-8")))
-                except ValueError as error:
+                except (ValueError, ArithmeticError) as error:
                     answer = self.reply("ServiceMessage", error=True, description="Bad request: %s" % error)
                 print("request %s -> %s" % (frame.decode("utf-8", "replace"), answer.get("params", answer.get("errorDescription"))), flush=True)
                 write(json.dumps(answer, ensure_ascii=False).encode("utf-8") + b"\0")

@@ -19,7 +19,8 @@ namespace POSServer.Tests
     {
         public class Till : IDisposable
         {
-            public readonly ServerProcess Server = new ServerProcess().Start();
+            // The server's culture writes a decimal comma; amounts still reach the terminal with a point.
+            public readonly ServerProcess Server = new ServerProcess { EnvironmentVariables = { ["LC_ALL"] = "uk_UA.UTF-8" } }.Start();
             public readonly int TerminalPort = ServerProcess.FreePort();
             public readonly StandIn Terminal;
             public readonly string Id;

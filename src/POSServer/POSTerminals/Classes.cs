@@ -636,12 +636,11 @@ namespace POSServer.POSTerminals
                             });
                             break;
                         }
-                    // RESPONSE_AUTH assigns nothing, so getResponse returns null for this status.
-                    // Callers then receive a null Result from RunCommand.
+                    // RESPONSE_AUTH as the final status is reported as an unknown result code.
                     case PosApi.Response.RESPONSE_AUTH:
                         {
                             // код авторизации
-                            break;
+                            goto default;
                         }
                     default:
                         {

@@ -119,8 +119,7 @@ namespace POSServer.POSTerminals
 
         public override int Read(byte[] buffer, int offset, int count)
         {
-            // Always fills from index 0 up to the buffer length; offset and count are ignored.
-            return client.Read(buffer, 0, buffer.Length);
+            return client.Read(buffer, offset, count);
         }
 
         public override void Write(byte[] buffer, int offset, int count)

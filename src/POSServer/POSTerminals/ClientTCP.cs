@@ -74,9 +74,7 @@ namespace POSServer.POSTerminals
 
         public override int Read(byte[] buffer, int offset, int count)
         {
-            // Like the serial client, reads from index 0 for the whole buffer and ignores offset
-            // and count.
-            return stream.Read(buffer, 0, buffer.Length);
+            return stream.Read(buffer, offset, count);
         }
 
         public override void Write(byte[] buffer, int offset, int count)

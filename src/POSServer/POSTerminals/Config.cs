@@ -20,12 +20,11 @@ namespace POSServer.POSTerminals
             }
             set
             {
-                // Only a boxed uint counts as a number; an int, long or Json-parsed integer falls
-                // through to the string cast and throws InvalidCastException. A null value is
-                // stored as a null string.
-                if (value is uint)
+                // A uint, int or long (a Json-parsed integer) counts as a number; anything else is
+                // stored as a string, and a null value as a null string.
+                if (value is uint || value is int || value is long)
                 {
-                    uint valUInt = (uint)value;
+                    uint valUInt = Convert.ToUInt32(value);
                     isPortStringValue = false;
                     uintSerialPort = valUInt;
                     return;

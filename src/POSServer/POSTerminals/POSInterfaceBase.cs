@@ -111,7 +111,7 @@ namespace POSServer.POSTerminals
                 }
 
                 isLocked = true;
-                id_process = idProcess;
+                id_process = idProcess ?? string.Empty;
                 id_operation = idOperation;
                 connected = true;
                 result = true;
@@ -139,10 +139,8 @@ namespace POSServer.POSTerminals
                         connected = false;
                     }
                 }
+                return !isLocked;
             }
-            // Read outside the lock, so another caller may lock again before this value is
-            // returned.
-            return !isLocked;
         }
         public virtual Result DriverProtocolInformation()
         {

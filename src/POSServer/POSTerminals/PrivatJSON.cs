@@ -901,12 +901,12 @@ namespace POSServer.POSTerminals
             // plain Purchase. Amounts arrive in minor units and go out with two decimals: 12345
             // becomes "123.45".
             string cmd = ((value.amountOfParts>0)
-                ? $"{{\"method\": \"ServiceGeneric\",\"step\":0,\"params\": {{\"amount\": \"{String.Format("{0:F2}", (double)(value.amount / 100.0))}\", \"param\": \"{value.amountOfParts}\", \"srvNum\": \"046\", \"merchantId\": \"{EscapeJson(Convert.ToString(value.merchant_id))}\"}}}}\0"
+                ? $"{{\"method\": \"ServiceGeneric\",\"step\":0,\"params\": {{\"amount\": \"{String.Format(CultureInfo.InvariantCulture, "{0:F2}", (double)(value.amount / 100.0))}\", \"param\": \"{value.amountOfParts}\", \"srvNum\": \"046\", \"merchantId\": \"{EscapeJson(Convert.ToString(value.merchant_id))}\"}}}}\0"
                     : "{" +
                     "\"method\":\"Purchase\"," +
                     "\"step\":0," +
                     "\"params\": {" +
-                        "\"amount\": \"" + String.Format("{0:F2}", (double)(value.amount / 100.0)) + "\"," +
+                        "\"amount\": \"" + String.Format(CultureInfo.InvariantCulture, "{0:F2}", (double)(value.amount / 100.0)) + "\"," +
                         "\"discount\": \"\"," +
                         "\"merchantId\": \"" + EscapeJson(Convert.ToString(value.merchant_id)) + "\"," +
                         "\"facepay\": \"false\"" +
@@ -1020,7 +1020,7 @@ namespace POSServer.POSTerminals
                     "\"method\":\"WithdrawalPartly\"," +
                     "\"step\":0," +
                     "\"params\": {" +
-                        "\"amount\": \"" + String.Format("{0:F2}", (double)(value.amount / 100.0)) + "\"," +
+                        "\"amount\": \"" + String.Format(CultureInfo.InvariantCulture, "{0:F2}", (double)(value.amount / 100.0)) + "\"," +
                         "\"invoiceNumber\": \"" + EscapeJson(value.invoicenum) + "\"" +
                     "}" +
                 "}\0"
@@ -1035,8 +1035,8 @@ namespace POSServer.POSTerminals
                     "\"method\":\"Refund\"," +
                     "\"step\":0," +
                     "\"params\": {" +
-                        "\"amount\": \"" + String.Format("{0:F2}", (double)(value.amount / 100.0)) + "\"," +
-                        "\"discount\": \"" + String.Format("{0:F2}", (double)(value.discount / 100.0)) + "\"," +
+                        "\"amount\": \"" + String.Format(CultureInfo.InvariantCulture, "{0:F2}", (double)(value.amount / 100.0)) + "\"," +
+                        "\"discount\": \"" + String.Format(CultureInfo.InvariantCulture, "{0:F2}", (double)(value.discount / 100.0)) + "\"," +
                         "\"merchantId\": \"" + EscapeJson(Convert.ToString(value.merchant_id)) + "\"," +
                         "\"rrn\": \"" + EscapeJson(value.rrn) + "\"" +
                     "}" +
@@ -1143,8 +1143,8 @@ namespace POSServer.POSTerminals
                     "\"method\":\"Refund\"," +
                     "\"step\":0," +
                     "\"params\": {" +
-                        "\"amount\": \"" + String.Format("{0:F2}", (double)(value.amount / 100.0)) + "\"," +
-                        "\"discount\": \"" + String.Format("{0:F2}", (double)(value.discount / 100.0)) + "\"," +
+                        "\"amount\": \"" + String.Format(CultureInfo.InvariantCulture, "{0:F2}", (double)(value.amount / 100.0)) + "\"," +
+                        "\"discount\": \"" + String.Format(CultureInfo.InvariantCulture, "{0:F2}", (double)(value.discount / 100.0)) + "\"," +
                         "\"merchantId\": \"" + EscapeJson(Convert.ToString(value.merchant_id)) + "\"," +
                         "\"rrn\": \"" + EscapeJson(value.rrn) + "\"" +
                     "}" +

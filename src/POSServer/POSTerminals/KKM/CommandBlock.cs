@@ -119,6 +119,7 @@ namespace POSServer.POSTerminals.KKM
         public CommandBlock(DeviceDTO deviceDTO, TcpClient client, bool needReconnect = false, ILogger parentLogger = null)
         {
             _deviceDTO = deviceDTO;
+            _properties = deviceDTO?.properties;
             _needReconnect = needReconnect;
             logger = parentLogger;
             _device = new DeviceTransport(client, true, logger);
@@ -976,7 +977,7 @@ namespace POSServer.POSTerminals.KKM
 
                                 // terminal_info is rebuilt on every pass, so it reflects the tags
                                 // seen so far.
-                                if (!string.IsNullOrWhiteSpace(tid_list))
+                                if (!string.IsNullOrWhiteSpace(tid_list) || !string.IsNullOrWhiteSpace(terminal_ids))
                                 {
                                     responseDTO.terminal_info = tid_list;
                                 }
