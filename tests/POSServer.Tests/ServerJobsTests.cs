@@ -133,6 +133,9 @@ namespace POSServer.Tests
             Assert.Equal(HttpStatusCode.OK, status);
             Assert.Equal(1234, (int)reply["result"]["amount"]);
             Assert.Equal("000011112222", (string)reply["result"]["rrn"]);
+            // An error reply with no params keeps the terminal's text.
+            Assert.Equal("Card blocked", (string)Send(HttpMethod.Post, "/api/testprotocol/PrivatJSON",
+                "{\"method\":\"ServiceMessage\",\"step\":0,\"error\":true,\"errorDescription\":\"Card blocked\"}").body["error"]);
         }
     }
 

@@ -102,6 +102,8 @@ namespace POSServer.POSTerminals
                             }
                             else
                             {
+                                // The sale was not confirmed, so it is reported as a failure.
+                                resultValue.success = false;
                                 TerminalStatuses terminalStatusCode = this.getStatusCode();
 
                                 if (terminalStatusCode == TerminalStatuses.Unknown)

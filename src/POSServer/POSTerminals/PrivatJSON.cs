@@ -670,7 +670,9 @@ namespace POSServer.POSTerminals
                     }
                 }
 
-                if (isServiceMessage)
+                // An error reply without params keeps the terminal's error text, as a transaction
+                // reply does.
+                if (isServiceMessage && root.@params != null)
                 {
                     // A ServiceMessage without msgType throws KeyNotFoundException here. The outer
                     // catch turns that into a failed BaseResponseDTO and a false return.
