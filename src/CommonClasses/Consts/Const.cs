@@ -3,11 +3,11 @@ using System.Collections.Generic;
 
 namespace CommonClasses.Consts
 {
-    public class Const<TypeConst, TValue> where TypeConst : struct, Enum
+    public class Const<TKey, TValue> where TKey : struct, Enum
     {
-        private readonly Dictionary<TypeConst, TValue> _values = new Dictionary<TypeConst, TValue>();
+        private readonly Dictionary<TKey, TValue> _values = new Dictionary<TKey, TValue>();
 
-        public TValue this[TypeConst key]
+        public TValue this[TKey key]
         {
             get
             {
@@ -30,7 +30,7 @@ namespace CommonClasses.Consts
         /// <summary>
         /// Throws if the key already exists, unlike the indexer setter, which overwrites.
         /// </summary>
-        public void Add(TypeConst key, TValue value)
+        public void Add(TKey key, TValue value)
         {
             _values.Add(key, value);
         }
@@ -38,7 +38,7 @@ namespace CommonClasses.Consts
         /// <summary>
         /// Unlike the indexer, a missing key throws KeyNotFoundException here.
         /// </summary>
-        public TValue GetValue(TypeConst key)
+        public TValue GetValue(TKey key)
         {
             if (_values.ContainsKey(key))
             {
@@ -73,7 +73,7 @@ namespace CommonClasses.Consts
             }
         }
 
-        public IEnumerator<KeyValuePair<TypeConst, TValue>> GetEnumerator()
+        public IEnumerator<KeyValuePair<TKey, TValue>> GetEnumerator()
         {
             return _values.GetEnumerator();
         }
