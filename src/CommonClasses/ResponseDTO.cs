@@ -286,8 +286,8 @@ namespace CommonClasses
                 return "****";
 
             char[] result = cardNumber.Replace(" ", "").ToCharArray();
-            for (int n_i = 4; n_i < result.Length - 2; n_i++)
-                result[n_i] = '*';
+            for (int i = 4; i < result.Length - 2; i++)
+                result[i] = '*';
             return new string(result);
         }
     }

@@ -30,8 +30,8 @@ namespace CommonClasses
         {
             // GetField looks the member up by its name from ToString. A value that is not a named
             // member, such as a cast integer or a combination of flags, finds no field.
-            PaymentModeAttribute paymentMode1 = (PaymentModeAttribute)Attribute.GetCustomAttribute(value.GetType().GetField(value.ToString()), typeof(PaymentModeAttribute));
-            return (paymentMode1 == null) ? false : paymentMode1.PaymentModes.Contains(paymentMode);
+            PaymentModeAttribute attribute = (PaymentModeAttribute)Attribute.GetCustomAttribute(value.GetType().GetField(value.ToString()), typeof(PaymentModeAttribute));
+            return (attribute == null) ? false : attribute.PaymentModes.Contains(paymentMode);
         }
         /// <summary>
         /// Returns the DescriptionAttribute text for an enum member, or the member name when it has
