@@ -53,19 +53,19 @@ namespace CommonClasses
                 return string.Empty;
             }
 
-            string t = paymentSystemName;
+            string name = paymentSystemName;
 
             // Order matters: "None" comes first, so any input containing "none" maps to None
             // before other names are tried.
             foreach (PaymentSystem payment in Enum.GetValues(typeof(PaymentSystem)))
             {
-                string enumMemberValue = payment.ToString();
+                string memberName = payment.ToString();
 
                 try
                 {
-                    if (t.IndexOf(enumMemberValue, StringComparison.OrdinalIgnoreCase) >= 0)
+                    if (name.IndexOf(memberName, StringComparison.OrdinalIgnoreCase) >= 0)
                     {
-                        t = enumMemberValue;
+                        name = memberName;
                         break;
                     }
                 }
@@ -74,7 +74,7 @@ namespace CommonClasses
 
             }
 
-            return t;
+            return name;
         }
     }
 }
