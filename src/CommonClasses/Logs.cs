@@ -73,7 +73,7 @@ namespace CommonClasses
                 }
             }
             // Collector address used by the LoggingService sink in this overload.
-            string SentryPoint = "https://telemetry.example";
+            string LoggingPoint = "https://telemetry.example";
 
             // Everything from Debug up is recorded; the file rolls daily, caps each file at
             // 1073741824 bytes (1 GiB) and keeps daysFileCountLimit files; shared lets several
@@ -98,7 +98,7 @@ namespace CommonClasses
                              .Enrich.FromLogContext()
                              .Enrich.WithProperty("ClientInfoBase", new ClientInfoBaseDTO(), destructureObjects: true)
                              .WriteTo
-                             .LoggingService(SentryPoint);
+                             .LoggingService(LoggingPoint);
 
             // Console output only for log files whose path contains "pos_" or "scales_", in any
             // case; other logs go to file, Sentry and the collector only.
