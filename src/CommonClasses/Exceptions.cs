@@ -61,9 +61,9 @@ namespace CommonClasses
     public class ExceptionAdditionalData
     {
         /// <summary>
-        /// 9999 is the code used when none is set.
+        /// TerminalStatuses.Exception (9999) is the code used when none is set.
         /// </summary>
-        public int ErrorCode { get; set; } = 9999;
+        public int ErrorCode { get; set; } = TerminalStatuses.Exception.Code();
         public string ErrorMessage { get; set; } = string.Empty;
         public string ErrorDescription { get; set; } = string.Empty;
     }
@@ -73,7 +73,7 @@ namespace CommonClasses
     /// </summary>
     public class ServiceCommandsExceptions : Exception
     {
-        public int ErrorCode { get; private set; } = 9999;
+        public int ErrorCode { get; private set; } = TerminalStatuses.Exception.Code();
         public string ErrorMessage { get; private set; } = string.Empty;
         public string ErrorDescription { get; private set; } = string.Empty;
 
