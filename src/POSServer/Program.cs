@@ -82,29 +82,29 @@ namespace POSServer
         /// </summary>
         private static void Initialize()
         {
-            string striPath = (string)settings.Consts[TypeConst.pathLogs];
-            string levelSendSentry = "https://<sentry-public-key>@sentry.example/17";
+            string pathLogs = (string)settings.Consts[TypeConst.pathLogs];
+            string linkSendSentry = "https://<sentry-public-key>@sentry.example/17";
             string linkSendLogs = "https://logging-service.example";
 
             // A first logger with a fixed 31-day retention covers the config load, because the
             // real retention is only known once server.json has been read. A logger left by an
             // earlier run (the service start path) is flushed and closed first.
             Log.CloseAndFlush();
-            Log.Logger = (Serilog.ILogger)CommonClasses.Logs.loggerConfiguration("pos_.log", 31, levelSendSentry, linkSendLogs).CreateLogger();
+            Log.Logger = (Serilog.ILogger)CommonClasses.Logs.loggerConfiguration("pos_.log", 31, linkSendSentry, linkSendLogs).CreateLogger();
 
-            string striPathConfig = (string)settings.Consts[TypeConst.pathConfig];
-            serverConfig = new ServerConfig(Path.Combine(striPathConfig, "server.json"));
+            string pathConfig = (string)settings.Consts[TypeConst.pathConfig];
+            serverConfig = new ServerConfig(Path.Combine(pathConfig, "server.json"));
             // Flushes the bootstrap logger before it is replaced, so nothing written while loading
             // server.json is lost.
             Log.CloseAndFlush();
 
             // The logger is rebuilt with the retention from server.json, which is limitDaysLogs
             // days instead of the fixed 31.
-            Log.Logger = (Serilog.ILogger)CommonClasses.Logs.loggerConfiguration("pos_.log", (int)serverConfig.limitDaysLogs, levelSendSentry, linkSendLogs).CreateLogger();
+            Log.Logger = (Serilog.ILogger)CommonClasses.Logs.loggerConfiguration("pos_.log", (int)serverConfig.limitDaysLogs, linkSendSentry, linkSendLogs).CreateLogger();
 
 			CommonClasses.Logs.StartDeleteLogs((string)settings.Consts[TypeConst.pathLogs], "pos_*_*.log", DateTime.Now.Date.AddDays((int)(UInt32.MaxValue * serverConfig.limitDaysLogs)));
 
-			string pathPOSConfig = Path.Combine(striPathConfig, "config.json");
+			string pathPOSConfig = Path.Combine(pathConfig, "config.json");
             // With no config.json, an empty configuration is used and remembers the target path,
             // so a later save writes the file there.
             if (File.Exists(pathPOSConfig))
@@ -119,7 +119,7 @@ namespace POSServer
 
             storage = new DataStorage.DataStorage((string)settings.Consts[TypeConst.pathDB]);
 
-            string pathScaleConfig = Path.Combine(striPathConfig, "scales.cfg");
+            string pathScaleConfig = Path.Combine(pathConfig, "scales.cfg");
             // With no scales.cfg, a default configuration is written to disk first, so the file
             // exists on later starts. A second run (the service start path) replaces the entry.
             if (File.Exists(pathScaleConfig))
