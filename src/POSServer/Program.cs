@@ -90,7 +90,7 @@ namespace POSServer
             // real retention is only known once server.json has been read. A logger left by an
             // earlier run (the service start path) is flushed and closed first.
             Log.CloseAndFlush();
-            Log.Logger = (Serilog.ILogger)CommonClasses.Logs.loggerConfiguration("pos_.log", 31, linkSendSentry, linkSendLogs).CreateLogger();
+            Log.Logger = CommonClasses.Logs.loggerConfiguration("pos_.log", 31, linkSendSentry, linkSendLogs).CreateLogger();
 
             string pathConfig = (string)settings.Consts[TypeConst.pathConfig];
             serverConfig = new ServerConfig(Path.Combine(pathConfig, "server.json"));
@@ -100,9 +100,9 @@ namespace POSServer
 
             // The logger is rebuilt with the retention from server.json, which is limitDaysLogs
             // days instead of the fixed 31.
-            Log.Logger = (Serilog.ILogger)CommonClasses.Logs.loggerConfiguration("pos_.log", (int)serverConfig.limitDaysLogs, linkSendSentry, linkSendLogs).CreateLogger();
+            Log.Logger = CommonClasses.Logs.loggerConfiguration("pos_.log", (int)serverConfig.limitDaysLogs, linkSendSentry, linkSendLogs).CreateLogger();
 
-			CommonClasses.Logs.StartDeleteLogs((string)settings.Consts[TypeConst.pathLogs], "pos_*_*.log", DateTime.Now.Date.AddDays((int)(UInt32.MaxValue * serverConfig.limitDaysLogs)));
+			CommonClasses.Logs.StartDeleteLogs((string)settings.Consts[TypeConst.pathLogs], "pos_*_*.log", DateTime.Now.Date.AddDays(-(int)serverConfig.limitDaysLogs));
 
 			string pathPOSConfig = Path.Combine(pathConfig, "config.json");
             // With no config.json, an empty configuration is used and remembers the target path,
