@@ -26,57 +26,50 @@ namespace POSServer.Controllers
     {
         private bool SetResponse(Result res, ControllerContext controller)
         {
-            bool bResult = true;
-            ControllerContext context = controller;
-            HttpContext response = context.HttpContext;
-            response.Response.ContentType = "application/json";
-            var _str = string.Empty;
+            bool setResponse = true;
+            HttpContext context = controller.HttpContext;
+            context.Response.ContentType = "application/json";
+            var jsonResult = string.Empty;
             try
             {
                 switch (res)
                 {
-                    case Result<BaseResponseDTO> _:
-                        var x1 = res as Result<BaseResponseDTO>;
-                        response.Response.StatusCode = 200;
-                        _str = JsonConvert.SerializeObject(x1.GetData());
+                    case Result<BaseResponseDTO> result:
+                        context.Response.StatusCode = 200;
+                        jsonResult = JsonConvert.SerializeObject(result.GetData());
                         break;
-                    case Result<ResponseDTO> _:
-                       var x2 = res as Result<ResponseDTO>;
-                        response.Response.StatusCode = 200;
-                        _str = JsonConvert.SerializeObject(x2.GetData());
+                    case Result<ResponseDTO> result:
+                        context.Response.StatusCode = 200;
+                        jsonResult = JsonConvert.SerializeObject(result.GetData());
                         break;
-                    case Result<Merchants> _:
-                        var x3 = res as Result<Merchants>;
-                        response.Response.StatusCode = 200;
-                        _str = JsonConvert.SerializeObject(x3.GetData());
+                    case Result<Merchants> result:
+                        context.Response.StatusCode = 200;
+                        jsonResult = JsonConvert.SerializeObject(result.GetData());
                         break;
-                    case Result<CommonClasses.Response.HTTPValidationError> _:
-                        var x4 = res as Result<CommonClasses.Response.HTTPValidationError>;
-                        response.Response.StatusCode = 400;
-                        _str = JsonConvert.SerializeObject(x4.GetData());
+                    case Result<CommonClasses.Response.HTTPValidationError> result:
+                        context.Response.StatusCode = 400;
+                        jsonResult = JsonConvert.SerializeObject(result.GetData());
                         break;
-                    case Result<CommonClasses.Response.ValidationError> _:
-                        var x5 = res as Result<CommonClasses.Response.ValidationError>;
-                        response.Response.StatusCode = 422;
-                        _str = JsonConvert.SerializeObject(x5.GetData());
+                    case Result<CommonClasses.Response.ValidationError> result:
+                        context.Response.StatusCode = 422;
+                        jsonResult = JsonConvert.SerializeObject(result.GetData());
                         break;
-                    case Result<ErrorResponse> _:
-                        var x6 = res as Result<ErrorResponse>;
-                        response.Response.StatusCode = 503;
-                        _str = JsonConvert.SerializeObject(x6.GetData());
+                    case Result<ErrorResponse> result:
+                        context.Response.StatusCode = 503;
+                        jsonResult = JsonConvert.SerializeObject(result.GetData());
                         break;
                     default:
                         if (res != null)
                         {
-                            response.Response.StatusCode = 500;
+                            context.Response.StatusCode = 500;
                         }
-                        _str = JsonConvert.SerializeObject(res);
+                        jsonResult = JsonConvert.SerializeObject(res);
                         break;
                 }
-                if (_str.Equals("null"))
+                if (jsonResult.Equals("null"))
                 {
-                    response.Response.StatusCode = 503;
-                    _str = JsonConvert.SerializeObject(new ErrorResponse
+                    context.Response.StatusCode = 503;
+                    jsonResult = JsonConvert.SerializeObject(new ErrorResponse
                     {
                         success = false,
                         code = TerminalStatuses.Error.Code(),
@@ -88,31 +81,31 @@ namespace POSServer.Controllers
             catch (Exception exception)
             {
                 Log.Fatal(exception.Message ?? "");
-                response.Response.StatusCode = 503;
-                _str = JsonConvert.SerializeObject(new ErrorResponse
+                context.Response.StatusCode = 503;
+                jsonResult = JsonConvert.SerializeObject(new ErrorResponse
                 {
                     success = false,
                     code = TerminalStatuses.Exception.Code(),
                     description = $"{TerminalStatuses.Exception.Description("ua")} => {exception.Message}",
                     error = TerminalStatuses.Exception.DescriptionAdditional("ua"),
                 });
-                bResult = false;
+                setResponse = false;
             }
-            if (!string.IsNullOrEmpty(_str))
+            if (!string.IsNullOrEmpty(jsonResult))
             {
-                byte[] b = Encoding.UTF8.GetBytes(_str);
-                response.Response.Body.Write(b, 0, b.Length);
+                byte[] b = Encoding.UTF8.GetBytes(jsonResult);
+                context.Response.Body.Write(b, 0, b.Length);
             }
-            var x = string.Format("Return: StatusCode {0}; Content > {1}", response.Response.StatusCode, _str);
-            if (response.Response.StatusCode == 200)
+            var msg = string.Format("Return: StatusCode {0}; Content > {1}", context.Response.StatusCode, jsonResult);
+            if (context.Response.StatusCode == 200)
             {
-                Log.Information(x);
+                Log.Information(msg);
             }
             else
             {
-                Log.Error(x);
+                Log.Error(msg);
             }
-            return bResult;
+            return setResponse;
         }
 
         [HttpGet("/api/test")]
