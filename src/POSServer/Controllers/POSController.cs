@@ -182,8 +182,8 @@ namespace POSServer.Controllers
         public async Task testprotocol(ProtocolType protocol, [FromBody] dynamic protocolData)
         {
             Log.Information($"{HttpContext.Request.Method} {HttpContext.Request.Scheme}://{HttpContext.Request.Host}{HttpContext.Request.Path}");
-            Result a = new POSTerminals.PrivatJSON(null).VerificationResponse(protocolData.ToString());
-            await PrepareData.SetResponse(a, HttpContext);
+            Result result = new POSTerminals.PrivatJSON(null).VerificationResponse(protocolData.ToString());
+            await PrepareData.SetResponse(result, HttpContext);
         }
 
         [HttpGet("/api/GetInfo/{id}")]
@@ -298,7 +298,7 @@ namespace POSServer.Controllers
                 e.ErrorType = "POS terminal";
                 return NotFound(e);
             }
-            var _str = JsonConvert.SerializeObject(result, Newtonsoft.Json.Formatting.None, new JsonSerializerSettings
+            var jsonResult = JsonConvert.SerializeObject(result, Newtonsoft.Json.Formatting.None, new JsonSerializerSettings
             {
                 Converters = new List<JsonConverter> { new StringEnumConverter() } // pass out enum values as string
             });
@@ -415,16 +415,16 @@ namespace POSServer.Controllers
                 }
                 else
                 {
-                    var params1 = new DeviceDTO()
+                    var device = new DeviceDTO()
                     {
                         id = "",
                         name = "",
                         protocol = protocol,
                     };
                     Result result;
-                    if (ConnectParams.SetConnectParams(params1, jsonElement))
+                    if (ConnectParams.SetConnectParams(device, jsonElement))
                     {
-                        result = ServiceCommand.GetTerminalInfo(params1);
+                        result = ServiceCommand.GetTerminalInfo(device);
                     }
                     else
                     {
@@ -536,16 +536,16 @@ namespace POSServer.Controllers
                 }
                 else
                 {
-                    var params_ = new DeviceDTO()
+                    var device = new DeviceDTO()
                     {
                         id = "",
                         name = "",
                         type = bank,
                         protocol = protocol,
                     };
-                    if (ConnectParams.SetConnectParams(params_, jsonElement))
+                    if (ConnectParams.SetConnectParams(device, jsonElement))
                     {
-                        await PrepareData.SetResponse(ServiceCommand.GetMerchants(params_), HttpContext);
+                        await PrepareData.SetResponse(ServiceCommand.GetMerchants(device), HttpContext);
                     }
                     else
                     {
@@ -589,10 +589,10 @@ namespace POSServer.Controllers
             }
             else
             {
-                var params_ = new DeviceDTO()
+                var device = new DeviceDTO()
                 {
                 };
-                var result = ServiceCommand.DeviceRegister(params_);
+                var result = ServiceCommand.DeviceRegister(device);
                 if (!result.Success)
                 {
                     context.Response.StatusCode = 422;
@@ -619,11 +619,11 @@ namespace POSServer.Controllers
             {
                 return StatusCode(422, result);
             }
-            var _str = JsonConvert.SerializeObject(deviceDTO, Newtonsoft.Json.Formatting.None, new JsonSerializerSettings
+            var jsonResult = JsonConvert.SerializeObject(deviceDTO, Newtonsoft.Json.Formatting.None, new JsonSerializerSettings
             {
                 Converters = new List<JsonConverter> { new StringEnumConverter() } // pass out enum values as string
             });
-            return Content(_str, "application/json");
+            return Content(jsonResult, "application/json");
         }
 
         [HttpDelete("/api/[controller]/devices/{device_id}")]
@@ -806,7 +806,6 @@ namespace POSServer.Controllers
                             error = $"{TerminalStatuses.ArgumentError.DescriptionAdditional("ua")}",
                         });
                     }
-                    context = ControllerContext.HttpContext;
                     await PrepareData.SetResponse(result, context);
                 }
             }
