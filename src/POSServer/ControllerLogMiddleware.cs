@@ -45,11 +45,11 @@ namespace POSServer
             var routerData = context.GetRouteData();
             // Requests with no controller route value log under the "server" folder.
             string controller = routerData?.Values["controller"]?.ToString() ?? "server";
-            string deviceId = GenerateConnectionId();
+            string connectionId = GenerateConnectionId();
             // The same ID is stored both in HttpContext.Items and in ConnectionContext, so either
             // can be used to read it.
-            context.Items["ConnectionId"] = deviceId;
-            CommonClasses.ConnectionContext.ConnectionId = deviceId;
+            context.Items["ConnectionId"] = connectionId;
+            CommonClasses.ConnectionContext.ConnectionId = connectionId;
             CommonClasses.ConnectionContext.DeviceId = routerData?.Values["device_id"]?.ToString();
             // Each controller gets a lower-cased subfolder under RootPathToLogs. This must be set
             // before _next runs so that downstream logs land there.
