@@ -10,7 +10,7 @@ namespace POSServer.AnaliticServices
         /// </summary>
         public static DeviceDTOExtended GetTerminalInfo(this DeviceDTO deviceDTO, bool isDelete = false)
         {
-            DeviceDTOExtended get = new DeviceDTOExtended() {
+            DeviceDTOExtended info = new DeviceDTOExtended() {
                 device_id = deviceDTO.id,
                 name = deviceDTO.name,
                 model = deviceDTO.model.ToString(),
@@ -24,21 +24,21 @@ namespace POSServer.AnaliticServices
             // TCP is LAN/WiFi, and both RS232 variants are USB/COM.
             switch (deviceDTO.properties)
             {
-                case TCPConnectPropertiesPOS tCPConnectPropertiesPOS:
-                    get.connection_type = "LAN/WiFi";
+                case TCPConnectPropertiesPOS _:
+                    info.connection_type = "LAN/WiFi";
                     break;
-                case RS232ConnectPropertiesPOS rS232ConnectPropertiesPOS:
-                    get.connection_type = "USB/COM";
+                case RS232ConnectPropertiesPOS _:
+                    info.connection_type = "USB/COM";
                     break;
-                case LinuxRS232ConnectPropertiesPOS linuxRS232ConnectPropertiesPOS:
-                    get.connection_type = "USB/COM";
+                case LinuxRS232ConnectPropertiesPOS _:
+                    info.connection_type = "USB/COM";
                     break;
                 default:
-                    get.connection_type = "unknown";
+                    info.connection_type = "unknown";
                     break;
             }
 
-            return get;
+            return info;
         }
     }
 
