@@ -1,5 +1,7 @@
 using CommonClasses;
+using Newtonsoft.Json;
 using POSServer.DataStorage;
+using System;
 
 namespace POSServer.AnaliticServices
 {
@@ -15,8 +17,8 @@ namespace POSServer.AnaliticServices
     {
         public string client_id;
 
-        [global::Newtonsoft.Json.JsonProperty(Required = global::Newtonsoft.Json.Required.Default,
-                  DefaultValueHandling = global::Newtonsoft.Json.DefaultValueHandling.Ignore)]
+        [JsonProperty(Required = Required.Default,
+                  DefaultValueHandling = DefaultValueHandling.Ignore)]
         public ClientInfoDTO client_info;
 
         public long event_date;
@@ -26,7 +28,7 @@ namespace POSServer.AnaliticServices
         public LoggingBaseDTO() {
             // The Unix time in milliseconds is multiplied by 1000, so event_date is in
             // microseconds; for example 1700000000000 ms becomes 1700000000000000.
-            event_date = global::System.DateTimeOffset.Now.ToUnixTimeMilliseconds() * 1000;
+            event_date = DateTimeOffset.Now.ToUnixTimeMilliseconds() * 1000;
         }
 
         public LoggingBaseDTO(string clientId) : this()
@@ -41,11 +43,11 @@ namespace POSServer.AnaliticServices
 
         public LoggingAnaliticsDTO(string clientId) : base(clientId) { }
 
-        [global::Newtonsoft.Json.JsonProperty(Required = global::Newtonsoft.Json.Required.Default,
-                  DefaultValueHandling = global::Newtonsoft.Json.DefaultValueHandling.Ignore)]
+        [JsonProperty(Required = Required.Default,
+                  DefaultValueHandling = DefaultValueHandling.Ignore)]
         public BankTransactionDTO bank_transaction;
-        [global::Newtonsoft.Json.JsonProperty(Required = global::Newtonsoft.Json.Required.Default,
-                  DefaultValueHandling = global::Newtonsoft.Json.DefaultValueHandling.Ignore)]
+        [JsonProperty(Required = Required.Default,
+                  DefaultValueHandling = DefaultValueHandling.Ignore)]
         public DeviceDTOExtended[] devices;
     }
 
