@@ -10,6 +10,7 @@ using Newtonsoft.Json.Serialization;
 using Newtonsoft.Json.Converters;
 using CommonClasses.SwaggerSchemas.Devices.POS;
 using POSServer.DataStorage;
+using POSServer.Interface;
 using CommonClasses.SwaggerSchemas.Devices.Scales;
 using CommonClasses.SwaggerSchemas.MappingDeviceInfoCreate;
 using CommonClasses.SwaggerSchemas.Drivers.Protocol;
@@ -152,7 +153,7 @@ namespace POSServer.Controllers
                                 ErrorResponse br = new ErrorResponse()
                                 {
                                     success = false,
-                                    code = r.ErrorCode ?? 9999,
+                                    code = r.ErrorCode ?? TerminalStatuses.Exception.Code(),
                                     description = r.Error
                                 };
                                 context.Response.StatusCode = 404;
