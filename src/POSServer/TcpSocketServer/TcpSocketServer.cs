@@ -49,17 +49,13 @@ namespace POSServer.TcpSocketServer
 
         private async Task HandleClientAsync(TcpClient client)
         {
-            Console.Log(string.Format("Incoming connection request..."), LogType.Info);
+            Console.Log("Incoming connection request...", LogType.Info);
 
-            // This buffer is not used anywhere in the method.
-            byte[] buffer = new byte[1024];
-            
             // A remote endpoint that is not an IPEndPoint skips identification and goes straight
             // to closing.
             if(client.Client.RemoteEndPoint is IPEndPoint remoteIpEndPoint)
             {
                 string ip = remoteIpEndPoint.Address.ToString();
-                string devId = string.Empty;
                 
                 SocketDeviceClients.SocketDevice socketDevice = new SocketDeviceClients.SocketDevice()
                 { IP = ip, Port = remoteIpEndPoint.Port, Client = client };
@@ -81,7 +77,7 @@ namespace POSServer.TcpSocketServer
                         {
                             Program.socketDeviceClients.Add(socketDevice);
 
-                            Console.Log($"Connected POS device '{socketDevice.IP}:{socketDevice.Port}', protocol '{socketDevice.ProtocolType.ToString()}'", LogType.Info);
+                            Console.Log($"Connected POS device '{socketDevice.IP}:{socketDevice.Port}', protocol '{socketDevice.ProtocolType}'", LogType.Info);
                         }
                     }
                     #endregion

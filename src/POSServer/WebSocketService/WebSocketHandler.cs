@@ -73,7 +73,7 @@ namespace POSServer.WebSocketService
 
                     Log.Information($"Return : {message}");
 
-                    Log.Information("HEX : " + BitConverter.ToString(Enumerable.Take(mess, mess.Length).ToArray()));
+                    Log.Information("HEX : " + BitConverter.ToString(mess));
 
                 } catch (Exception ex)
                 {
