@@ -118,7 +118,7 @@ namespace POSServer
                 }
                 // StringEnumConverter writes enums as names, which lets LoadConfig read them back
                 // by name.
-                string json = JsonConvert.SerializeObject(list, Formatting.None, new JsonSerializerSettings { Converters = new List<JsonConverter> { new StringEnumConverter() } }); ;
+                string json = JsonConvert.SerializeObject(list, Formatting.None, new JsonSerializerSettings { Converters = new List<JsonConverter> { new StringEnumConverter() } });
 
                 using (StreamWriter sw = new StreamWriter(fileConfig))
                 {

@@ -44,7 +44,7 @@ namespace POSServer
             // The decoded text must be valid JSON for BaseResponseDTO. Any edit to the hex must
             // keep both the JSON syntax and the UTF-8 byte sequences intact, or deserialization
             // will fail here.
-            return Result.Ok(JsonConvert.DeserializeObject<BaseResponseDTO>(HexToString((answer))));
+            return Result.Ok(JsonConvert.DeserializeObject<BaseResponseDTO>(HexToString(answer)));
 
         }
     }

@@ -82,7 +82,7 @@ namespace POSServer.Controllers
                 string controller = (string)routeData.Values["controller"];
                 if (controller != null)
                 {
-                    if (string.Compare(controller, $"POS", StringComparison.OrdinalIgnoreCase) == 0)
+                    if (string.Compare(controller, "POS", StringComparison.OrdinalIgnoreCase) == 0)
                     {
                         string action = (string)routeData.Values["action"];
 
