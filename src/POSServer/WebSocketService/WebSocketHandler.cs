@@ -551,11 +551,11 @@ namespace POSServer.WebSocketService
                 {
                     if (execution.isDataReading)
                     {
-                        var AckMessage = execution.bodyData;
+                        var ackMessage = execution.bodyData;
 
-                        if (AckMessage != null)
+                        if (ackMessage != null)
                         {
-                            if (AckMessage.type_ack == TypeAck.Delivery)
+                            if (ackMessage.type_ack == TypeAck.Delivery)
                             {
                                 responseAck.TrySetResult(true);
                             }
@@ -644,11 +644,11 @@ namespace POSServer.WebSocketService
                 {
                     if (execution.isDataReading)
                     {
-                        var AckMessage = execution.bodyData;
+                        var ackMessage = execution.bodyData;
 
-                        if (AckMessage != null)
+                        if (ackMessage != null)
                         {
-                            if (AckMessage.type_ack == TypeAck.Delivery)
+                            if (ackMessage.type_ack == TypeAck.Delivery)
                             {
                                 responseAck.TrySetResult(true);
                             }
