@@ -551,7 +551,7 @@ namespace POSServer.POSTerminals.KKM
                 if (readBuffer.Length == 0)
                     return null;
 
-                return readBuffer[0] == 0x06;
+                return readBuffer[0] == (byte)TypeData.ACK;
             }
             catch (OperationCanceledException ex)
             {
@@ -786,7 +786,7 @@ namespace POSServer.POSTerminals.KKM
             logger?.Information(BitConverter.ToString(Encoding.GetEncoding(1251).GetBytes(cmd.GetSymbol().ToString())));
 
             StringBuilder stringBuilder = new StringBuilder(
-                $"{(byte)0x02}" +
+                $"{(byte)TypeData.STX}" +
                 $"{TAG.OPER.GetOperation()}" +
                 $"{(byte)0x3D}" +
                 $"{cmd.GetSymbol()}");
@@ -853,7 +853,7 @@ namespace POSServer.POSTerminals.KKM
                     bool? ack = Processing_ReadPacket(operationTimeOut: timeout);
 
                     // The terminal must answer with a packet whose first byte is 0x06.
-                    if (!ack.HasValue || !ack.Value || readBuffer[0] != 0x06)
+                    if (!ack.HasValue || !ack.Value || readBuffer[0] != (byte)TypeData.ACK)
                         throw TerminalStatuses.ValueIsNullOrEmpty.GetServiceCommandException($"Error waiting for ACK code.");
 
                     if (cmd.IsWaitSecondPacket())
@@ -1113,7 +1113,7 @@ namespace POSServer.POSTerminals.KKM
                         stringValue = Encoding.GetEncoding(1251).GetString(data, offset, tagSize);
                         break;
                     default:
-                        offsetBeforeFS = Array.IndexOf(data, (byte)28, offset, dataLength - offset);
+                        offsetBeforeFS = Array.IndexOf(data, (byte)TypeData.FS, offset, dataLength - offset);
                         tagSize = (offsetBeforeFS < 0 ? dataLength : offsetBeforeFS) - offset;
                         stringValue = Encoding.GetEncoding(1251).GetString(data, offset, tagSize);
                         break;
@@ -1136,7 +1136,7 @@ namespace POSServer.POSTerminals.KKM
                 // the field size or the framing is off, and the packet is rejected.
                 if (offset < dataLength)
                 {
-                    if (data[offset] != (byte)28)
+                    if (data[offset] != (byte)TypeData.FS)
                         throw TerminalStatuses.DataPacketError.GetServiceCommandException();
                     offset += 1;
                 }
