@@ -165,8 +165,7 @@ namespace POSServer.POSTerminals.KKM
                     object carrierDetectHolding;
                     if (_device.GetParameter("CDHolding", out carrierDetectHolding) && carrierDetectHolding is bool)
                     {
-                        bool _CD = (bool)carrierDetectHolding;
-                        state = _CD;
+                        state = (bool)carrierDetectHolding;
                     }
                     break;
                 case SerialPinChange.CtsChanged:
@@ -174,8 +173,7 @@ namespace POSServer.POSTerminals.KKM
                     object clearToSendHolding;
                     if (_device.GetParameter("CtsHolding", out clearToSendHolding) && clearToSendHolding is bool)
                     {
-                        bool _CTS = (bool)clearToSendHolding;
-                        state = _CTS;
+                        state = (bool)clearToSendHolding;
                     }
                     break;
                 case SerialPinChange.DsrChanged:
@@ -183,8 +181,7 @@ namespace POSServer.POSTerminals.KKM
                     object dataSetReadyHolding;
                     if (_device.GetParameter("DsrHolding", out dataSetReadyHolding) && dataSetReadyHolding is bool)
                     {
-                        bool _DSR = (bool)dataSetReadyHolding;
-                        state = _DSR;
+                        state = (bool)dataSetReadyHolding;
                     }
                     break;
                 case SerialPinChange.Ring:
@@ -735,8 +732,6 @@ namespace POSServer.POSTerminals.KKM
             try
             {
                 // The first body byte is the packet type, so tag parsing starts at offset 1.
-                string stringRsult = Encoding.GetEncoding(1251).GetString(readBuffer, 1, readBuffer.Length - 1);
-
                 responseData = ResultToDictionary(readBuffer.Skip(1).ToArray());
                 logger?.Debug("Processing_Wait_Init_Response responseData > " + JsonConvert.SerializeObject(responseData));
                 // A reply counts as parsed only when it contains a session number tag.
