@@ -792,13 +792,13 @@ namespace POSServer.POSTerminals.KKM
 
             logger?.Information("Command > " + stringBuilder);
 
-            byte[] procIdBytes = Encoding.UTF8.GetBytes(stringBuilder.ToString());
-            byte[] procIdLengthBytes = BitConverter.GetBytes((ushort)procIdBytes.Length);
-            Array.Reverse(procIdLengthBytes, 0, 2);
+            byte[] commandBytes = Encoding.UTF8.GetBytes(stringBuilder.ToString());
+            byte[] commandLengthBytes = BitConverter.GetBytes((ushort)commandBytes.Length);
+            Array.Reverse(commandLengthBytes, 0, 2);
 
             List<byte> writeBuffer = new List<byte>();
-            writeBuffer.AddRange(procIdLengthBytes);
-            writeBuffer.AddRange(procIdBytes);
+            writeBuffer.AddRange(commandLengthBytes);
+            writeBuffer.AddRange(commandBytes);
 
             sessionCommand = SessionCommand.Open;
             try
@@ -1156,7 +1156,7 @@ namespace POSServer.POSTerminals.KKM
                             
             var _result = _response.result;
 
-            string lotec = string.Empty;
+            string serialNumber = string.Empty;
             string model = string.Empty;
             
             try
@@ -1246,7 +1246,7 @@ namespace POSServer.POSTerminals.KKM
 
                     if (string.Equals(key, "terminalSerialNumber", StringComparison.OrdinalIgnoreCase))
                     {
-                        lotec = item.Value as string;
+                        serialNumber = item.Value as string;
                         continue;
                     }
 
@@ -1418,9 +1418,9 @@ namespace POSServer.POSTerminals.KKM
                     _result.terminal_info = string.IsNullOrWhiteSpace(_result.terminal_info) ? ("Model " + model) : _result.terminal_info.Trim() + ", Model " + model;
                 }
 
-                if (!string.IsNullOrWhiteSpace(lotec))
+                if (!string.IsNullOrWhiteSpace(serialNumber))
                 {
-                    _result.terminal_info = string.IsNullOrWhiteSpace(_result.terminal_info) ? ("S/N " + lotec) : _result.terminal_info.Trim() + ", S/N " + lotec;
+                    _result.terminal_info = string.IsNullOrWhiteSpace(_result.terminal_info) ? ("S/N " + serialNumber) : _result.terminal_info.Trim() + ", S/N " + serialNumber;
                 }
                 
                 _response.success = true;
