@@ -124,10 +124,6 @@ namespace POSServer.POSTerminals
                 {
                     return;
                 }
-                else
-                {
-                    var a = response.StatusCode;
-                }
             }
             catch (Exception ex)
             {
@@ -745,10 +741,9 @@ namespace POSServer.POSTerminals
                         // 12345. Digits after the second decimal place are cut off by the cast.
                         if (@paramsData["amount"].Contains(".") || @paramsData["amount"].Contains(","))
                         {
-                            UInt32 temp = (UInt32)(decimal.Parse(@paramsData["amount"].Replace(",", "."),
+                            result.amount = (UInt32)(decimal.Parse(@paramsData["amount"].Replace(",", "."),
                                         NumberStyles.AllowDecimalPoint,
                                         CultureInfo.InvariantCulture) * 100);
-                            result.amount = temp;
                         }
                         else
                         {
@@ -769,10 +764,9 @@ namespace POSServer.POSTerminals
                     {
                         if (@paramsData["discount"].Contains(".") || @paramsData["discount"].Contains(","))
                         {
-                            UInt32 temp = (UInt32)(decimal.Parse(@paramsData["discount"].Replace(",", "."),
+                            result.add_amount = (UInt32)(decimal.Parse(@paramsData["discount"].Replace(",", "."),
                                         NumberStyles.AllowDecimalPoint,
                                         CultureInfo.InvariantCulture) * 100);
-                            result.add_amount = temp;
                         }
                         else
                         {
@@ -865,10 +859,6 @@ namespace POSServer.POSTerminals
                     // The Identify reply is only logged. Every path, including exceptions, returns
                     // PAX_S800.
                     var response = connectManager.GetResponse(connectManager.ExecuteCommand("{\"method\":\"ServiceMessage\",\"step\":0,\"params\": {\"msgType\": \"Identify\"}}\0"));
-                    if (response != null)
-                    {
-                        bool isError = response.error;
-                    }
                     string result;
                     bool boolResult;
                     if (response.@params.TryGetValue("result", out result) &&
@@ -903,14 +893,14 @@ namespace POSServer.POSTerminals
             // plain Purchase. Amounts arrive in minor units and go out with two decimals: 12345
             // becomes "123.45".
             string cmd = ((value.amountOfParts>0)
-                ? $"{{\"method\": \"ServiceGeneric\",\"step\":0,\"params\": {{\"amount\": \"{String.Format(CultureInfo.InvariantCulture, "{0:F2}", (double)(value.amount / 100.0))}\", \"param\": \"{value.amountOfParts}\", \"srvNum\": \"046\", \"merchantId\": \"{EscapeJson(Convert.ToString(value.merchant_id))}\"}}}}\0"
+                ? $"{{\"method\": \"ServiceGeneric\",\"step\":0,\"params\": {{\"amount\": \"{String.Format(CultureInfo.InvariantCulture, "{0:F2}", value.amount / 100.0)}\", \"param\": \"{value.amountOfParts}\", \"srvNum\": \"046\", \"merchantId\": \"{EscapeJson(value.merchant_id)}\"}}}}\0"
                     : "{" +
                     "\"method\":\"Purchase\"," +
                     "\"step\":0," +
                     "\"params\": {" +
-                        "\"amount\": \"" + String.Format(CultureInfo.InvariantCulture, "{0:F2}", (double)(value.amount / 100.0)) + "\"," +
+                        "\"amount\": \"" + String.Format(CultureInfo.InvariantCulture, "{0:F2}", value.amount / 100.0) + "\"," +
                         "\"discount\": \"\"," +
-                        "\"merchantId\": \"" + EscapeJson(Convert.ToString(value.merchant_id)) + "\"," +
+                        "\"merchantId\": \"" + EscapeJson(value.merchant_id) + "\"," +
                         "\"facepay\": \"false\"" +
                     "}" +
                 "}\0");
@@ -1004,8 +994,6 @@ namespace POSServer.POSTerminals
         public override BaseResponseDTO Refund(PerformVoidDTO value)
         {
             Log.Information(string.Format("Start run command \"{0}\"", "Refund"));
-            var resultBaseDTO = new CommonClasses.BaseResponseDTO();
-            resultBaseDTO.result = new CommonClasses.ResponseDTO();
             object responseDTO = null;
             // A 12-character invoice number given without an rrn is treated as the rrn, so the
             // request is sent as Refund.
@@ -1022,7 +1010,7 @@ namespace POSServer.POSTerminals
                     "\"method\":\"WithdrawalPartly\"," +
                     "\"step\":0," +
                     "\"params\": {" +
-                        "\"amount\": \"" + String.Format(CultureInfo.InvariantCulture, "{0:F2}", (double)(value.amount / 100.0)) + "\"," +
+                        "\"amount\": \"" + String.Format(CultureInfo.InvariantCulture, "{0:F2}", value.amount / 100.0) + "\"," +
                         "\"invoiceNumber\": \"" + EscapeJson(value.invoicenum) + "\"" +
                     "}" +
                 "}\0"
@@ -1037,9 +1025,9 @@ namespace POSServer.POSTerminals
                     "\"method\":\"Refund\"," +
                     "\"step\":0," +
                     "\"params\": {" +
-                        "\"amount\": \"" + String.Format(CultureInfo.InvariantCulture, "{0:F2}", (double)(value.amount / 100.0)) + "\"," +
-                        "\"discount\": \"" + String.Format(CultureInfo.InvariantCulture, "{0:F2}", (double)(value.discount / 100.0)) + "\"," +
-                        "\"merchantId\": \"" + EscapeJson(Convert.ToString(value.merchant_id)) + "\"," +
+                        "\"amount\": \"" + String.Format(CultureInfo.InvariantCulture, "{0:F2}", value.amount / 100.0) + "\"," +
+                        "\"discount\": \"" + String.Format(CultureInfo.InvariantCulture, "{0:F2}", value.discount / 100.0) + "\"," +
+                        "\"merchantId\": \"" + EscapeJson(value.merchant_id) + "\"," +
                         "\"rrn\": \"" + EscapeJson(value.rrn) + "\"" +
                     "}" +
                 "}\0";
@@ -1129,8 +1117,6 @@ namespace POSServer.POSTerminals
             // A cancel by invoice number with an amount is partial: Refund sends it as WithdrawalPartly.
             if (string.IsNullOrWhiteSpace(value.rrn) && value.amount > 0)
                 return Refund(value);
-            var resultBaseDTO = new CommonClasses.BaseResponseDTO();
-            resultBaseDTO.result = new CommonClasses.ResponseDTO();
             object responseDTO = null;
 
             string cmd = (string.IsNullOrWhiteSpace(value.rrn)) ?
@@ -1145,9 +1131,9 @@ namespace POSServer.POSTerminals
                     "\"method\":\"Refund\"," +
                     "\"step\":0," +
                     "\"params\": {" +
-                        "\"amount\": \"" + String.Format(CultureInfo.InvariantCulture, "{0:F2}", (double)(value.amount / 100.0)) + "\"," +
-                        "\"discount\": \"" + String.Format(CultureInfo.InvariantCulture, "{0:F2}", (double)(value.discount / 100.0)) + "\"," +
-                        "\"merchantId\": \"" + EscapeJson(Convert.ToString(value.merchant_id)) + "\"," +
+                        "\"amount\": \"" + String.Format(CultureInfo.InvariantCulture, "{0:F2}", value.amount / 100.0) + "\"," +
+                        "\"discount\": \"" + String.Format(CultureInfo.InvariantCulture, "{0:F2}", value.discount / 100.0) + "\"," +
+                        "\"merchantId\": \"" + EscapeJson(value.merchant_id) + "\"," +
                         "\"rrn\": \"" + EscapeJson(value.rrn) + "\"" +
                     "}" +
                 "}\0";
