@@ -147,10 +147,10 @@ namespace POSServer.POSTerminals
                 }
                 //ждем ответ
                 Log.Information("Start read data from terminal");
-                bool flag = true;
+                bool waitingForReply = true;
                 // Loops until a chunk ends in a null byte; a Read returning 0 (the terminal closed
                 // the connection) ends it too, and a timeout exception breaks it.
-                while(flag)
+                while(waitingForReply)
                 {
                     try
                     {
@@ -162,13 +162,13 @@ namespace POSServer.POSTerminals
                             // middle of a chunk does not end the reply.
                             if (data[count - 1] == '\0')
                             {
-                                flag = false;
+                                waitingForReply = false;
                             }
                             Log.Information("Data > HEX : " + BitConverter.ToString(data, 0, count));
                         }
                         else
                         {
-                            flag = false;
+                            waitingForReply = false;
                         }
                     }
                     catch(Exception ex)

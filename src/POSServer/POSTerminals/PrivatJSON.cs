@@ -180,7 +180,7 @@ namespace POSServer.POSTerminals
                             {
                                 stream.ReadTimeout = 175000;
                                 stream.WriteTimeout = 55000;
-                                bool isRecvMessageFull = true;
+                                bool waitingForReply = true;
                                 // Pause before writing. The terminal needs time between commands:
                                 // 1000 ms by default, 3000 ms for the models listed in the
                                 // constructor.
@@ -196,7 +196,7 @@ namespace POSServer.POSTerminals
                                 buf = new byte[102400];
                                 Log.Information("Start read data from TCP/IP");
                                 var start = DateTime.Now;
-                                while (isRecvMessageFull)
+                                while (waitingForReply)
                                 {
                                     var socketBufferSize = client.Available;
                                     if (socketBufferSize > 0)
@@ -205,11 +205,11 @@ namespace POSServer.POSTerminals
                                         // Read returns at once instead of blocking until
                                         // ReadTimeout.
                                         var canReadStreamSize = Math.Min(socketBufferSize, buf.Length);
-                                        var readStream = stream.Read(buf, 0, canReadStreamSize);
+                                        var readBytes = stream.Read(buf, 0, canReadStreamSize);
 
-                                        if (readStream > 0)
+                                        if (readBytes > 0)
                                         {
-                                            dataBuffer.Write(buf, 0, readStream);
+                                            dataBuffer.Write(buf, 0, readBytes);
 
                                             // A reply is complete only when the last byte received
                                             // so far is 0; the terminal ends every JSON message
@@ -217,9 +217,9 @@ namespace POSServer.POSTerminals
                                             // loop reading.
                                             if (dataBuffer.GetBuffer()[dataBuffer.Length - 1] == 0)
                                             {
-                                                isRecvMessageFull = false;
+                                                waitingForReply = false;
                                             }
-                                            Log.Information("Data > HEX : " + BitConverter.ToString(buf.Take(readStream).ToArray()));
+                                            Log.Information("Data > HEX : " + BitConverter.ToString(buf.Take(readBytes).ToArray()));
                                         }
                                     }
                                     else if (((DateTime.Now - start).TotalSeconds > 180))
@@ -251,8 +251,8 @@ namespace POSServer.POSTerminals
                                     // The trailing NUL is dropped before decoding so the JSON
                                     // parser does not see it. If the read stopped on the timeout
                                     // without a NUL, the whole buffer is kept.
-                                    var dl = (buf[dataBuffer.Length - 1] == 0) ? (dataBuffer.Length - 1) : dataBuffer.Length;
-                                    ResponseData = Encoding.UTF8.GetString(buf, 0, (int)dl);
+                                    var dataLength = (buf[dataBuffer.Length - 1] == 0) ? (dataBuffer.Length - 1) : dataBuffer.Length;
+                                    ResponseData = Encoding.UTF8.GetString(buf, 0, (int)dataLength);
                                 }
                                 catch (Exception ex)
                                 {
@@ -294,10 +294,10 @@ namespace POSServer.POSTerminals
             {
                 byte[] buffer = new byte[102400];
 
-                bool isRecvMessageFull = true;
+                bool waitingForReply = true;
 
                 Log.Information("Start read data from COM port");
-                while (isRecvMessageFull)
+                while (waitingForReply)
                 {
                     int readBytes = client.Read(buffer, 0, buffer.Length);
                     Log.Information("Read " + readBytes + " bytes");
@@ -307,17 +307,17 @@ namespace POSServer.POSTerminals
 
                         if (dataBuffer.GetBuffer()[dataBuffer.Length - 1] == 0)
                         {
-                            isRecvMessageFull = false;
+                            waitingForReply = false;
                         }
                         Log.Information("Data > HEX : " + BitConverter.ToString(buffer.Take(readBytes).ToArray()));
                      }
                     else
                     {
                         Log.Information("Read data " + Encoding.UTF8.GetString(dataBuffer.GetBuffer(), 0, (int)dataBuffer.Length - 1));
-                        isRecvMessageFull = false;
+                        waitingForReply = false;
                     }
 
-                    if (!isRecvMessageFull)
+                    if (!waitingForReply)
                     {
                         // The buffer can hold several NUL-separated messages, so each piece is
                         // parsed on its own.
@@ -398,7 +398,7 @@ namespace POSServer.POSTerminals
                 try
                 {
                     Thread.Sleep(waitTimeNextCommand);
-                    bool isRecvMessageFull = true;
+                    bool waitingForReply = true;
                     byte[] cmd_buf = Encoding.ASCII.GetBytes(cmd + (cmd.EndsWith("\0") ? "" : "\0"));
                     Log.Information("Write data > \"" + Encoding.ASCII.GetString(cmd_buf) + "\"");
                     serialPort.Write(cmd_buf, 0, cmd_buf.Length);
@@ -409,7 +409,7 @@ namespace POSServer.POSTerminals
                     // before the blocking reads begin.
                     Thread.Sleep(waitTimeNextCommand);
                     Log.Information("Start read data from COM port");
-                    while (isRecvMessageFull)
+                    while (waitingForReply)
                     {
                         // Read blocks up to ReadTimeout (180 s via _readTimeOut). On a timeout it
                         // throws TimeoutException, which the catch below turns into a false
@@ -425,7 +425,7 @@ namespace POSServer.POSTerminals
                                 // ResponseData is set only once the terminating NUL arrives; a
                                 // partial reply leaves it empty.
                                 ResponseData = Encoding.UTF8.GetString(dataBuffer.GetBuffer(), 0, (int)dataBuffer.Length - 1);
-                                isRecvMessageFull = false;
+                                waitingForReply = false;
                             }
                             Log.Information("Data > HEX : " + BitConverter.ToString(buffer.Take(readBytes).ToArray()));
                         }
@@ -677,7 +677,7 @@ namespace POSServer.POSTerminals
                         case "getMaskList":
                         case "getMerchantList":
                             responseDTO = new List<Merchant>();
-                            var merchantGiven = GetReservedMerchants();
+                            var reservedMerchants = GetReservedMerchants();
                             foreach (var item in @paramsData)
                             {
                                 if (item.Key.Equals("msgType")) continue;
@@ -687,7 +687,7 @@ namespace POSServer.POSTerminals
                                     // Merchant ids that match the reserved service list get the
                                     // local service name instead of the one the terminal sent.
                                     // Other ids keep the terminal's name.
-                                    var merchantName = merchantGiven.FirstOrDefault(s => s.id == item.Key)?.name;
+                                    var merchantName = reservedMerchants.FirstOrDefault(s => s.id == item.Key)?.name;
                                     if (!string.IsNullOrWhiteSpace(merchantName))
                                     {
                                         name = merchantName;
@@ -1180,7 +1180,7 @@ namespace POSServer.POSTerminals
                     buf = new byte[10240];
                     MemoryStream dataBuffer = new MemoryStream();
                     int readBytes = 0;
-                    bool isRecvMessageFull = true;
+                    bool waitingForReply = true;
                     Thread.Sleep(waitTimeNextCommand);
                     Log.Information("Start read data from COM port");
                     TimeSpan receiveTimeout = TimeSpan.FromMilliseconds(client.ReadTimeout);
@@ -1188,7 +1188,7 @@ namespace POSServer.POSTerminals
                     sw.Start();
                     // The loop is bounded by the port's ReadTimeout and polls BytesToRead, so it
                     // never blocks in Read.
-                    while (isRecvMessageFull && sw.Elapsed <= receiveTimeout)
+                    while (waitingForReply && sw.Elapsed <= receiveTimeout)
                     {
                         readBytes = client.BytesToRead;
                         if (readBytes > 0)
@@ -1200,7 +1200,7 @@ namespace POSServer.POSTerminals
                             if (dataBuffer.GetBuffer()[dataBuffer.Length - 1] == 0)
                             {
                                 ResponseData = Encoding.UTF8.GetString(dataBuffer.GetBuffer(), 0, (int)dataBuffer.Length - 1);
-                                isRecvMessageFull = false;
+                                waitingForReply = false;
                             }
                             Log.Information("Read data " + Encoding.UTF8.GetString(dataBuffer.GetBuffer(), 0, (int)dataBuffer.Length - 1));
                         }
@@ -1417,9 +1417,9 @@ namespace POSServer.POSTerminals
                 buf = new byte[10240];
                 // A single Read takes whatever has arrived, up to 10240 bytes; there is no loop
                 // that waits for the NUL terminator.
-                var canRead = stream.Read(buf, 0, buf.Length);
+                var readBytes = stream.Read(buf, 0, buf.Length);
                 object responseDTO;
-                if (Response(Encoding.UTF8.GetString(buf, 0, canRead), out responseDTO))
+                if (Response(Encoding.UTF8.GetString(buf, 0, readBytes), out responseDTO))
                 {
                     result = (responseDTO as List<Merchant>)?.ToDictionary(m => int.Parse(m.id), m => m.name);
                 }
