@@ -146,49 +146,49 @@ namespace POSServer.POSTerminals
         {
             // GetCurrentMethod gives this base method's name, so the message names the command
             // even when reached through a subclass calling base.
-            string method = System.Reflection.MethodBase.GetCurrentMethod()?.Name; ;
+            string method = System.Reflection.MethodBase.GetCurrentMethod()?.Name;
             Log.Information($"Start run command \"{method}\"");
             throw ExceptionExtension.GetServiceCommandException(TerminalStatuses.MethodIsNotSupported, $"Command \"{method}\" not support.");
         }
         public virtual Result IsDriverInstalled()
         {
-            string method = System.Reflection.MethodBase.GetCurrentMethod()?.Name; ;
+            string method = System.Reflection.MethodBase.GetCurrentMethod()?.Name;
             Log.Information($"Start run command \"{method}\"");
             throw ExceptionExtension.GetServiceCommandException(TerminalStatuses.MethodIsNotSupported, $"Command \"{method}\" not support.");
         }
         public virtual Result DriverProtocolInstall()
         {
-            string method = System.Reflection.MethodBase.GetCurrentMethod()?.Name; ;
+            string method = System.Reflection.MethodBase.GetCurrentMethod()?.Name;
             Log.Information($"Start run command \"{method}\"");
             throw ExceptionExtension.GetServiceCommandException(TerminalStatuses.MethodIsNotSupported, $"Command \"{method}\" not support.");
         }
         public virtual Result Ping()
         {
-            string method = System.Reflection.MethodBase.GetCurrentMethod()?.Name; ;
+            string method = System.Reflection.MethodBase.GetCurrentMethod()?.Name;
             Log.Information($"Start run command \"{method}\"");
             throw ExceptionExtension.GetServiceCommandException(TerminalStatuses.MethodIsNotSupported, $"Command \"{method}\" not support.");
         }
         public virtual BaseResponseDTO GetInfo()
         {
-            string method = System.Reflection.MethodBase.GetCurrentMethod()?.Name; ;
+            string method = System.Reflection.MethodBase.GetCurrentMethod()?.Name;
             Log.Information($"Start run command \"{method}\"");
             throw ExceptionExtension.GetServiceCommandException(TerminalStatuses.MethodIsNotSupported, $"Command \"{method}\" not support.");
         }
         public virtual Result GetTerminalInfo()
         {
-            string method = System.Reflection.MethodBase.GetCurrentMethod()?.Name; ;
+            string method = System.Reflection.MethodBase.GetCurrentMethod()?.Name;
             Log.Information($"Start run command \"{method}\"");
             throw ExceptionExtension.GetServiceCommandException(TerminalStatuses.MethodIsNotSupported, $"Command \"{method}\" not support.");
         }
         public virtual Dictionary<int, string> GetAcquirers()
         {
-            string method = System.Reflection.MethodBase.GetCurrentMethod()?.Name; ;
+            string method = System.Reflection.MethodBase.GetCurrentMethod()?.Name;
             Log.Information($"Start run command \"{method}\"");
             throw ExceptionExtension.GetServiceCommandException(TerminalStatuses.MethodIsNotSupported, $"Command \"{method}\" not support.");
         }
         public virtual Merchants GetMerchants()
         {
-            string method = System.Reflection.MethodBase.GetCurrentMethod()?.Name; ;
+            string method = System.Reflection.MethodBase.GetCurrentMethod()?.Name;
             Log.Information($"Start run command \"{method}\"");
             throw ExceptionExtension.GetServiceCommandException(TerminalStatuses.MethodIsNotSupported, $"Command \"{method}\" not support.");
         }
@@ -197,25 +197,25 @@ namespace POSServer.POSTerminals
         /// </summary>
         public virtual BaseResponseDTO TransactionStatus(uint idTransaction, TransactionType transactionType = TransactionType.Purchase)
         {
-            string method = System.Reflection.MethodBase.GetCurrentMethod()?.Name; ;
+            string method = System.Reflection.MethodBase.GetCurrentMethod()?.Name;
             Log.Information($"Start run command \"{method}\"");
             throw ExceptionExtension.GetServiceCommandException(TerminalStatuses.MethodIsNotSupported, $"Command \"{method}\" not support.");
         }
         public virtual BaseResponseDTO Purchase(PerformPurchaseDTO value)
         {
-            string method = System.Reflection.MethodBase.GetCurrentMethod()?.Name; ;
+            string method = System.Reflection.MethodBase.GetCurrentMethod()?.Name;
             Log.Information($"Start run command \"{method}\"");
             throw ExceptionExtension.GetServiceCommandException(TerminalStatuses.MethodIsNotSupported, $"Command \"{method}\" not support.");
         }
         public virtual BaseResponseDTO Refund(PerformVoidDTO value)
         {
-            string method = System.Reflection.MethodBase.GetCurrentMethod()?.Name; ;
+            string method = System.Reflection.MethodBase.GetCurrentMethod()?.Name;
             Log.Information($"Start run command \"{method}\"");
             throw ExceptionExtension.GetServiceCommandException(TerminalStatuses.MethodIsNotSupported, $"Command \"{method}\" not support.");
         }
         public virtual BaseResponseDTO Void(PerformVoidDTO value)
         {
-            string method = System.Reflection.MethodBase.GetCurrentMethod()?.Name; ;
+            string method = System.Reflection.MethodBase.GetCurrentMethod()?.Name;
             Log.Information($"Start run command \"{method}\"");
             throw ExceptionExtension.GetServiceCommandException(TerminalStatuses.MethodIsNotSupported, $"Command \"{method}\" not support.");
         }
@@ -224,37 +224,37 @@ namespace POSServer.POSTerminals
         /// </summary>
         public virtual BaseResponseDTO GetBatchTotals(string merchant_id = "")
         {
-            string method = System.Reflection.MethodBase.GetCurrentMethod()?.Name; ;
+            string method = System.Reflection.MethodBase.GetCurrentMethod()?.Name;
             Log.Information($"Start run command \"{method}\"");
             throw ExceptionExtension.GetServiceCommandException(TerminalStatuses.MethodIsNotSupported, $"Command \"{method}\" not support.");
         }
         public virtual BaseResponseDTO PrintBatchTotals(string merchant_id = "")
         {
-            string method = System.Reflection.MethodBase.GetCurrentMethod()?.Name; ;
+            string method = System.Reflection.MethodBase.GetCurrentMethod()?.Name;
             Log.Information($"Start run command \"{method}\"");
             throw ExceptionExtension.GetServiceCommandException(TerminalStatuses.MethodIsNotSupported, $"Command \"{method}\" not support.");
         }
         public virtual BaseResponseDTO PrintBatchJournal(string merchant_id = "")
         {
-            string method = System.Reflection.MethodBase.GetCurrentMethod()?.Name; ;
+            string method = System.Reflection.MethodBase.GetCurrentMethod()?.Name;
             Log.Information($"Start run command \"{method}\"");
             throw ExceptionExtension.GetServiceCommandException(TerminalStatuses.MethodIsNotSupported, $"Command \"{method}\" not support.");
         }
         public virtual BaseResponseDTO Settlement(string merchant_id = "")
         {
-            string method = System.Reflection.MethodBase.GetCurrentMethod()?.Name; ;
+            string method = System.Reflection.MethodBase.GetCurrentMethod()?.Name;
             Log.Information($"Start run command \"{method}\"");
             throw ExceptionExtension.GetServiceCommandException(TerminalStatuses.MethodIsNotSupported, $"Command \"{method}\" not support.");
         }
         public virtual BaseResponseDTO PrintLastSettleCopy(string merchant_id = "")
         {
-            string method = System.Reflection.MethodBase.GetCurrentMethod()?.Name; ;
+            string method = System.Reflection.MethodBase.GetCurrentMethod()?.Name;
             Log.Information($"Start run command \"{method}\"");
             throw ExceptionExtension.GetServiceCommandException(TerminalStatuses.MethodIsNotSupported, $"Command \"{method}\" not support.");
         }
         public virtual Result BreakCurrentCommand()
         {
-            string method = System.Reflection.MethodBase.GetCurrentMethod()?.Name; ;
+            string method = System.Reflection.MethodBase.GetCurrentMethod()?.Name;
             Log.Information($"Start run command \"{method}\"");
             throw ExceptionExtension.GetServiceCommandException(TerminalStatuses.MethodIsNotSupported, $"Command \"{method}\" not support.");
         }
