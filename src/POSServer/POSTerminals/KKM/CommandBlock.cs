@@ -165,8 +165,7 @@ namespace POSServer.POSTerminals.KKM
                     object carrierDetectHolding;
                     if (_device.GetParameter("CDHolding", out carrierDetectHolding) && carrierDetectHolding is bool)
                     {
-                        bool _CD = (bool)carrierDetectHolding;
-                        state = _CD;
+                        state = (bool)carrierDetectHolding;
                     }
                     break;
                 case SerialPinChange.CtsChanged:
@@ -174,8 +173,7 @@ namespace POSServer.POSTerminals.KKM
                     object clearToSendHolding;
                     if (_device.GetParameter("CtsHolding", out clearToSendHolding) && clearToSendHolding is bool)
                     {
-                        bool _CTS = (bool)clearToSendHolding;
-                        state = _CTS;
+                        state = (bool)clearToSendHolding;
                     }
                     break;
                 case SerialPinChange.DsrChanged:
@@ -183,8 +181,7 @@ namespace POSServer.POSTerminals.KKM
                     object dataSetReadyHolding;
                     if (_device.GetParameter("DsrHolding", out dataSetReadyHolding) && dataSetReadyHolding is bool)
                     {
-                        bool _DSR = (bool)dataSetReadyHolding;
-                        state = _DSR;
+                        state = (bool)dataSetReadyHolding;
                     }
                     break;
                 case SerialPinChange.Ring:
@@ -551,7 +548,7 @@ namespace POSServer.POSTerminals.KKM
                 if (readBuffer.Length == 0)
                     return null;
 
-                return readBuffer[0] == 0x06;
+                return readBuffer[0] == (byte)TypeData.ACK;
             }
             catch (OperationCanceledException ex)
             {
@@ -735,8 +732,6 @@ namespace POSServer.POSTerminals.KKM
             try
             {
                 // The first body byte is the packet type, so tag parsing starts at offset 1.
-                string stringRsult = Encoding.GetEncoding(1251).GetString(readBuffer, 1, readBuffer.Length - 1);
-
                 responseData = ResultToDictionary(readBuffer.Skip(1).ToArray());
                 logger?.Debug("Processing_Wait_Init_Response responseData > " + JsonConvert.SerializeObject(responseData));
                 // A reply counts as parsed only when it contains a session number tag.
@@ -786,7 +781,7 @@ namespace POSServer.POSTerminals.KKM
             logger?.Information(BitConverter.ToString(Encoding.GetEncoding(1251).GetBytes(cmd.GetSymbol().ToString())));
 
             StringBuilder stringBuilder = new StringBuilder(
-                $"{(byte)0x02}" +
+                $"{(byte)TypeData.STX}" +
                 $"{TAG.OPER.GetOperation()}" +
                 $"{(byte)0x3D}" +
                 $"{cmd.GetSymbol()}");
@@ -797,13 +792,13 @@ namespace POSServer.POSTerminals.KKM
 
             logger?.Information("Command > " + stringBuilder);
 
-            byte[] procIdBytes = Encoding.UTF8.GetBytes(stringBuilder.ToString());
-            byte[] procIdLengthBytes = BitConverter.GetBytes((ushort)procIdBytes.Length);
-            Array.Reverse(procIdLengthBytes, 0, 2);
+            byte[] commandBytes = Encoding.UTF8.GetBytes(stringBuilder.ToString());
+            byte[] commandLengthBytes = BitConverter.GetBytes((ushort)commandBytes.Length);
+            Array.Reverse(commandLengthBytes, 0, 2);
 
             List<byte> writeBuffer = new List<byte>();
-            writeBuffer.AddRange(procIdLengthBytes);
-            writeBuffer.AddRange(procIdBytes);
+            writeBuffer.AddRange(commandLengthBytes);
+            writeBuffer.AddRange(commandBytes);
 
             sessionCommand = SessionCommand.Open;
             try
@@ -853,7 +848,7 @@ namespace POSServer.POSTerminals.KKM
                     bool? ack = Processing_ReadPacket(operationTimeOut: timeout);
 
                     // The terminal must answer with a packet whose first byte is 0x06.
-                    if (!ack.HasValue || !ack.Value || readBuffer[0] != 0x06)
+                    if (!ack.HasValue || !ack.Value || readBuffer[0] != (byte)TypeData.ACK)
                         throw TerminalStatuses.ValueIsNullOrEmpty.GetServiceCommandException($"Error waiting for ACK code.");
 
                     if (cmd.IsWaitSecondPacket())
@@ -1113,7 +1108,7 @@ namespace POSServer.POSTerminals.KKM
                         stringValue = Encoding.GetEncoding(1251).GetString(data, offset, tagSize);
                         break;
                     default:
-                        offsetBeforeFS = Array.IndexOf(data, (byte)28, offset, dataLength - offset);
+                        offsetBeforeFS = Array.IndexOf(data, (byte)TypeData.FS, offset, dataLength - offset);
                         tagSize = (offsetBeforeFS < 0 ? dataLength : offsetBeforeFS) - offset;
                         stringValue = Encoding.GetEncoding(1251).GetString(data, offset, tagSize);
                         break;
@@ -1136,7 +1131,7 @@ namespace POSServer.POSTerminals.KKM
                 // the field size or the framing is off, and the packet is rejected.
                 if (offset < dataLength)
                 {
-                    if (data[offset] != (byte)28)
+                    if (data[offset] != (byte)TypeData.FS)
                         throw TerminalStatuses.DataPacketError.GetServiceCommandException();
                     offset += 1;
                 }
@@ -1161,7 +1156,7 @@ namespace POSServer.POSTerminals.KKM
                             
             var _result = _response.result;
 
-            string lotec = string.Empty;
+            string serialNumber = string.Empty;
             string model = string.Empty;
             
             try
@@ -1251,7 +1246,7 @@ namespace POSServer.POSTerminals.KKM
 
                     if (string.Equals(key, "terminalSerialNumber", StringComparison.OrdinalIgnoreCase))
                     {
-                        lotec = item.Value as string;
+                        serialNumber = item.Value as string;
                         continue;
                     }
 
@@ -1423,9 +1418,9 @@ namespace POSServer.POSTerminals.KKM
                     _result.terminal_info = string.IsNullOrWhiteSpace(_result.terminal_info) ? ("Model " + model) : _result.terminal_info.Trim() + ", Model " + model;
                 }
 
-                if (!string.IsNullOrWhiteSpace(lotec))
+                if (!string.IsNullOrWhiteSpace(serialNumber))
                 {
-                    _result.terminal_info = string.IsNullOrWhiteSpace(_result.terminal_info) ? ("S/N " + lotec) : _result.terminal_info.Trim() + ", S/N " + lotec;
+                    _result.terminal_info = string.IsNullOrWhiteSpace(_result.terminal_info) ? ("S/N " + serialNumber) : _result.terminal_info.Trim() + ", S/N " + serialNumber;
                 }
                 
                 _response.success = true;
