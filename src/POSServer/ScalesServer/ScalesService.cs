@@ -32,7 +32,7 @@ namespace POSServer.ScalesServer
         /// <summary>
         /// Keyed by connection path, so scales that share a port also share one DeviceManager.
         /// </summary>
-        private readonly ConcurrentDictionary<string, DeviceManager> _deviceManagersById = new ConcurrentDictionary<string, DeviceManager>(); // { <connect_path>, <device> }
+        private readonly ConcurrentDictionary<string, DeviceManager> _deviceManagersByConnectPath = new ConcurrentDictionary<string, DeviceManager>(); // { <connect_path>, <device> }
         private readonly ConcurrentDictionary<string, ScaleInterfaceBase> _scaleManagerById = new ConcurrentDictionary<string, ScaleInterfaceBase>(); // { <id>, <manager> }
         private readonly object _lock = new object();
         public ScalesService(ILogger<ScalesService> logger)
@@ -73,7 +73,7 @@ namespace POSServer.ScalesServer
         private void AddDevice(ScaleInterfaceBase scaleManager, DeviceManager deviceManager)
         {
             _scaleManagerById[scaleManager.ScaleDevice.Id] = scaleManager;
-            _deviceManagersById[ConnectionPath.GetConnectionPath(scaleManager.ScaleDevice.Properties)] = deviceManager;
+            _deviceManagersByConnectPath[ConnectionPath.GetConnectionPath(scaleManager.ScaleDevice.Properties)] = deviceManager;
         }
 
         /// <summary>
@@ -86,7 +86,7 @@ namespace POSServer.ScalesServer
             {
                 // The DeviceManager and the driver are built on every pass even when the key
                 // already exists; GetOrAdd then throws the new one away.
-                DeviceManager existDevice = _deviceManagersById.GetOrAdd(scaleDTO?.Properties.GetConnectionPath(), new DeviceManager(scaleDTO?.Properties));
+                DeviceManager existDevice = _deviceManagersByConnectPath.GetOrAdd(scaleDTO?.Properties.GetConnectionPath(), new DeviceManager(scaleDTO?.Properties));
                 // The protocol is not supported when CreateManager returns null, and that null is
                 // what gets stored. A cached driver is kept only while it serves the settings
                 // configured now.
@@ -128,7 +128,7 @@ namespace POSServer.ScalesServer
         public DeviceManager GetDeviceManagerByConnectPath(string connectPath)
         {
             if (string.IsNullOrWhiteSpace(connectPath)) return null;
-            return _deviceManagersById.TryGetValue(connectPath, out var deviceManager) ? deviceManager : null;
+            return _deviceManagersByConnectPath.TryGetValue(connectPath, out var deviceManager) ? deviceManager : null;
         }
 
         private ScaleInterfaceBase GetScaleManager(string deviceId)
