@@ -37,7 +37,7 @@ namespace POSServer.ScalesServer
             {
                 List<Dictionary<string, object>> result = new List<Dictionary<string, object>>();
                 // One model (CAS) is advertised, with one protocol at a baud rate of 4800.
-                List<Dictionary<string, object>> profils1 = new List<Dictionary<string, object>>()
+                List<Dictionary<string, object>> protocols = new List<Dictionary<string, object>>()
                 {
                     new Dictionary<string,object> {
                         {"value", CommonClasses.ScalesServer.Devices.ScaleProtocols.MettlerToledoTigerE.ToString()},
@@ -49,7 +49,7 @@ namespace POSServer.ScalesServer
                 {
                     { "value", ScaleModels.CAS.ToString() },
                     { "description", ScaleModels.CAS.GetDescription() },
-                    { "protocols", profils1 }
+                    { "protocols", protocols }
                 });
                 return Result.Ok(result.ToArray());
             }
