@@ -236,13 +236,13 @@ namespace POSServer.ScalesServer.Protocols.Vagar
                 }
             }
 
-            byte[] getPrice = CommandToByte(Command.GetWeight);
+            byte[] cmdGetWeight = CommandToByte(Command.GetWeight);
             // Unreachable for the commands defined here; it would return an empty Ok with no data.
-            if (getPrice == null)
+            if (cmdGetWeight == null)
             {
                 return res;
             }
-            packet = packet.Concat(getPrice).ToArray();
+            packet = packet.Concat(cmdGetWeight).ToArray();
 
             Logger.Information($"Command > {BitConverter.ToString(packet)}");
 
