@@ -281,7 +281,7 @@ namespace POSServer.ScalesServer.Protocols.Vagar
 
                     // An 18-byte reply has a six-digit price; any other length is treated as a
                     // five-digit price, so the total starts at byte 11 instead of 12.
-                    int priceLength = (recievedData.Length == 18 ? 6 : 5);
+                    int priceLength = (recievedData.Length == 3 * dataLenght ? dataLenght : 5);
 
                     /*
                      * There is RFID card NATAG216 connected. For it normal operations we should send some packages to it (fulfilling the role of radioreader).
@@ -304,14 +304,14 @@ namespace POSServer.ScalesServer.Protocols.Vagar
                     // returns success with zeros.
                     result.Weight = int.TryParse(weightStr, out int weightValue) ? weightValue : 0;
 
-                    byte[] price = GetDataFromPacket(recievedData, 6, priceLength);
+                    byte[] price = GetDataFromPacket(recievedData, dataLenght, priceLength);
                     string priceStr = System.Text.Encoding.ASCII.GetString(price);
 
                     Logger.Information($"Price > {priceStr}");
 
                     result.Price = (uint)(uint.TryParse(priceStr, out uint priceValue) ? priceValue : 0);
 
-                    byte[] totalAmount = GetDataFromPacket(recievedData, 6 + priceLength, dataLenght);
+                    byte[] totalAmount = GetDataFromPacket(recievedData, dataLenght + priceLength, dataLenght);
                     string totalAmountStr = System.Text.Encoding.ASCII.GetString(totalAmount);
 
                     Logger.Information($"Amount > {totalAmountStr}");
