@@ -309,14 +309,14 @@ namespace POSServer.ScalesServer.Protocols.Vagar
 
                     Logger.Information($"Price > {priceStr}");
 
-                    result.Price = (uint)(uint.TryParse(priceStr, out uint priceValue) ? priceValue : 0);
+                    result.Price = uint.TryParse(priceStr, out uint priceValue) ? priceValue : 0;
 
                     byte[] totalAmount = GetDataFromPacket(recievedData, dataLenght + priceLength, dataLenght);
                     string totalAmountStr = System.Text.Encoding.ASCII.GetString(totalAmount);
 
                     Logger.Information($"Amount > {totalAmountStr}");
 
-                    result.Amount = (uint)(uint.TryParse(totalAmountStr, out uint totalAmountValue) ? totalAmountValue : 0);
+                    result.Amount = uint.TryParse(totalAmountStr, out uint totalAmountValue) ? totalAmountValue : 0;
                 }
 
                 // Success is returned even when nothing was read; in that case the response
