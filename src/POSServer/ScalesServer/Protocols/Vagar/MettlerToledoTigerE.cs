@@ -25,7 +25,7 @@ namespace POSServer.ScalesServer.Protocols.Vagar
         /// Last unit price sent to the scale. The set-price command goes out only when a request
         /// carries a different value, so a repeated price costs no extra bytes.
         /// </summary>
-        private uint defaultPrice;
+        private uint lastPrice;
 
         public override string LogFileName => "mtte";
 
@@ -224,7 +224,7 @@ namespace POSServer.ScalesServer.Protocols.Vagar
             {
                 // The cached price is updated only after the write, so if sending fails the next
                 // call with the same price sends it again.
-                if(request?.Price != defaultPrice)
+                if(request?.Price != lastPrice)
                 {
                     byte[] cmdSetPrice = CommandToByte(Command.SetPrice);
                         if (cmdSetPrice != null)
@@ -268,7 +268,7 @@ namespace POSServer.ScalesServer.Protocols.Vagar
                 // Stale bytes are flushed so the reply read next belongs to this command.
                 DeviceManager.ClearStream();
                 DeviceManager.WriteData(packet);
-                defaultPrice = request?.Price ?? defaultPrice;
+                lastPrice = request?.Price ?? lastPrice;
 
                 // Fixed one-second wait to let the scale assemble its full reply before reading.
                 Thread.Sleep(1000);
