@@ -197,13 +197,13 @@ namespace POSServer.ScalesServer.Protocols.Vagar
         /// <returns>Массив байтов.</returns>
         private byte[] IntToBytes(int value, int lenght)
         {
-            byte[] bytesDouble = new byte[lenght];
+            byte[] bytes = new byte[lenght];
             for (int i = 0; i < lenght; i++)
             {
-                bytesDouble[lenght - i - 1] = (byte)(value & 0xFF);
+                bytes[lenght - i - 1] = (byte)(value & 0xFF);
                 value >>= 8;
             }
-            return bytesDouble;
+            return bytes;
         }
 
         /// <summary>
