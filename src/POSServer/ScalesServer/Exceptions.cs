@@ -75,8 +75,8 @@ namespace POSServer.ScalesServer
                 case InvalidOperationException ioex:     //System.InvalidOperationException: Стан сокету перешкоджає виконанню цієї операції.| Resend data after we will get full stream
                     dataType = ScaleStatuses.CommandExecutionError;
                     break;
-                case SocketException sex:
-                    switch ((ex as SocketException).SocketErrorCode)
+                case SocketException socketEx:
+                    switch (socketEx.SocketErrorCode)
                     {
                         case SocketError.ConnectionRefused:
                             dataType = ScaleStatuses.ConnectionRefused;
@@ -126,10 +126,8 @@ namespace POSServer.ScalesServer
             if (ex == null)
                 throw new ArgumentNullException(nameof(ex));
 
-            if (ex is ServiceCommandsExceptions)
+            if (ex is ServiceCommandsExceptions srvEx)
             {
-                var srvEx = ex as ServiceCommandsExceptions;
-
                 return new ExceptionAdditionalData
                 {
                     ErrorCode = srvEx.ErrorCode,
