@@ -43,9 +43,7 @@ namespace POSServer.ScalesServer
             // With no language given, the "uk" entry is looked up.
             string answerKey = string.IsNullOrWhiteSpace(lang) ? "uk" : lang;
                                                                               // Получаем атрибуты поля
-            DescriptionAdditionalAttribute attribute = field.GetCustomAttribute(typeof(DescriptionAdditionalAttribute)) is DescriptionAdditionalAttribute
-                ? (DescriptionAdditionalAttribute)field.GetCustomAttribute(typeof(DescriptionAdditionalAttribute))
-                : null;
+            DescriptionAdditionalAttribute attribute = field.GetCustomAttribute<DescriptionAdditionalAttribute>();
                         // Извлекаем описание, если атрибут найден
             if (attribute is not null)
             {
