@@ -80,7 +80,7 @@ namespace POSServer.ScalesServer
             if (deviceConfig == null)
             {
                 // A missing configuration fails at once, before any driver lookup.
-                throw POSServer.ScalesServer.Exceptions.ExceptionExtensions.ToScaleException(ScaleStatuses.DeviceConfigNotFound, (string)null);
+                throw POSServer.ScalesServer.Exceptions.ExceptionExtensions.ToScaleException(ScaleStatuses.DeviceConfigNotFound, null);
             }
             bool knowDevice = true;
             // A blank id cannot be used as a key, so such a device always gets a fresh, unshared
@@ -122,7 +122,7 @@ namespace POSServer.ScalesServer
                 }
                 if (scaleInterface == null)
                 {
-                    throw POSServer.ScalesServer.Exceptions.ExceptionExtensions.ToScaleException(ScaleStatuses.DeviceManagerIsNotInitialized, (string)null);
+                    throw POSServer.ScalesServer.Exceptions.ExceptionExtensions.ToScaleException(ScaleStatuses.DeviceManagerIsNotInitialized, null);
                 }
                 Serilog.Log.Information("Initialize interface success");
             }
