@@ -89,21 +89,21 @@ namespace POSServer.ScalesServer.Controllers
                             {
                                 if (res.Success)
                                 {
-                                    var v1 = res.ResultData as Dictionary<string, object>[];
+                                    var dictionaries = res.ResultData as Dictionary<string, object>[];
 
-                                    if (v1 != null)                         // 200
+                                    if (dictionaries != null)               // 200
                                     {
                                         httpContext.Response.StatusCode = 200;
-                                        msgobj = JsonConvert.SerializeObject(v1);
+                                        msgobj = JsonConvert.SerializeObject(dictionaries);
                                     }
                                     else
                                     {
-                                        var v2 = res.ResultData as Dictionary<string, object>;
+                                        var dictionary = res.ResultData as Dictionary<string, object>;
 
-                                        if (v2 != null)                     // 200
+                                        if (dictionary != null)             // 200
                                         {
                                             httpContext.Response.StatusCode = 200;
-                                            msgobj = JsonConvert.SerializeObject(v2);
+                                            msgobj = JsonConvert.SerializeObject(dictionary);
                                         }
                                         else
                                         {
