@@ -25,7 +25,7 @@ namespace POSServer.ScalesServer.Protocols.Vagar
         /// Last unit price sent to the scale. The set-price command goes out only when a request
         /// carries a different value, so a repeated price costs no extra bytes.
         /// </summary>
-        private uint defaultPrice;
+        private uint lastPrice;
 
         public override string LogFileName => "mtte";
 
@@ -197,13 +197,13 @@ namespace POSServer.ScalesServer.Protocols.Vagar
         /// <returns>Массив байтов.</returns>
         private byte[] IntToBytes(int value, int lenght)
         {
-            byte[] bytesDouble = new byte[lenght];
+            byte[] bytes = new byte[lenght];
             for (int i = 0; i < lenght; i++)
             {
-                bytesDouble[lenght - i - 1] = (byte)(value & 0xFF);
+                bytes[lenght - i - 1] = (byte)(value & 0xFF);
                 value >>= 8;
             }
-            return bytesDouble;
+            return bytes;
         }
 
         /// <summary>
@@ -224,7 +224,7 @@ namespace POSServer.ScalesServer.Protocols.Vagar
             {
                 // The cached price is updated only after the write, so if sending fails the next
                 // call with the same price sends it again.
-                if(request?.Price != defaultPrice)
+                if(request?.Price != lastPrice)
                 {
                     byte[] cmdSetPrice = CommandToByte(Command.SetPrice);
                         if (cmdSetPrice != null)
@@ -236,13 +236,13 @@ namespace POSServer.ScalesServer.Protocols.Vagar
                 }
             }
 
-            byte[] getPrice = CommandToByte(Command.GetWeight);
+            byte[] cmdGetWeight = CommandToByte(Command.GetWeight);
             // Unreachable for the commands defined here; it would return an empty Ok with no data.
-            if (getPrice == null)
+            if (cmdGetWeight == null)
             {
                 return res;
             }
-            packet = packet.Concat(getPrice).ToArray();
+            packet = packet.Concat(cmdGetWeight).ToArray();
 
             Logger.Information($"Command > {BitConverter.ToString(packet)}");
 
@@ -268,7 +268,7 @@ namespace POSServer.ScalesServer.Protocols.Vagar
                 // Stale bytes are flushed so the reply read next belongs to this command.
                 DeviceManager.ClearStream();
                 DeviceManager.WriteData(packet);
-                defaultPrice = request?.Price ?? defaultPrice;
+                lastPrice = request?.Price ?? lastPrice;
 
                 // Fixed one-second wait to let the scale assemble its full reply before reading.
                 Thread.Sleep(1000);
@@ -281,7 +281,7 @@ namespace POSServer.ScalesServer.Protocols.Vagar
 
                     // An 18-byte reply has a six-digit price; any other length is treated as a
                     // five-digit price, so the total starts at byte 11 instead of 12.
-                    int dataLenght2 = (recievedData.Length == 18 ? 6 : 5);
+                    int priceLength = (recievedData.Length == 3 * dataLenght ? dataLenght : 5);
 
                     /*
                      * There is RFID card NATAG216 connected. For it normal operations we should send some packages to it (fulfilling the role of radioreader).
@@ -304,19 +304,19 @@ namespace POSServer.ScalesServer.Protocols.Vagar
                     // returns success with zeros.
                     result.Weight = int.TryParse(weightStr, out int weightValue) ? weightValue : 0;
 
-                    byte[] price = GetDataFromPacket(recievedData, 6, dataLenght2);
+                    byte[] price = GetDataFromPacket(recievedData, dataLenght, priceLength);
                     string priceStr = System.Text.Encoding.ASCII.GetString(price);
 
                     Logger.Information($"Price > {priceStr}");
 
-                    result.Price = (uint)(uint.TryParse(priceStr, out uint priceValue) ? priceValue : 0);
+                    result.Price = uint.TryParse(priceStr, out uint priceValue) ? priceValue : 0;
 
-                    byte[] totalAmount = GetDataFromPacket(recievedData, 6 + dataLenght2, dataLenght);
+                    byte[] totalAmount = GetDataFromPacket(recievedData, dataLenght + priceLength, dataLenght);
                     string totalAmountStr = System.Text.Encoding.ASCII.GetString(totalAmount);
 
                     Logger.Information($"Amount > {totalAmountStr}");
 
-                    result.Amount = (uint)(uint.TryParse(totalAmountStr, out uint totalAmountValue) ? totalAmountValue : 0);
+                    result.Amount = uint.TryParse(totalAmountStr, out uint totalAmountValue) ? totalAmountValue : 0;
                 }
 
                 // Success is returned even when nothing was read; in that case the response
