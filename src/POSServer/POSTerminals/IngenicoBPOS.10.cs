@@ -1,6 +1,0 @@
-namespace POSServer.POSTerminals
-{
-    partial class IngenicoBPOS : POSInterfaceBase
-    {
-    }
-}
