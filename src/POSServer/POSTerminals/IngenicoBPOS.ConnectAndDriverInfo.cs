@@ -133,11 +133,11 @@ namespace POSServer.POSTerminals
                 }
                 else
                 {
-                    DriverProtocolSchema RequestModel = new DriverProtocolSchema();
-                    RequestModel.DriverInstalled = true;
-                    RequestModel.Information = POSTerminal.LibraryVersion;
+                    DriverProtocolSchema protocolSchema = new DriverProtocolSchema();
+                    protocolSchema.DriverInstalled = true;
+                    protocolSchema.Information = POSTerminal.LibraryVersion;
 
-                    result = Result.Ok(RequestModel);
+                    result = Result.Ok(protocolSchema);
                 }
 
 

@@ -64,9 +64,9 @@ namespace POSServer.POSTerminals
                         resultValue.success = true;
 
                         // The explicit Confirm call and its status handling only run when
-                        // isConfirmEnabled is false; when it is true the approved purchase is the
+                        // isConfirmDisabled is false; when it is true the approved purchase is the
                         // result.
-                        if (!this.isConfirmEnabled)
+                        if (!this.isConfirmDisabled)
                         {
                             Serilog.Log.Information($"Runing command \"{nameof(this.POSTerminal.Confirm)}\"");
 

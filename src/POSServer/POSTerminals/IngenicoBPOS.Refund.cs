@@ -42,10 +42,10 @@ namespace POSServer.POSTerminals
                         response_result.code = POSTerminal.LastErrorCode;
                         response_result.result = base_result.result;
 
-                        // The confirm step runs only when isConfirmEnabled is false. Otherwise the
+                        // The confirm step runs only when isConfirmDisabled is false. Otherwise the
                         // refund stays as reported, and success and code come from the refund call
                         // alone.
-                        if (!isConfirmEnabled)
+                        if (!isConfirmDisabled)
                         {
                             Log.Information("Runing command \"Confirm\"");
 

@@ -32,11 +32,11 @@ namespace POSServer.POSTerminals
                 {
                     // The terminal reported failure; map its state to a known status so the caller
                     // gets a stable code.
-                    var buf = getStatusCode();
+                    var statusCode = getStatusCode();
                     // For an unmapped status, the raw terminal codes go into the description. When
                     // LastErrorCode is 4 the ResponseCode is shown instead, e.g. "ResponseCode=12
                     // : text".
-                    if (buf == TerminalStatuses.Unknown){
+                    if (statusCode == TerminalStatuses.Unknown){
                         result = Result.Fail(new ErrorResponse { 
                             success = false, 
                             code = TerminalStatuses.ResultCodeIsUnknown.Code(), 
@@ -44,7 +44,7 @@ namespace POSServer.POSTerminals
                             (!string.IsNullOrWhiteSpace(POSTerminal.LastErrorDescription) ? ": " + POSTerminal.LastErrorDescription : ": Unknown description"), 
                             error = TerminalStatuses.ResultCodeIsUnknown.DescriptionAdditional(lang), });
                     } else 
-                        result = Result.Fail(new ErrorResponse { success = false, code = buf.Code(), description = buf.Description(lang), error = buf.DescriptionAdditional(lang), });
+                        result = Result.Fail(new ErrorResponse { success = false, code = statusCode.Code(), description = statusCode.Description(lang), error = statusCode.DescriptionAdditional(lang), });
                 }
                 // Closed only on the path where the connection was opened, and after the result is
                 // built so the terminal's error fields are still readable.
@@ -55,8 +55,8 @@ namespace POSServer.POSTerminals
             {
                 // The connection could not be opened, so the same error mapping is used without
                 // calling CommClose.
-                var buf = getStatusCode();
-                if (buf == TerminalStatuses.Unknown){
+                var statusCode = getStatusCode();
+                if (statusCode == TerminalStatuses.Unknown){
                     return Result.Fail(new ErrorResponse { 
                         success = false, 
                         code = TerminalStatuses.ResultCodeIsUnknown.Code(), 
@@ -64,7 +64,7 @@ namespace POSServer.POSTerminals
                         (!string.IsNullOrWhiteSpace(POSTerminal.LastErrorDescription) ? ": " + POSTerminal.LastErrorDescription : ": Unknown description"), 
                         error = TerminalStatuses.ResultCodeIsUnknown.DescriptionAdditional(lang), });
                 } else 
-                    return Result.Fail(new ErrorResponse { success = false, code = buf.Code(), description = buf.Description(lang), error = buf.DescriptionAdditional(lang), });
+                    return Result.Fail(new ErrorResponse { success = false, code = statusCode.Code(), description = statusCode.Description(lang), error = statusCode.DescriptionAdditional(lang), });
             }
         }
 

@@ -28,7 +28,7 @@ namespace POSServer.POSTerminals
         Config config = new Config();
 
         bool isEthConnected;
-        bool isConfirmEnabled;
+        bool isConfirmDisabled;
         string lang = "ua";
         bool isPrivatBank;
         string PathToLogs = null;
@@ -80,7 +80,7 @@ namespace POSServer.POSTerminals
             PathToLogs = pathToLogs;
             id = deviceConfig.id;
             // True for BPOS1_NO_CONFIRM: Purchase and Refund send Confirm only while it is false.
-            isConfirmEnabled = deviceConfig.protocol == CommonClasses.ProtocolType.BPOS1_NO_CONFIRM;
+            isConfirmDisabled = deviceConfig.protocol == CommonClasses.ProtocolType.BPOS1_NO_CONFIRM;
             isPrivatBank = deviceConfig.type == DeviceType.privatbank;
 
             // A properties type not matched below leaves the Config defaults for mode, host and
@@ -175,7 +175,7 @@ namespace POSServer.POSTerminals
                     // The file name carries the date of object creation, so a long-lived instance
                     // keeps writing to the same day's file.
                     POSTerminal.useLogging((byte)1, Path.Combine(PathToLogs, "ingenico_" + DateTime.Now.ToString("yyyyMMdd") + ".log"));
-                    Logs.StartDeleteLogs(PathToLogs, "ingenico_*.log", DateTime.Now.Date.AddDays((int)(uint.MaxValue * POSServer.Program.POSConfig.limitDaysLogs)));
+                    Logs.StartDeleteLogs(PathToLogs, "ingenico_*.log", DateTime.Now.Date.AddDays(-POSServer.Program.POSConfig.limitDaysLogs));
 
                 }
 
@@ -247,7 +247,7 @@ namespace POSServer.POSTerminals
 
             while (wait)
             {
-                if ((((POSTerminal).LastResult) == 2) && ((LastStatMsgCode == ((POSTerminal).LastStatMsgCode))))
+                if (POSTerminal.LastResult == 2 && LastStatMsgCode == POSTerminal.LastStatMsgCode)
                 {
                     result = true;
                     wait = false;
@@ -280,10 +280,10 @@ namespace POSServer.POSTerminals
 
             while (wait)
             {
-                code = (POSTerminal).LastResult;
+                code = POSTerminal.LastResult;
                 if (code == 2)
                 { // 2 - ресурс пуст и команда выполняется - необходимо ждать
-                    statusCode = (POSTerminal).LastStatMsgCode;
+                    statusCode = POSTerminal.LastStatMsgCode;
                     if (statusCode != 0 && statusCode != lastCode)
                     {
                         lastCode = statusCode;
@@ -296,7 +296,7 @@ namespace POSServer.POSTerminals
                     result = code == 0;
 
                     wait = false;
-                    Log.Information($"result={result}, LastResult={code}, LastStatMsgCode={statusCode}, LastStatMsgDescription={(POSTerminal).LastStatMsgDescription}");
+                    Log.Information($"result={result}, LastResult={code}, LastStatMsgCode={statusCode}, LastStatMsgDescription={POSTerminal.LastStatMsgDescription}");
                 }
 
                 // The timeout is checked after each sleep, so waitSec 0 gives one poll and a 90
