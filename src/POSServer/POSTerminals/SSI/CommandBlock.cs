@@ -197,7 +197,6 @@ namespace POSServer.POSTerminals.SSI
                         // The reply header mirrors the request: three prefix bytes, then a
                         // two-byte big-endian length.
                         byte[] ResponseHead = _device.ReadData(5);
-                        var what = ResponseHead.Take(3).SequenceEqual(STX);
 
                         // The length bytes are swapped back before conversion, so 0x01 0x2C reads
                         // as 300.
@@ -208,10 +207,10 @@ namespace POSServer.POSTerminals.SSI
 
                         // The check value is recomputed over the payload bytes only and compared
                         // with the trailing byte. On a mismatch the reply is never parsed.
-                        if (LRC(ResponseData.Take((int)dataLen).ToArray()) == ResponseData[ResponseData.Length - 1])
+                        if (LRC(ResponseData.Take(dataLen).ToArray()) == ResponseData[ResponseData.Length - 1])
                         {
 
-                            var strResponse = Encoding.UTF8.GetString(ResponseData, 0, (int)dataLen);
+                            var strResponse = Encoding.UTF8.GetString(ResponseData, 0, dataLen);
                             logger?.Information("Response data > " + strResponse);
 
                             dynamic response = JsonConvert.DeserializeObject(strResponse);
@@ -313,9 +312,9 @@ namespace POSServer.POSTerminals.SSI
                                                     // Only a status result carries terminalStatus. For
                                                     // any other result type the status stays unchanged
                                                     // and polling continues.
-                                                    if (result is Result<BaseResponseDTO> resultError)
+                                                    if (result is Result<BaseResponseDTO> statusResult)
                                                     {
-                                                        terminalStatus = resultError.GetData().terminalStatus;
+                                                        terminalStatus = statusResult.GetData().terminalStatus;
                                                     }
                                                     else
                                                     {
@@ -373,7 +372,7 @@ namespace POSServer.POSTerminals.SSI
                         }
                         else
                         {
-                            logger?.Fatal("Response is invalid > \"" + Encoding.UTF8.GetString(ResponseData.Take((int)dataLen).ToArray()) + "\".");
+                            logger?.Fatal("Response is invalid > \"" + Encoding.UTF8.GetString(ResponseData.Take(dataLen).ToArray()) + "\".");
 
                             ErrorResponse errorResponse = new ErrorResponse() { success = false, code = POSServer.Interface.TerminalStatuses.CommandExecutionError.Code() };
                             errorResponse.description = string.Format("{0} => {1}", POSServer.Interface.TerminalStatuses.CommandExecutionError.Description(lang), cmd);

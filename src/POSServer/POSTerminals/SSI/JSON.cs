@@ -76,8 +76,8 @@ namespace POSServer.POSTerminals.SSI
                     // Allows up to 8 polls with 3 second pauses, so recovery can hold the caller
                     // for roughly 21 seconds plus command time.
                     int retries = 7;
-                    bool Connected = true;
-                    while (Connected)
+                    bool polling = true;
+                    while (polling)
                     {
                         Logger.Information("Start run command \"GetResultByUid\"");
                         Result GetResultByUidResult = cb.RunCommand(Action.GetResultByUid,
@@ -89,15 +89,15 @@ namespace POSServer.POSTerminals.SSI
                             var GetResultByUidDTO = GetResultByUidResult.ToBaseResponseDTO();
                             if (GetResultByUidDTO?.result != null)
                                 result = GetResultByUidDTO;
-                            Connected = false;
+                            polling = false;
                         };
                         retries--;
                         // The pause is skipped after the last attempt, so the loop exits without a
                         // trailing wait.
-                        if (Connected && retries >= 0)
+                        if (polling && retries >= 0)
                             Thread.Sleep(3000);
                         else
-                            Connected = false;
+                            polling = false;
                     }
                 }
                 // Falls back to the operation's own type when the terminal reply left the type
@@ -138,10 +138,10 @@ namespace POSServer.POSTerminals.SSI
                 if (!result.success && result.code == TerminalStatuses.NoConnectionWithHost.Code())
                 {
                     int retries = 7;
-                    bool Connected = true;
+                    bool polling = true;
                     // Polling needs only the uid, so the refund parameters are replaced.
                     parameters = new Parameters { { "transactionUid", value.id } };
-                    while (Connected)
+                    while (polling)
                     {
                         Logger.Information("Start run command \"GetResultByUid\"");
                         Result GetResultByUidResult = cb.RunCommand(Action.GetResultByUid, parameters);
@@ -150,13 +150,13 @@ namespace POSServer.POSTerminals.SSI
                             var GetResultByUidDTO = GetResultByUidResult.ToBaseResponseDTO();
                             if (GetResultByUidDTO?.result != null)
                                 result = GetResultByUidDTO;
-                            Connected = false;
+                            polling = false;
                         };
                         retries--;
-                        if (Connected && retries >= 0)
+                        if (polling && retries >= 0)
                             Thread.Sleep(3000);
                         else
-                            Connected = false;
+                            polling = false;
                     }
                 }
                 if (result?.result != null && result.result.txn_type == 0)
