@@ -144,8 +144,7 @@ namespace POSServer.POSTerminals.SSI.ECR
             }
             catch (Exception ex)
             {
-                string m = ex.Message;
-                Log.Error(m);
+                Log.Error(ex.Message);
 
                 ex.ToString();
 
@@ -201,7 +200,7 @@ namespace POSServer.POSTerminals.SSI.ECR
 
                 for (byte i = 1; i <= 6; i++)
                 {
-                    POSTerminal.PosGetMultiCurrencyReportByIndex((byte)i);
+                    POSTerminal.PosGetMultiCurrencyReportByIndex(i);
 
                     switch (i)
                     {
@@ -259,12 +258,12 @@ namespace POSServer.POSTerminals.SSI.ECR
             DateTime fDate = DateTime.Today;
             // File.GetLastWriteTime returns a fixed placeholder date for a missing file rather
             // than throwing, so this read is harmless before the File.Exists check below.
-            DateTime FileLastAccessTime = File.GetLastWriteTime(FileLog).Date;
+            DateTime FileLastWriteTime = File.GetLastWriteTime(FileLog).Date;
 
             // Rotates only when the file exists and was last written on an earlier day, so
             // repeated calls on the same day leave the current log in place.
-            if (File.Exists(FileLog) && fDate != FileLastAccessTime) {
-                string nFileLog = Path.GetDirectoryName(FileLog);
+            if (File.Exists(FileLog) && fDate != FileLastWriteTime) {
+                string logDirectory = Path.GetDirectoryName(FileLog);
                 string fileName = Path.GetFileNameWithoutExtension(FileLog);
                 string extFile = Path.GetExtension(FileLog);
                 try
@@ -273,7 +272,7 @@ namespace POSServer.POSTerminals.SSI.ECR
                     // 5 March 2024 becomes ECR_SSI_20240305.txt. That name matches the
                     // ECR_SSI_*.txt pattern that StartDeleteLogs prunes, while the live
                     // ECR_SSI.txt never matches it.
-                    File.Move(FileLog, Path.Combine(nFileLog, String.Format("{0}_{1:yyyyMMdd}{2}", fileName, FileLastAccessTime, extFile)));
+                    File.Move(FileLog, Path.Combine(logDirectory, String.Format("{0}_{1:yyyyMMdd}{2}", fileName, FileLastWriteTime, extFile)));
                 }
                 catch (ArgumentNullException argNullE) {
                     Log.Fatal("ArgumentNullException > " + argNullE.Message);
@@ -394,7 +393,7 @@ namespace POSServer.POSTerminals.SSI.ECR
         /// </summary>
         public override Result GetTerminalInfo() {
             Log.Information("Start run command \"GetTerminalInfo\"");
-            Result v = null;
+            Result result = null;
 
             try {
                 POSDriver POS = new POSDriver {
@@ -403,26 +402,26 @@ namespace POSServer.POSTerminals.SSI.ECR
                 };
 
                 using (CommandBlock command = new CommandBlock(POS)) {
-                    var err = command.POSTerminal.PosGetInfo();
+                    var terminalInfo = command.POSTerminal.PosGetInfo();
 
                     // An empty or null string from PosGetInfo is treated as a failure. Any
                     // non-empty text is returned as terminal_info.
-                    if (string.IsNullOrEmpty(err))
-                        v = Result.Fail(new ErrorResponse() {
+                    if (string.IsNullOrEmpty(terminalInfo))
+                        result = Result.Fail(new ErrorResponse() {
                             success = false,
                             code = TerminalStatuses.CommandExecutionError.Code(),
                             description = TerminalStatuses.CommandExecutionError.Description(lang) ?? "",
                             error = TerminalStatuses.CommandExecutionError.DescriptionAdditional(lang)
                         });
                     else
-                        v = Result.Ok(new BaseResponseDTO() { success = true, result = new ResponseDTO() { terminal_info = err } });
+                        result = Result.Ok(new BaseResponseDTO() { success = true, result = new ResponseDTO() { terminal_info = terminalInfo } });
                 }
             }
             catch (Exception e) {
                 Log.Fatal("Exception > " + e.Message);
                 var errorDesc = e.AdditionalData();
 
-                v = Result.Fail(new ErrorResponse {
+                result = Result.Fail(new ErrorResponse {
                     success = false,
                     code = errorDesc.ErrorCode,
                     description = errorDesc.ErrorMessage,
@@ -430,7 +429,7 @@ namespace POSServer.POSTerminals.SSI.ECR
                 });
             }
 
-            return v;
+            return result;
         }
 
         public override Merchants GetMerchants()
@@ -498,12 +497,12 @@ namespace POSServer.POSTerminals.SSI.ECR
                     // The merchant comes from the request if one is given, otherwise from the
                     // device config. It must parse as a byte in the range 0 to 255. Anything else,
                     // such as "256" or "A1", raises ArgumentError before the terminal is called.
-                    if (byte.TryParse(string.IsNullOrWhiteSpace(value.merchant_id) ? this.deviceDTO.properties.MerchantId : value.merchant_id.Trim(), out byte txtMerchant)) {
+                    if (byte.TryParse(string.IsNullOrWhiteSpace(value.merchant_id) ? this.deviceDTO.properties.MerchantId : value.merchant_id.Trim(), out byte merchantId)) {
                         command.waitConfirm = true;
 
                         // Amounts arrive in minor units and are converted to major units, so 12345
                         // becomes 123.45.
-                        command.POSTerminal.PosPurchaseMer(value.amount / 100.0, value.discount / 100.0, txtMerchant);
+                        command.POSTerminal.PosPurchaseMer(value.amount / 100.0, value.discount / 100.0, merchantId);
 
                         resp = command.GetResponse(FinTrx: true);
 
@@ -552,12 +551,12 @@ namespace POSServer.POSTerminals.SSI.ECR
                 using (CommandBlock command = new CommandBlock(POS)) {
                     command.POSTerminal.SetPurchTimeout(120);
 
-                    if (byte.TryParse(string.IsNullOrWhiteSpace(value.merchant_id) ? this.deviceDTO.properties.MerchantId : value.merchant_id.Trim(), out byte txtMerchant)) {
+                    if (byte.TryParse(string.IsNullOrWhiteSpace(value.merchant_id) ? this.deviceDTO.properties.MerchantId : value.merchant_id.Trim(), out byte merchantId)) {
                         command.waitConfirm = true;
 
                         string rrn = value.rrn;
                         // rrn is copied into a local because the driver method takes it by ref.
-                        command.POSTerminal.PosRefundRRNMer(ref rrn, value.amount / 100d, txtMerchant);
+                        command.POSTerminal.PosRefundRRNMer(ref rrn, value.amount / 100d, merchantId);
 
                         resp = command.GetResponse(FinTrx: true);
 
@@ -602,10 +601,10 @@ namespace POSServer.POSTerminals.SSI.ECR
 
                 using (CommandBlock command = new CommandBlock(POS)) {
 
-                    if (byte.TryParse(string.IsNullOrWhiteSpace(merchant_id) ? this.deviceDTO.properties.MerchantId : merchant_id.Trim(), out byte txtMerchant)) {
+                    if (byte.TryParse(string.IsNullOrWhiteSpace(merchant_id) ? this.deviceDTO.properties.MerchantId : merchant_id.Trim(), out byte merchantId)) {
 
                         command.waitConfirm = true;
-                        command.POSTerminal.PosXReceiptPRN(txtMerchant);
+                        command.POSTerminal.PosXReceiptPRN(merchantId);
 
                         resp = command.GetResponse();
 
@@ -651,10 +650,10 @@ namespace POSServer.POSTerminals.SSI.ECR
 
                 using (CommandBlock command = new CommandBlock(POS)) {
 
-                    if (byte.TryParse(string.IsNullOrWhiteSpace(merchant_id) ? this.deviceDTO.properties.MerchantId : merchant_id.Trim(), out byte txtMerchant)) {
+                    if (byte.TryParse(string.IsNullOrWhiteSpace(merchant_id) ? this.deviceDTO.properties.MerchantId : merchant_id.Trim(), out byte merchantId)) {
 
                         command.waitConfirm = true;
-                        command.POSTerminal.PosSettleMer(txtMerchant);
+                        command.POSTerminal.PosSettleMer(merchantId);
 
                         resp = command.GetResponse();
 
