@@ -324,7 +324,7 @@ namespace POSServer.POSTerminals
                 {
                     // A type still at 0 after the query is set to 1, the purchase value of
                     // TransactionType here.
-                    response.result.txn_type = (byte)1;
+                    response.result.txn_type = 1;
                 }
             }
 
@@ -398,7 +398,7 @@ namespace POSServer.POSTerminals
                 {
                     // A type still at 0 is set to 2 for refunds, matching the value used when
                     // querying status.
-                    response.result.txn_type = (byte)2;
+                    response.result.txn_type = 2;
                 }
             }
 
@@ -419,7 +419,7 @@ namespace POSServer.POSTerminals
             //заплатка для автоопределения типа транзакции
             if (response.result != null && response.result.txn_type == 0)
             {
-                response.result.txn_type = (byte)3;
+                response.result.txn_type = 3;
             }
 
             return response;
