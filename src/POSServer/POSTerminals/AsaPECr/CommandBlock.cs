@@ -231,7 +231,7 @@ namespace POSServer.POSTerminals.AsaPECr
             string URI = "https://mc.pek.org.ua/api/v2/transaction/check-last-online-transaction";
             logger?.Information($"Call getTransactionResultREST()");
 
-            var jsonBay = new System.Collections.Generic.Dictionary<string, object>
+            var jsonBody = new System.Collections.Generic.Dictionary<string, object>
                     {
                     { "apiKey", apiKey },
                     { "terminalId", terminalId },
@@ -246,7 +246,7 @@ namespace POSServer.POSTerminals.AsaPECr
 
             var request = new HttpRequestMessage(HttpMethod.Post, URI);
 
-            var requestContent = Newtonsoft.Json.JsonConvert.SerializeObject(jsonBay);
+            var requestContent = Newtonsoft.Json.JsonConvert.SerializeObject(jsonBody);
             request.Content = new StringContent(requestContent, Encoding.UTF8, "application/json");
 
             // Send the request
