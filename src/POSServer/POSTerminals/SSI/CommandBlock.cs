@@ -164,10 +164,10 @@ namespace POSServer.POSTerminals.SSI
 
             logger?.Information("Command > " + JSonMessage);
 
-            byte[] messageStr = Encoding.UTF8.GetBytes(JSonMessage);
+            byte[] messageBytes = Encoding.UTF8.GetBytes(JSonMessage);
             // The length field holds only 16 bits, so the payload must stay under 65536 bytes.
             // BitConverter gives little-endian bytes on x86.
-            var lenByte = BitConverter.GetBytes((ushort)messageStr.Length);
+            var lenByte = BitConverter.GetBytes((ushort)messageBytes.Length);
             // The byte order is swapped so the length goes out high byte first. Example: a
             // 300-byte payload is sent as 0x01 0x2C.
             Array.Reverse(lenByte, 0, 2);
@@ -175,10 +175,10 @@ namespace POSServer.POSTerminals.SSI
             var dat = new List<byte>();
             dat.AddRange(STX);
             dat.AddRange(lenByte);
-            dat.AddRange(messageStr);
+            dat.AddRange(messageBytes);
             // The check byte covers only the JSON payload, not the prefix or the length field. The
             // receiving side check below follows the same rule.
-            dat.Add(LRC(messageStr));
+            dat.Add(LRC(messageBytes));
 
             logger?.Information("HEX > " + BitConverter.ToString(dat.ToArray(), 0, dat.Count).Replace("-", ""));
 

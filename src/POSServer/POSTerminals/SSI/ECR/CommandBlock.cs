@@ -79,9 +79,9 @@ namespace POSServer.POSTerminals.SSI.ECR
                 // The driver reports the ping outcome as a text code, which is mapped with the
                 // string overload.
                 string status = _posDriver.posApi.Get_MsgCode();
-                var msg = ECR98TerminalStatus.GetTerminalStatus(status);
+                var pingStatus = ECR98TerminalStatus.GetTerminalStatus(status);
 
-                if (msg == TerminalStatuses.Success)
+                if (pingStatus == TerminalStatuses.Success)
                 {
                     _IsConnected = true;
                     result = Result.Ok();
@@ -94,9 +94,9 @@ namespace POSServer.POSTerminals.SSI.ECR
                     result = Result.Fail(new ErrorResponse()
                     {
                         success = false,
-                        code = msg.Code(),
-                        description = $"{msg.Description(lang)} => {status}",
-                        error = msg.DescriptionAdditional(lang)
+                        code = pingStatus.Code(),
+                        description = $"{pingStatus.Description(lang)} => {status}",
+                        error = pingStatus.DescriptionAdditional(lang)
                     });
                 }
             }
@@ -341,7 +341,7 @@ namespace POSServer.POSTerminals.SSI.ECR
             CancellationToken token = cancellationTokenSource.Token;
             // A call that throws returns early, with its error details already stored in
             // baseResponse.
-            var timeoutTask = Task.Factory.StartNew(() =>
+            var operationTask = Task.Factory.StartNew(() =>
             {
                 try
                 {
@@ -363,7 +363,7 @@ namespace POSServer.POSTerminals.SSI.ECR
             }, token);
             // The token only stops a task that has not started yet; a running driver call keeps
             // going after the timeout is thrown.
-            if (!timeoutTask.Wait(timeoutMs))
+            if (!operationTask.Wait(timeoutMs))
             {
                 cancellationTokenSource.Cancel();
                 // Setting the event releases the worker if it is still waiting, so the task can
