@@ -367,16 +367,16 @@ namespace POSServer.POSTerminals.AsaPECr
                                                         else
                                                             {
 
-                                                            var r = ((RetryResult.ResultData as ErrorResponse)?.result as BaseResponseDTO);
+                                                            var retryResponse = ((RetryResult.ResultData as ErrorResponse)?.result as BaseResponseDTO);
                                                             //если транзакция была отменена или завершилась с ошибкой тогда возвращаем результат иначе повторяем
-                                                            if (r != null)
+                                                            if (retryResponse != null)
                                                                 {
                                                                 // Code 1000005 means keep waiting: the loop sleeps 3
                                                                 // s and tries again. Any other error code stops the
                                                                 // loop and keeps the original failure. An attempt
                                                                 // whose error has no code still uses up one of the
                                                                 // tries.
-                                                                if (r.code == 1000005)
+                                                                if (retryResponse.code == 1000005)
                                                                     {
                                                                     System.Threading.Thread.Sleep(3000);
                                                                     }
