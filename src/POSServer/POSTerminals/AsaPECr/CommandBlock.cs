@@ -231,7 +231,7 @@ namespace POSServer.POSTerminals.AsaPECr
             string URI = "https://mc.pek.org.ua/api/v2/transaction/check-last-online-transaction";
             logger?.Information($"Call getTransactionResultREST()");
 
-            var jsonBay = new System.Collections.Generic.Dictionary<string, object>
+            var jsonBody = new System.Collections.Generic.Dictionary<string, object>
                     {
                     { "apiKey", apiKey },
                     { "terminalId", terminalId },
@@ -246,7 +246,7 @@ namespace POSServer.POSTerminals.AsaPECr
 
             var request = new HttpRequestMessage(HttpMethod.Post, URI);
 
-            var requestContent = Newtonsoft.Json.JsonConvert.SerializeObject(jsonBay);
+            var requestContent = Newtonsoft.Json.JsonConvert.SerializeObject(jsonBody);
             request.Content = new StringContent(requestContent, Encoding.UTF8, "application/json");
 
             // Send the request
@@ -367,16 +367,16 @@ namespace POSServer.POSTerminals.AsaPECr
                                                         else
                                                             {
 
-                                                            var r = ((RetryResult.ResultData as ErrorResponse)?.result as BaseResponseDTO);
+                                                            var retryResponse = ((RetryResult.ResultData as ErrorResponse)?.result as BaseResponseDTO);
                                                             //если транзакция была отменена или завершилась с ошибкой тогда возвращаем результат иначе повторяем
-                                                            if (r != null)
+                                                            if (retryResponse != null)
                                                                 {
                                                                 // Code 1000005 means keep waiting: the loop sleeps 3
                                                                 // s and tries again. Any other error code stops the
                                                                 // loop and keeps the original failure. An attempt
                                                                 // whose error has no code still uses up one of the
                                                                 // tries.
-                                                                if (r.code == 1000005)
+                                                                if (retryResponse.code == 1000005)
                                                                     {
                                                                     System.Threading.Thread.Sleep(3000);
                                                                     }
